@@ -2,8 +2,8 @@ using System;
 
 using Microsoft.Office.Interop.Excel;
 
-using ValuePRO_Office_Plugin_Library.Common;
-using ValuePRO_Office_Plugin_Library.Model;
+using ElbeZo_Office_Plugin_Library.Common;
+using ElbeZo_Office_Plugin_Library.Model;
 
 using TalvaVex.Common;
 

@@ -63,7 +63,7 @@ namespace TalvaVex
 		/// it, so everything after the first await runs later and exceptions surface only through
 		/// the outer catch.
 		/// </summary>
-		private async void RunOpenDocument(Workbook workbook)
+		private async void RunOpenDocument(Workbook workbook, bool getJobs = false)
 		{
 			VPLogger.Info("RunOpenDocument");
 			bool RaiseEvents = false;
@@ -412,7 +412,7 @@ namespace TalvaVex
 								{
 									SetCellValue(rvar.JobID, rvar.Table, rvar.KeyId, rvar.FieldName, rvar.Value, true);
 								}
-								AppWindowActive(workbook, Application.ActiveWindow);
+								Application_WindowActivate(workbook, Application.ActiveWindow);
 							}
 
 							// Marks the workbook clean, so property and cell changes made while

@@ -371,7 +371,7 @@ namespace TalvaVex
             try
             {
                 RenderDataSetLoaderMin.LoadRenderFile(filename);
-                AppWindowActive(Application.ActiveWorkbook, Application.ActiveWindow);
+                Application_WindowActivate(Application.ActiveWorkbook, Application.ActiveWindow);
             }
             catch (Exception ex)
             {

@@ -104,6 +104,43 @@ namespace TalvaVex
 
         public System.Windows.Threading.Dispatcher Dispatcher { get; set; }
 
+        private void InternalStartup()
+        {
+            this.Startup += new System.EventHandler(ThisAddIn_Startup);
+            this.Shutdown += new System.EventHandler(ThisAddIn_Shutdown);
+        }
+
+        /// <summary>
+        /// Connects to the hub, hooks Excel's events and subscribes to the panels' messages;
+        /// ThisAddIn_Shutdown undoes the subscriptions.
+        /// </summary>
+        private void ThisAddIn_Startup(object sender, System.EventArgs e)
+        {
+            Dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+            AppDomain.CurrentDomain.UnhandledException += CrashHandler;
+
+            _client = new ExcelClient();
+            ClientReconnect();
+
+            Application.WorkbookOpen += Application_WorkbookOpen;
+            Application.WorkbookBeforeClose += Application_WorkbookBeforeClose;
+            Application.WindowActivate += Application_WindowActivate;
+            Application.SheetChange += CurrentExcelDoc_SheetChange;
+            Application.SheetSelectionChange += CurrentExcelDoc_SheetSelectionChange;
+            Application.SheetCalculate += CurrentExcelDoc_SheetCalculate;
+            Application.SheetBeforeRightClick += Application_SheetBeforeRightClick;
+
+            EventAggregator.ev.GetEvent<ValueChangedMessage>().Subscribe(this.ValueChanged);
+            EventAggregator.ev.GetEvent<ImageDraggedMessage>().Subscribe(this.ImageDragged);
+            EventAggregator.ev.GetEvent<EmptyFieldSelectedMessage>().Subscribe(this.EmptyNodeSelected);
+            EventAggregator.ev.GetEvent<NonEmptyFieldSelectedMessage>().Subscribe(this.NonEmptyNodeSelected);
+            EventAggregator.ev.GetEvent<JobMessage<int>>().Subscribe(this.ResizeRightPanel);
+            EventAggregator.ev.GetEvent<SignalRReconnectMessage>().Subscribe(this.SignalRClientReconnect);
+            EventAggregator.ev.GetEvent<RibbonShowHideMessage>().Subscribe(this.SetShowOrHide);
+            EventAggregator.ev.GetEvent<MultipleImageDraggedMessage>().Subscribe(this.ImageDragged);
+            EventAggregator.ev.GetEvent<FileUploadErrorMessage>().Subscribe(this.FileUploadError);
+        }
+
         /// <summary>
         /// Tears down the ribbon first, then shuts the current thread's dispatcher and drops every
         /// aggregator subscription so no message reaches this instance after shutdown. The SignalR

@@ -9,10 +9,10 @@ namespace TalvaVex
     using System.Linq;
     using System.Windows.Forms;
     using TalvaVex.Common;
-    using ValuePRO_Office_Plugin_Library.Common;
-    using ValuePRO_Office_Plugin_Library.Model;
-    using ValuePRO_Office_Plugin_Library.Properties;
-    using ValuePRO_Office_Plugin_Library.UI.TreePanel;
+    using ElbeZo_Office_Plugin_Library.Common;
+    using ElbeZo_Office_Plugin_Library.Model;
+    using ElbeZo_Office_Plugin_Library.Properties;
+    using ElbeZo_Office_Plugin_Library.UI.TreePanel;
 
     public sealed partial class ThisAddIn : AddInBase, IOfficePlugin
     {

@@ -40,6 +40,7 @@ namespace TalvaVex
         private Dictionary<string, string> langInfos = null;
         private int chchUpdateSequance = 0;
         internal Microsoft.Office.Tools.SmartTagCollection VstoSmartTags;
+        internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
         internal Excel.Application Application;
         public bool skipQA;
         #region ContextMenu
@@ -94,6 +95,27 @@ namespace TalvaVex
             Microsoft.Office.Core.CommandBar commandBar = GetCellContextMenu();
             Microsoft.Office.Core.CommandBarControl menuItem = commandBar.Controls[idx];
             menuItem.BeginGroup = true;
+        }
+
+        /// <summary>
+        /// Puts "Add record" and "Delete record" for the sub-object's record at the top of the cell
+        /// menu, set apart from Excel's own items.
+        /// </summary>
+        private void SetUpVPOCtxMenu(string tblName, WorkbookData.SubObject subObject, WorkbookData wbData)
+        {
+            f handler = new f { wbData = wbData, so = subObject, cm = this, tblName = tblName, realName = tblName.Replace("so_", "") };
+            AddMenuItem(1, "Add record", Microsoft.Office.Core.MsoButtonStyle.msoButtonCaption).Click += handler.AddSubObjectRecord;
+            AddMenuItem(2, "Delete record", Microsoft.Office.Core.MsoButtonStyle.msoButtonCaption).Click += handler.DeleteSubObjectRecord;
+            AddMenuSeparator(3);
+        }
+
+        private sealed partial class f
+        {
+            internal WorkbookData wbData;
+            internal WorkbookData.SubObject so;
+            internal ThisAddIn cm;
+            internal string tblName;
+            internal string realName;
         }
 
         #endregion
@@ -365,6 +387,11 @@ namespace TalvaVex
             SentValueChange(jobId, reportTemplateId);
         }
        
+        private string CurrentJobId
+        {
+            get { return DocumentHelper.ReadDocumentProperty(Application.ActiveWorkbook, "JobID"); }
+        }
+
         private async Task ValidateNUpdate(string jobId, string rangeName, string[] tagArray, string cellValue, bool isOADate = true, bool instant = true, bool updateStatus = true)
         {
             try
@@ -618,9 +645,9 @@ namespace TalvaVex
                                 if (mr.cboScenarios.Items.Count > 0)
                                 {
                                     int z1 = 0;
-                                    foreach (Microsoft.Office.Tools.Ribbon.RibbonDropDownItem val in mr.cboScenarios.Items)
+                                    foreach (Microsoft.Office.Tools.Ribbon.RibbonDropDownItem scenario in mr.cboScenarios.Items)
                                     {
-                                        if (val.Tag.ToString() == scenarioID.ToString())
+                                        if (scenario.Tag.ToString() == scenarioID.ToString())
                                         {
                                             mr.cboScenarios.SelectedItemIndex = z1;
                                             break;
