@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlServerCe;
+using System.Text.RegularExpressions;
+
+namespace ElbeZo_Office_Plugin_Library.Common
+{
+    /// <summary>
+    /// Runs SQL on the local database (Settings.ConnectionString), one connection per call.
+    /// </summary>
+    public static class SqlCeHelper
+    {
+        private static readonly Regex TableOfStatement = new Regex(@"\b(?:FROM|UPDATE|INTO)\s+(\[(?:[^\]]|\]\])+\]|[A-Za-z_][\w]*)", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// Fills a DataSet; its first table is named after the table the statement reads or
+        /// writes (the first one named after FROM, UPDATE or INTO).
+        /// </summary>
+        public static DataSet _ExecDataSet(string sql) => ExecDataSet(sql);
+
+        internal static DataSet ExecDataSet(string sql, params SqlCeParameter[] parameters)
+        {
+            var ds = new DataSet();
+            using (var conn = Open())
+            using (var cmd = Command(conn, sql, parameters))
+                new SqlCeDataAdapter(cmd).Fill(ds);
+            Match m = TableOfStatement.Match(sql);
+            if (ds.Tables.Count > 0 && m.Success)
+                ds.Tables[0].TableName = Unquote(m.Groups[1].Value);
+            return ds;
+        }
+
+        public static int _ExecNonQuery(string sql) => ExecNonQuery(sql);
+
+        internal static int ExecNonQuery(string sql, params SqlCeParameter[] parameters)
+        {
+            using (var conn = Open())
+            using (var cmd = Command(conn, sql, parameters))
+                return cmd.ExecuteNonQuery();
+        }
+
+        public static object _ExecScalar(string sql) => ExecScalar(sql);
+
+        internal static object ExecScalar(string sql, params SqlCeParameter[] parameters)
+        {
+            using (var conn = Open())
+            using (var cmd = Command(conn, sql, parameters))
+                return cmd.ExecuteScalar();
+        }
+
+        /// <summary>The values of the first row, or null when there is none.</summary>
+        public static object[] _ReadOne(string sql) => ReadOne(sql);
+
+        internal static object[] ReadOne(string sql, params SqlCeParameter[] parameters)
+        {
+            using (var conn = Open())
+            using (var cmd = Command(conn, sql, parameters))
+            using (var reader = cmd.ExecuteReader())
+            {
+                if (!reader.Read())
+                    return null;
+                var row = new object[reader.FieldCount];
+                reader.GetValues(row);
+                return row;
+            }
+        }
+
+        /// <summary>
+        /// A reader over the given database; with useGlobalConnection it runs on
+        /// Settings.GlobalConnection, otherwise on its own connection, closed with the reader.
+        /// </summary>
+        public static IDataReader ExecuteReader(string connectionString, CommandType commandType, string commandText, bool useGlobalConnection)
+        {
+            SqlCeConnection conn = useGlobalConnection ? Settings.GlobalConnection : new SqlCeConnection(connectionString);
+            if (!useGlobalConnection)
+                conn.Open();
+            var cmd = new SqlCeCommand(commandText, conn) { CommandType = commandType };
+            return cmd.ExecuteReader(useGlobalConnection ? CommandBehavior.Default : CommandBehavior.CloseConnection);
+        }
+
+        public static bool HasTable(string tableName) => GetColumns(tableName) != null;
+
+        /// <summary>The column names of a table, or null when the database has no such table.</summary>
+        internal static List<string> GetColumns(string tableName)
+        {
+            try
+            {
+                var columns = new List<string>();
+                foreach (DataColumn c in ExecDataSet("SELECT TOP 0 * FROM " + Quote(tableName)).Tables[0].Columns)
+                    columns.Add(c.ColumnName);
+                return columns;
+            }
+            catch (System.Data.Common.DbException)
+            {
+                return null;
+            }
+        }
+
+        internal static string Quote(string identifier) => "[" + identifier.Replace("]", "]]") + "]";
+
+        private static string Unquote(string identifier) =>
+            identifier.StartsWith("[") ? identifier.Substring(1, identifier.Length - 2).Replace("]]", "]") : identifier;
+
+        private static SqlCeConnection Open()
+        {
+            var conn = new SqlCeConnection(Settings.ConnectionString);
+            conn.Open();
+            return conn;
+        }
+
+        private static SqlCeCommand Command(SqlCeConnection conn, string sql, SqlCeParameter[] parameters)
+        {
+            var cmd = new SqlCeCommand(sql, conn);
+            if (parameters != null)
+                foreach (SqlCeParameter p in parameters)
+                    cmd.Parameters.Add(p);
+            return cmd;
+        }
+
+        internal static SqlCeParameter P(string name, object value) => new SqlCeParameter(name, value ?? DBNull.Value);
+    }
+}

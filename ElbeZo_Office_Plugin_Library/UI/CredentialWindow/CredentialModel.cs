@@ -1,0 +1,27 @@
+using System;
+using ElbeZo_Office_Plugin_Library.Common;
+
+namespace ElbeZo_Office_Plugin_Library.UI.CredentialWindow
+{
+    /// <summary>
+    /// Local sign-in: the user named in the settings (UserName, UserType) is stored in the
+    /// Credentials table; there is no password, licence or key.
+    /// </summary>
+    public class CredentialModel
+    {
+        public void SaveCredentials()
+        {
+            string user = Settings.GetSetting("UserName");
+            if (string.IsNullOrWhiteSpace(user))
+                throw new InvalidOperationException("ElbeZo.settings names no UserName to sign in with.");
+            SqlCeHelper.ExecNonQuery("DELETE FROM Credentials");
+            SqlCeHelper.ExecNonQuery("INSERT INTO Credentials (UserName, UserType, ServerURL, SavedDate) VALUES (@user, @type, @url, @date)",
+                SqlCeHelper.P("@user", user), SqlCeHelper.P("@type", Settings.GetSetting("UserType")),
+                SqlCeHelper.P("@url", Settings.GetSetting("MobileBaseURL")), SqlCeHelper.P("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+        }
+
+        /// <summary>Whether a signed-in user is stored.</summary>
+        public static bool ValidCredentials() =>
+            Utils.ConvertToInt(SqlCeHelper.ExecScalar("SELECT COUNT(*) FROM Credentials WHERE UserName IS NOT NULL AND UserName <> ''")) > 0;
+    }
+}
