@@ -231,16 +231,20 @@ namespace Microsoft.Office.Interop.Excel
         public IEnumerator GetEnumerator()
         {
             Check();
+            if (_kind == Kind.Columns)
+            {
+                for (int c = C1; c <= C2; c++)
+                    yield return new RangeClass(Sheet, R1, c, R2, c, Kind.Columns);
+                yield break;
+            }
             for (int r = R1; r <= R2; r++)
             {
                 if (_kind == Kind.Rows)
                     yield return new RangeClass(Sheet, r, C1, r, C2, Kind.Rows);
                 else
-                    for (int c = C1; c <= C2 && _kind == Kind.Cells; c++)
+                    for (int c = C1; c <= C2; c++)
                         yield return Cell(r, c);
             }
-            for (int c = C1; c <= C2 && _kind == Kind.Columns; c++)
-                yield return new RangeClass(Sheet, R1, c, R2, c, Kind.Columns);
         }
 
         public override bool Equals(object obj) =>

@@ -33,7 +33,10 @@ namespace Microsoft.Office.Tools.Ribbon
 
     public class RibbonFactory
     {
-        internal readonly List<IRibbonExtension> Ribbons = new List<IRibbonExtension>();
+        internal readonly List<IRibbonExtension> Created = new List<IRibbonExtension>();
+
+        /// <summary>The ribbons created with this factory (for the host to show).</summary>
+        public IReadOnlyList<IRibbonExtension> Ribbons => Created;
 
         public RibbonTab CreateRibbonTab() => new RibbonTab();
         public RibbonGroup CreateRibbonGroup() => new RibbonGroup();
@@ -82,7 +85,7 @@ namespace Microsoft.Office.Tools.Ribbon
         {
             Factory = factory;
             Tabs = new RibbonComponentList<RibbonTab>(this);
-            factory.Ribbons.Add(this);
+            factory.Created.Add(this);
         }
 
         public RibbonFactory Factory { get; }
@@ -99,7 +102,7 @@ namespace Microsoft.Office.Tools.Ribbon
 
     public abstract class RibbonCollectionBase
     {
-        protected RibbonCollectionBase(RibbonFactory factory) => Base = factory.Ribbons;
+        protected RibbonCollectionBase(RibbonFactory factory) => Base = factory.Created;
 
         /// <summary>The ribbons created with the factory.</summary>
         public IList<IRibbonExtension> Base { get; }
