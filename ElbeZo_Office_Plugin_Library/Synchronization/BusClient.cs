@@ -113,7 +113,7 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
             }
             if (IsConnected)
             {
-                HubProxy.Invoke("LeaveGroup", jobId);
+                HubProxy.Invoke("LeaveGroup", jobId).Wait();
             }
         }
 

@@ -1,9 +1,9 @@
 // Stand-in for the company's mobile web service (ASMX, SOAP 1.1, document/literal, namespace
 // http://tempuri.org/): SendMobileData stores the rows of each table by "_Record_Action"
 // (A adds, U updates or adds, D deletes; rows without one are added) and answers what it stored;
-// SaveMobileRecord stores the first table's record under the table's next key and answers it in
-// NewKey; UploadSubreport stores the file. Tables are kept in memory and as XML under
-// DATA/tables, files under DATA/subreports.
+// SaveMobileRecord stores the first table's record under the table's next key (never one given
+// before) and answers it in NewKey; UploadSubreport stores the file. Tables are kept in memory
+// and as XML under DATA/tables, files under DATA/subreports.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -140,7 +140,8 @@ namespace ServerStandIn
             DataTable record = data.Tables[0];
             DataTable table = Table(record);
             string key = KeyColumn(record);
-            int next = table.Rows.Cast<DataRow>().Select(r => int.TryParse(Convert.ToString(r[key]), out int k) ? k : 0).DefaultIfEmpty(0).Max();
+            int.TryParse(Convert.ToString(table.ExtendedProperties["LastKey"]), out int next);
+            next = table.Rows.Cast<DataRow>().Select(r => int.TryParse(Convert.ToString(r[key]), out int k) ? k : 0).Concat(new[] { next }).Max();
             var keys = new DataSet("Result");
             DataTable answer = keys.Tables.Add(record.TableName);
             answer.Columns.Add("NewKey", typeof(int));
@@ -149,6 +150,7 @@ namespace ServerStandIn
                 row[key] = ++next;
                 answer.Rows.Add(next);
             }
+            table.ExtendedProperties["LastKey"] = next.ToString();
             Store(data);
             return keys;
         }
