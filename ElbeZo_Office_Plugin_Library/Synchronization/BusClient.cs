@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Transports;
+using ElbeZo_Office_Plugin_Library.Common;
 
 namespace ElbeZo_Office_Plugin_Library.Synchronization
 {
@@ -62,7 +62,7 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
             }
             catch (Exception ex)
             {
-                Trace.TraceWarning("Hub {0} not reached: {1}", url, ex.GetBaseException().Message);
+                VPLogger.Info("Hub " + url + " not reached: " + ex.GetBaseException().Message);
                 Online = false;
             }
         }
