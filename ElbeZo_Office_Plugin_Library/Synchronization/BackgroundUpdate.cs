@@ -5,12 +5,13 @@ using System.Data;
 using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.Model;
 using ElbeZo_Office_Plugin_Library.Office;
+using ElbeZo_Office_Plugin_Library.RemoteSync;
 
 namespace ElbeZo_Office_Plugin_Library.Synchronization
 {
     /// <summary>
     /// Writes field values edited in the workbook to the local database and queues each saved
-    /// record (with the user log) for the server.
+    /// record (with the user log) for the server, which a background task sends in order.
     /// </summary>
     public static class BackgroundUpdate
     {
@@ -18,6 +19,7 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
         // Columns of the tables written to (the capture fields), read once per table.
         private static readonly ConcurrentDictionary<string, List<string>> captureFields = new ConcurrentDictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         private static volatile bool held;
+        private static readonly object sending = new object();
 
         /// <summary>Whether saved records wait to be sent to the server.</summary>
         public static bool HasUpdates => !updates.IsEmpty;
@@ -87,6 +89,31 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
             record.Tables.Add(DataSetHelper.GetUserLogDataSet().Tables[0].Copy());
             updates.Enqueue(record);
             VPLogger.Debug("Saved and queued: " + what);
+            System.Threading.Tasks.Task.Run(() => SendUpdates());
+        }
+
+        /// <summary>Sends the waiting records in order; one the server does not take stays queued for the next update.</summary>
+        private static void SendUpdates()
+        {
+            lock (sending)
+            {
+                while (!held && updates.TryPeek(out DataSet record))
+                {
+                    try
+                    {
+                        using (MobileWebService service = MobileWebServiceFactory.NewService())
+                        {
+                            VPLogger.Debug("Sent: " + service.SendMobileData(record));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        VPLogger.Info("Not sent, kept for later: " + ex.Message);
+                        return;
+                    }
+                    updates.TryDequeue(out _);
+                }
+            }
         }
     }
 }
