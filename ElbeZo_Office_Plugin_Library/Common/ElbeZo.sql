@@ -176,3 +176,24 @@ CREATE TABLE UserLog (
     AppName nvarchar(255),
     LogDate datetime
 );
+
+-- Job statuses offered by the ribbon's status menu. A job moved to a status with CloseWorkbook
+-- has its open workbook closed (uploaded first when UploadWorkbook is set).
+CREATE TABLE JobStatuses (
+    StatusID int NOT NULL PRIMARY KEY,
+    StatusName nvarchar(100),
+    DisplayPosition int,
+    CloseWorkbook bit,
+    UploadWorkbook bit
+);
+
+-- QA rules of the job fields: a value is required, or a number must lie within MinValue..MaxValue
+-- (a NULL bound is no bound). Message replaces the default text of a failed check.
+CREATE TABLE QARules (
+    QARuleID int NOT NULL PRIMARY KEY,
+    FieldID int,
+    Required bit,
+    MinValue float,
+    MaxValue float,
+    Message nvarchar(255)
+);

@@ -228,7 +228,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
         }
 
         /// <summary>A stored value as the add-in shows it: dates "dd MMM yyyy", booleans True/False, numbers invariant.</summary>
-        private static string DisplayValue(object stored, string baseDataType, string dataType)
+        internal static string DisplayValue(object stored, string baseDataType, string dataType)
         {
             if (stored == null || stored is DBNull)
                 return "";

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.IO;
 
 namespace ElbeZo_Office_Plugin_Library.Common
 {
@@ -35,6 +36,15 @@ namespace ElbeZo_Office_Plugin_Library.Common
         {
             object[] row = SqlCeHelper.ReadOne("SELECT TemplateName, ReportTemplateID FROM ReportTemplates WHERE ReportTemplateID = @id", SqlCeHelper.P("@id", reportTemplateId));
             return row == null ? "" : row[0] + "^" + row[1];
+        }
+
+        /// <summary>The file of a report template: Templates/&lt;FileName&gt; under Settings.RootDirectory.</summary>
+        public static string GetReportTemplatePath(string reportTemplateId)
+        {
+            string file = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT FileName FROM ReportTemplates WHERE ReportTemplateID = @id", SqlCeHelper.P("@id", reportTemplateId)));
+            if (file.Length == 0)
+                throw new ArgumentException("No report template " + reportTemplateId + " with a file");
+            return Path.Combine(Settings.RootDirectory, "Templates", file);
         }
 
         /// <summary>The rows of a query as a table with the given name.</summary>

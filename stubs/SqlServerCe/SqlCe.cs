@@ -32,7 +32,8 @@ namespace System.Data.SqlServerCe
         }
 
         // Only "Data Source" is read; SQL CE's other keywords (password, max size, ...) have no
-        // meaning for the SQLite file.
+        // meaning for the SQLite file. No pooling, as in SQL CE: a pooled connection would keep a
+        // deleted database file open, and a database rebuilt at the same path would be read-only.
         internal static string ToSqlite(string connectionString, SqliteOpenMode mode)
         {
             var source = "";
@@ -44,7 +45,7 @@ namespace System.Data.SqlServerCe
                 if (key == "data source" || key == "datasource")
                     source = part.Substring(eq + 1).Trim().Trim('"');
             }
-            return new SqliteConnectionStringBuilder { DataSource = source, Mode = mode }.ToString();
+            return new SqliteConnectionStringBuilder { DataSource = source, Mode = mode, Pooling = false }.ToString();
         }
 
         public override string Database => Inner.Database;

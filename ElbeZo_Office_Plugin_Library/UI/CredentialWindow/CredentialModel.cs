@@ -20,6 +20,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.CredentialWindow
                 SqlCeHelper.P("@url", Settings.GetSetting("MobileBaseURL")), SqlCeHelper.P("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
         }
 
+        /// <summary>The stored user's type (IsMasterUser, IsAdmin, IsValuer), "" when none is stored.</summary>
+        public static string UserType() => Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT TOP 1 UserType FROM Credentials"));
+
         /// <summary>Whether a signed-in user is stored.</summary>
         public static bool ValidCredentials() =>
             Utils.ConvertToInt(SqlCeHelper.ExecScalar("SELECT COUNT(*) FROM Credentials WHERE UserName IS NOT NULL AND UserName <> ''")) > 0;

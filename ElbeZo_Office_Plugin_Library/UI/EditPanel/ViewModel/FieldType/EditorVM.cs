@@ -1,0 +1,78 @@
+using System.ComponentModel;
+using ElbeZo_Office_Plugin_Library.Model;
+using ElbeZo_Office_Plugin_Library.UI.Common;
+using ElbeZo_Office_Plugin_Library.UI.TreePanel;
+
+namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel.FieldType
+{
+    /// <summary>Shows the model's current field; a value the user commits publishes ValueChangedMessage.</summary>
+    public class EditorVM : ObservableObject
+    {
+        private EditorModel editorModel;
+        private string editorType = "", selectedFieldName = "";
+        private bool showConvertToText = true, useFormula;
+
+        public EditorModel EditorModel
+        {
+            get => editorModel;
+            set
+            {
+                if (editorModel != null)
+                    editorModel.PropertyChanged -= FieldChanged;
+                editorModel = value;
+                if (editorModel != null)
+                    editorModel.PropertyChanged += FieldChanged;
+                FieldChanged(this, null);
+            }
+        }
+
+        public TreePanelModel TreePanelModel { get; set; }
+
+        /// <summary>The field's data type, "" without a field.</summary>
+        public string EditorType
+        {
+            get => editorType;
+            set => Set(ref editorType, value);
+        }
+
+        public string SelectedFieldName
+        {
+            get => selectedFieldName;
+            set => Set(ref selectedFieldName, value);
+        }
+
+        public bool ShowConvertToText
+        {
+            get => showConvertToText;
+            set => Set(ref showConvertToText, value);
+        }
+
+        /// <summary>Whether the value last committed was a formula ("=...").</summary>
+        public bool UseFormula
+        {
+            get => useFormula;
+            private set => Set(ref useFormula, value);
+        }
+
+        public string Value => EditorModel?.CurField?.Value ?? "";
+
+        public void CommitValue(string text)
+        {
+            FieldBase field = EditorModel?.CurField;
+            if (field == null || text == field.Value)
+                return;
+            UseFormula = text.StartsWith("=");
+            field.Value = text;
+            Raise(nameof(Value));
+            EventAggregator.ev.GetEvent<ValueChangedMessage>().Publish(field);
+        }
+
+        private void FieldChanged(object sender, PropertyChangedEventArgs e)
+        {
+            FieldBase field = editorModel?.CurField;
+            EditorType = field?.DataType ?? "";
+            SelectedFieldName = field == null ? "" : string.IsNullOrEmpty(field.DisplayName) ? field.FieldName : field.DisplayName;
+            Raise(nameof(Value));
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using ElbeZo_Office_Plugin_Library.UI.Common;
+
+namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
+{
+    /// <summary>What the tree panel shares with its host: the control id (the counter of an AF name) of the selected cell, "-1" or "" for none.</summary>
+    public class TreePanelModel : ObservableObject
+    {
+        private string curControlId = "";
+
+        public TreePanelModel(string jobId)
+        {
+            JobId = jobId;
+        }
+
+        public string JobId { get; }
+
+        public string CurControlId
+        {
+            get => curControlId;
+            set => Set(ref curControlId, value);
+        }
+    }
+
+    /// <summary>The tree panel model of an Excel workbook, whose controls are the AF names of its cells.</summary>
+    public class TreePanelModelExcel : TreePanelModel
+    {
+        public TreePanelModelExcel(string jobId) : base(jobId)
+        {
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using System.Linq;
+using ElbeZo_Office_Plugin_Library.Model;
+using ElbeZo_Office_Plugin_Library.UI.Common;
+using ElbeZo_Office_Plugin_Library.UI.EditPanel;
+using ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel;
+using ElbeZo_Office_Plugin_Library.UI.TreePanel.ViewModel.FileView;
+
+namespace ElbeZo_Office_Plugin_Library.UI.TreePanel.ViewModel
+{
+    /// <summary>The photos or the documents of a job, which the user drags onto the sheet.</summary>
+    public class PhotosVM : ObservableObject
+    {
+        private List<VPObject> items;
+
+        public PhotosVM(string jobId, List<VPObject> items, EditPanelVM owner)
+        {
+            JobId = jobId;
+            this.items = items;
+            Owner = owner;
+        }
+
+        public string JobId { get; }
+        public EditPanelVM Owner { get; }
+        public EditorModel EditorModel { get; set; }
+
+        public List<VPObject> Items
+        {
+            get => items;
+            set => Set(ref items, value);
+        }
+
+        public void DragItems(IList<VPObject> dragged)
+        {
+            if (dragged.Count == 1)
+                EventAggregator.ev.GetEvent<ImageDraggedMessage>().Publish(dragged[0]);
+            else if (dragged.Count > 1)
+                EventAggregator.ev.GetEvent<MultipleImageDraggedMessage>().Publish(dragged.ToList());
+        }
+    }
+}
