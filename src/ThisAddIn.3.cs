@@ -31,10 +31,6 @@ using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
 
 using Aspose.Cells;
-using Aspose.Cells.Drawing;
-using ElbeZo.Syncronization.SignalR.Client;
-using ElbeZo_Office_Plugin_Library.UI.ColumnHeading.View;
-using ElbeZo_Office_Plugin_Library.UI.ColumnHeading.ViewModel;
 
 using System.Windows;
 using System.Windows.Controls;

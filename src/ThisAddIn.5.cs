@@ -1,5 +1,4 @@
 using Microsoft.Office.Interop.Excel;
-using Prism.Unity;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -12,24 +11,18 @@ using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.Model;
 using ElbeZo_Office_Plugin_Library.Synchronization;
 using ElbeZo_Office_Plugin_Library.UI;
-using ElbeZo_Office_Plugin_Library.UI.EditPanel.Model.Entities;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;
 using ElbeZo_Office_Plugin_Library.UI.EditPanel.View.EditPanel;
 using ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel;
-using ElbeZo_Office_Plugin_Library.Common.DBManager;
 using System.Data;
-using Common;
 using ElbeZo_Office_Plugin_Library.Properties;
 using System.Security.AccessControl;
-using ElbeZo_Office_Plugin_Library.UI.EditPanel.Model.Common;
 using System.Data.SqlClient;
 using AutoResizer;
 using ElbeZo_Office_Plugin_Library.UI.TreePanel.View;
 using ElbeZo_Office_Plugin_Library.UI.TreePanel.ViewModel;
 using ElbeZo_Office_Plugin_Library.UI.TreePanel.ViewModel.FileView;
-using ElbeZo_Office_Plugin_Library.UI.EditPanel.Helpers;
-using TalvaVex.RightPanel;
 using ElbeZo_Office_Plugin_Library.UI.Document_Upload.Model.ThreadParams;
 
 namespace TalvaVex

@@ -13,7 +13,6 @@ using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.UI;
 
 using System.Xml;
-using ElbeZo_Office_Plugin_Library.Proxy_Server;
 using Microsoft.Office.Interop.Excel;
 using System.Windows;
 using Microsoft.Office.Tools.Ribbon;
@@ -25,38 +24,18 @@ using TalvaVex.Common;
 
 using DataTable = System.Data.DataTable;
 using Application = Microsoft.Office.Interop.Excel.Application;
-using ElbeZo_Office_Plugin_Library.Proxy_Client;
-using ElbeZo_Office_Plugin_Library.ViewModel;
-using ElbeZo_Office_Plugin_Library.Model.Enums;
-using ElbeZo_Office_Plugin_Library.Model.System_Options;
 using Name = Microsoft.Office.Interop.Excel.Name;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
-using ElbeZo_Office_Plugin_Library.UI.AutoFillLists;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
-using ElbeZo_Office_Plugin_Library.Common.Loans_Services;
-using ElbeZo_Office_Plugin_Library.Model.Server_Data_Model;
-using TalvaVex.UI.SplashScreen.ViewModel;
-using TalvaVex.UI.SplashScreen;
 using System.Windows.Threading;
-using Validation = Microsoft.Office.Interop.Excel.Validation;
 using Worksheet = Microsoft.Office.Interop.Excel.Worksheet;
-using ElbeZo_Office_Plugin_Library.Common.VPImage;
 using System.Web.Services.Description;
-using static ElbeZo_Office_Plugin_Library.Common.WPFExtention;
 using Microsoft.AspNet.SignalR.Client;
 using System.Diagnostics;
 using System.IO.Packaging;
-using static ElbeZo_Office_Plugin_Library.ViewModel.CalendarVM;
-using static ElbeZo_Office_Plugin_Library.Common.NativeMethods.NativeMethods;
 using System.Windows.Interop;
-using ElbeZo_Office_Plugin_Library.Model.View_Data;
-using ElbeZo_Office_Plugin_Library.Common.Services;
 using ElbeZo_Office_Plugin_Library.UI.TreePanel.ViewModel;
-using ElbeZo_Office_Plugin_Library.Common.LM_Services;
-using ElbeZo_Office_Plugin_Library.UI.LoanMaker.ViewModel;
-using TalvaVex.UI.SplashScreen.View;
-using BorderStyle = Microsoft.Office.Interop.Excel.BorderStyle;
 using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace TalvaVex

@@ -9,10 +9,6 @@ using Microsoft.Office.Interop.Excel;
 using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.Office;
 using ElbeZo_Office_Plugin_Library.Synchronization;
-using ElbeZo_Office_Plugin_Library.Synchronization.TaskService;
-using ElbeZo_Office_Plugin_Library.Synchronization.TaskService.Responses;
-using powerpoint = Microsoft.Office.Interop.PowerPoint;
-using ElbeZo_Office_Plugin_Library.Synchronization.TaskService.Responses.SP;
 
 namespace TalvaVex
 {

@@ -21,7 +21,8 @@ namespace ExcelHost
 
         private static int Main(string[] args)
         {
-            string addInPath = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TalvaVex.dll");
+            int demo = Array.IndexOf(args, "--demo");
+            string addInPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TalvaVex.dll");
             Type startup = Assembly.LoadFrom(addInPath).GetTypes().First(t => t.GetCustomAttribute<StartupObjectAttribute>() != null);
             app = new ApplicationClass();
             var factory = new ApplicationFactoryClass(app);
@@ -29,6 +30,8 @@ namespace ExcelHost
             var addIn = (AddInBase)Activator.CreateInstance(startup, new object[] { factory, null });
             addIn.RunLoader();
             Console.WriteLine("Excel started with " + startup.FullName);
+            if (demo >= 0)
+                LoadDemo(args[demo + 1]);
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -64,16 +67,32 @@ namespace ExcelHost
                 case "set": app.TypeValue(words[1], words.Length > 2 ? words[2] : ""); break;
                 case "calc": app.Recalculate(); break;
                 case "rightclick": Console.WriteLine(app.RightClick(rest) ? "cell menu: " + CellMenu() : "no cell menu"); break;
-                case "click": Console.WriteLine(app.ClickCellMenu(rest) ? "clicked " + rest : "no control " + rest); break;
+                case "click": Console.WriteLine(app.ClickCellMenu(rest) || ClickRibbon(rest) ? "clicked " + rest : "no control " + rest); break;
                 case "close": app.CloseWorkbook(rest.Length > 0 ? rest : null); break;
                 case "ribbon": ShowRibbon(); break;
                 case "status": Console.WriteLine("status bar: " + app.StatusBar); break;
                 case "show": Show(rest); break;
-                default: Console.WriteLine("? open FILE | activate NAME | select REF | set REF VALUE | calc | rightclick REF | click CAPTION | close [NAME] | ribbon | status | show REF | quit"); return;
+                default: Console.WriteLine("? open FILE | activate NAME | select REF | set REF VALUE | calc | rightclick REF | click CAPTION (cell menu or ribbon) | close [NAME] | ribbon | status | show REF | quit"); return;
             }
             // The add-in handles some events asynchronously (debounced by 200 ms): let it finish
             // before the next gesture, as a user would.
             Thread.Sleep(500);
+        }
+
+        /// <summary>
+        /// The example's data (not the host's part proper): the demo job's rows go into the
+        /// add-in's local database and its report template into the templates folder.
+        /// </summary>
+        private static void LoadDemo(string folder)
+        {
+            foreach (string statement in File.ReadAllText(Path.Combine(folder, "demo.sql")).Split(new[] { ";\n" }, StringSplitOptions.RemoveEmptyEntries))
+                if (statement.Trim().Length > 0)
+                    ElbeZo_Office_Plugin_Library.Common.SqlCeHelper._ExecNonQuery(statement);
+            string templates = Path.Combine(ElbeZo_Office_Plugin_Library.Common.Settings.RootDirectory, "Templates");
+            Directory.CreateDirectory(templates);
+            foreach (string file in Directory.GetFiles(Path.Combine(folder, "Templates")))
+                File.Copy(file, Path.Combine(templates, Path.GetFileName(file)), true);
+            Console.WriteLine("demo data loaded from " + folder);
         }
 
         private static string CellMenu()
@@ -105,6 +124,29 @@ namespace ExcelHost
             {
                 return false;
             }
+        }
+
+        /// <summary>A ribbon button, menu item or drop-down item with that label, clicked or chosen.</summary>
+        private static bool ClickRibbon(string label)
+        {
+            var controls = ribbons.Ribbons.OfType<RibbonBase>().SelectMany(r => r.Tabs).SelectMany(t => t.Groups).SelectMany(g => g.Items)
+                .SelectMany(c => c is RibbonMenu menu ? menu.Items.Prepend(c) : new[] { c }).ToList();
+            var button = controls.OfType<RibbonButton>().FirstOrDefault(b => b.Label == label && b.Enabled);
+            if (button != null)
+            {
+                button.PerformClick();
+                return true;
+            }
+            foreach (RibbonDropDown dropDown in controls.OfType<RibbonDropDown>().Where(d => d.Enabled))
+            {
+                var item = dropDown.Items.FirstOrDefault(i => i.Label == label);
+                if (item != null)
+                {
+                    dropDown.Choose(item);
+                    return true;
+                }
+            }
+            return false;
         }
 
         private static void ShowRibbon()

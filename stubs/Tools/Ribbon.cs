@@ -142,6 +142,14 @@ namespace Microsoft.Office.Tools.Ribbon
 
         public Image Image { get; set; }
         public event RibbonControlEventHandler Click;
+
+        /// <summary>The user clicks the button (a toggle button changes its state first).</summary>
+        public void PerformClick()
+        {
+            if (this is RibbonToggleButton toggle)
+                toggle.Checked = !toggle.Checked;
+            Click?.Invoke(this, new RibbonControlEventArgs(this));
+        }
     }
 
     public class RibbonToggleButton : RibbonButton
@@ -183,6 +191,13 @@ namespace Microsoft.Office.Tools.Ribbon
         {
             get => SelectedItem == null ? -1 : Items.IndexOf(SelectedItem);
             set => _selected = Items[value];
+        }
+
+        /// <summary>The user chooses an item of the drop-down.</summary>
+        public void Choose(RibbonDropDownItem item)
+        {
+            SelectedItem = item;
+            SelectionChanged?.Invoke(this, new RibbonControlEventArgs(this));
         }
     }
 
