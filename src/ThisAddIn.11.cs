@@ -6,9 +6,7 @@ using Microsoft.Office.Tools;
 using Microsoft.Office.Tools.Ribbon;
 using Microsoft.Win32;
 using TalvaVex.Common;
-using TalvaVex.Models;
 using ElbeZo_Office_Plugin_Library.Common;
-using ElbeZo_Office_Plugin_Library.Controller;
 using ElbeZo_Office_Plugin_Library.Helpers;
 using ElbeZo_Office_Plugin_Library.Model;
 using ElbeZo_Office_Plugin_Library.Synchronization;
@@ -16,7 +14,6 @@ using ElbeZo_Office_Plugin_Library.UI;
 using ElbeZo_Office_Plugin_Library.UI.CredentialWindow;
 using ElbeZo_Office_Plugin_Library.UI.TreePanel;
 using ElbeZo_Office_Plugin_Library.UI.ViewModel;
-using ElbeZo_Office_Plugin_Library.Views;
 using static TalvaVex.Common.RenderDataSetLoaderMin;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using DocumentProperty = Microsoft.Office.Core.DocumentProperty;
@@ -46,12 +43,6 @@ using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Permissions;
 using System.Runtime.InteropServices.ComTypes;
-using ElbeZo_Office_Plugin_Library.Common.Domain;
-using ElbeZo_Office_Plugin_Library.Common.Domain.Reports;
-using ElbeZo_Office_Plugin_Library.Common.Domain.ValueObject;
-using ElbeZo_Office_Plugin_Library.Helpers.Websocket;
-using ElbeZo_Office_Plugin_Library.UI.ElbeZoTable;
-using TalvaVex.OfflineManager;
 using Trace = System.Diagnostics.Trace;
 
 namespace TalvaVex
@@ -63,7 +54,7 @@ namespace TalvaVex
 		/// it, so everything after the first await runs later and exceptions surface only through
 		/// the outer catch.
 		/// </summary>
-		private async void RunOpenDocument(Workbook workbook)
+		private async void RunOpenDocument(Workbook workbook, bool getJobs = false)
 		{
 			VPLogger.Info("RunOpenDocument");
 			bool RaiseEvents = false;
@@ -412,7 +403,7 @@ namespace TalvaVex
 								{
 									SetCellValue(rvar.JobID, rvar.Table, rvar.KeyId, rvar.FieldName, rvar.Value, true);
 								}
-								AppWindowActive(workbook, Application.ActiveWindow);
+								Application_WindowActivate(workbook, Application.ActiveWindow);
 							}
 
 							// Marks the workbook clean, so property and cell changes made while

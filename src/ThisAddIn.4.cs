@@ -1,14 +1,10 @@
-using Prism.Ioc;
 using TalvaVex.Common;
-using TalvaVex.Models;
 using ElbeZo_Office_Plugin_Library;
 using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.Model;
-using ElbeZo_Office_Plugin_Library.Module;
 using ElbeZo_Office_Plugin_Library.UI.EditPanel.View;
 using ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel;
 using ElbeZo_Office_Plugin_Library.UI.Ribbon;
-using ElbeZo_Office_Plugin_Library.UI.TreePanel.Model;
 using ElbeZo_Office_Plugin_Library.UI.TreePanel.ViewModel;
 using ElbeZo_Office_Plugin_Library.UI.View;
 using ElbeZo_Office_Plugin_Library.UI.ViewModel;
@@ -21,12 +17,10 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Tools;
 using Microsoft.Office.Tools.Excel;
-using Microsoft.Office.Tools.Excel.Extensions;
 using Excel = Microsoft.Office.Interop.Excel;
 using Office = Microsoft.Office.Core;
 using Shared = ElbeZo_Office_Plugin_Library.Common;
 using WindowsUtilityFunctions = ElbeZo_Office_Plugin_Library.Common.WindowsUtilityFunctions;
-using TalvaVex.UI.Ribbon;
 using System.Windows.Threading;
 using ElbeZo_Office_Plugin_Library.UI.EditPanel;
 using System.Windows.Controls;
@@ -371,7 +365,7 @@ namespace TalvaVex
             try
             {
                 RenderDataSetLoaderMin.LoadRenderFile(filename);
-                AppWindowActive(Application.ActiveWorkbook, Application.ActiveWindow);
+                Application_WindowActivate(Application.ActiveWorkbook, Application.ActiveWindow);
             }
             catch (Exception ex)
             {

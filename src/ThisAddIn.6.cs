@@ -13,7 +13,6 @@ using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.UI;
 
 using System.Xml;
-using ElbeZo_Office_Plugin_Library.Proxy_Server;
 using Microsoft.Office.Interop.Excel;
 using System.Windows;
 using Microsoft.Office.Tools.Ribbon;
@@ -25,38 +24,18 @@ using TalvaVex.Common;
 
 using DataTable = System.Data.DataTable;
 using Application = Microsoft.Office.Interop.Excel.Application;
-using ElbeZo_Office_Plugin_Library.Proxy_Client;
-using ElbeZo_Office_Plugin_Library.ViewModel;
-using ElbeZo_Office_Plugin_Library.Model.Enums;
-using ElbeZo_Office_Plugin_Library.Model.System_Options;
 using Name = Microsoft.Office.Interop.Excel.Name;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
-using ElbeZo_Office_Plugin_Library.UI.AutoFillLists;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
-using ElbeZo_Office_Plugin_Library.Common.Loans_Services;
-using ElbeZo_Office_Plugin_Library.Model.Server_Data_Model;
-using TalvaVex.UI.SplashScreen.ViewModel;
-using TalvaVex.UI.SplashScreen;
 using System.Windows.Threading;
-using Validation = Microsoft.Office.Interop.Excel.Validation;
 using Worksheet = Microsoft.Office.Interop.Excel.Worksheet;
-using ElbeZo_Office_Plugin_Library.Common.VPImage;
 using System.Web.Services.Description;
-using static ElbeZo_Office_Plugin_Library.Common.WPFExtention;
 using Microsoft.AspNet.SignalR.Client;
 using System.Diagnostics;
 using System.IO.Packaging;
-using static ElbeZo_Office_Plugin_Library.ViewModel.CalendarVM;
-using static ElbeZo_Office_Plugin_Library.Common.NativeMethods.NativeMethods;
 using System.Windows.Interop;
-using ElbeZo_Office_Plugin_Library.Model.View_Data;
-using ElbeZo_Office_Plugin_Library.Common.Services;
 using ElbeZo_Office_Plugin_Library.UI.TreePanel.ViewModel;
-using ElbeZo_Office_Plugin_Library.Common.LM_Services;
-using ElbeZo_Office_Plugin_Library.UI.LoanMaker.ViewModel;
-using TalvaVex.UI.SplashScreen.View;
-using BorderStyle = Microsoft.Office.Interop.Excel.BorderStyle;
 using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace TalvaVex
@@ -199,35 +178,10 @@ namespace TalvaVex
             await Task.Delay(200);
             if (selectionStatus != selectionChange)
                 return;
-            // Panel and service state is reset on the dispatcher thread, which owns the WPF
+            // The selection is mapped to its field on the dispatcher thread, which owns the WPF
             // controls.
             Dispatcher.Invoke(() => {
-                var wbData = this.wbComb[Application.ActiveWorkbook];
-
-                if (this.captionBox == null)
-                    this.captionBox = new CaptionBox();
-                captionBox.CurrentDisplay = CaptionBox.ButtonSelected.Range;
-                this.captionBox.RangeButton.Visible = false;
-
-                var paneCollection = new WinFormsContainer(wbData.EditPanelVM, wbData.TreeView, captionBox);
-                // The previous button collection is cleared before it is replaced by the new
-                // container's collection.
-                if (this.windowsUICollection != null)
-                    this.windowsUICollection.Clear();
-                windowsUICollection = paneCollection.WindowsUICollection;
-
-                VPPanelBase.JobID = jobID;
-
-                proxyService.JobID = jobID;
-                wbData.TreeViewModel.JobId = jobID;
-                proxyService.TemplateID = reportTemplateID;
-
-                FieldBase.HighlightArt = this.advanceOptions.FieldHighliting.ToPriceHighlighter();
-
-                wbData.Paste = false;
-
-                SetDocHandlers(Application.ActiveWorkbook, jobID, wbData, (Worksheet)targetRange.Worksheet);
-
+                SelectionChangedEvent(targetRange, jobID, reportTemplateID);
             });
         }
 
@@ -257,7 +211,7 @@ namespace TalvaVex
             // one update is in progress.
             if (ControlsUpdatingCount > 1)
                 return;
-            Dispatcher.Invoke(CalcSheets);
+            Dispatcher.Invoke(CurrentExcelDoc_SheetCalculate);
 
         }
 
@@ -349,345 +303,6 @@ namespace TalvaVex
 
         
 
-        public async void RunOpenDocument(Microsoft.Office.Interop.Excel.Workbook workbook, bool getJobs = false)
-        {
-
-            // docState records the stage reached and is shown in the error dialog, telling apart
-            // failures during load, post-load and drawing.
-            string docState = "startup";
-
-            try
-            {
-                VPLogger.Info("RunOpenDocument");
-                dataSaveStatus = DocSaveStatus.Open;
-
-
-                this.ProxyServiceBase = null;
-                proxyService = this.CreateService();
-                Page.SelectedTemplateID = 0;
-                LoginBox = this.CreateLoginBox();
-
-                Globals.Proxy = proxyService;
-                // The service path is appended to the base URL, so CreateService must return a
-                // fresh proxy each time or the path repeats.
-                Globals.Proxy.Url += "/vpws1/ElbeZo_Service_Proxy.asmx";
-
-
-                if (!AutoFillLists.LookupsLoaded)
-                    AutoFillLists.LoadLookUps();
-
-
-                Run(new Action(() =>
-                {
-                    var r = this.OpenLoginBox(loginBox);
-                    // Cancelling the login only leaves the lambda; opening still continues below.
-                    if (r == DialogResult.Cancel | r == DialogResult.No)
-                    {
-                        return;
-                    }
-                }));
-
-
-                dataSaveStatus = DocSaveStatus.Saved;
-
-                proxyService.RefreshConnectionKey();
-                var userSettings = proxyService.GetEditorSettings();
-                var CalendarSettings = proxyService.GetCalendarSettings();
-                // A user with no stored settings gets defaults written to the server.
-                // AutoJumpOnFirstApply and EntryCursor are first set to False and later to True,
-                // so True is what remains.
-                if (userSettings.DataTable.Rows.Count == 0)
-                {
-                    proxyService.SetEditorSettings("EditorFontName", "Microsoft Sans Serif");
-                    // The comma decimal is the stored text form of the font size.
-                    proxyService.SetEditorSettings("EditorFontSize", "7,8");
-                    proxyService.SetEditorSettings("EditorFontColor", "ControlText");
-                    proxyService.SetEditorSettings("EditorFontWeight", "1");
-                    proxyService.SetEditorSettings("EditorFontStyle", "0");
-                    proxyService.SetEditorSettings("CurrentStyle", "Office Blue");
-                    proxyService.SetEditorSettings("EditorWordPerLine", "50");
-                    proxyService.SetEditorSettings("EditorLineWidth", "380");
-                    proxyService.SetEditorSettings("EditorLineHeight", "5");
-                    proxyService.SetEditorSettings("AutoJumpOnFirstApply", "False");
-                    proxyService.SetEditorSettings("EntryCursor", "False");
-                    proxyService.SetEditorSettings("AutoMainButton", "True");
-                    proxyService.SetEditorSettings("HYPageSize", "50");
-
-                    proxyService.SetEditorSettings("CalendarDateFormat", "d");
-                    proxyService.SetEditorSettings("CalendarWeekStartDay", "Sunday");
-                    proxyService.SetEditorSettings("CalendarFirstWeekRule", "FirstDay");
-
-                    proxyService.SetEditorSettings("SpellCheckSettings:AddCommaAfterCityName", "Yes");
-                    proxyService.SetEditorSettings("SpellCheckSettings:CheckHyphenation", "Yes");
-                    proxyService.SetEditorSettings("SpellCheckSettings:CheckCapitalization", "Yes");
-                    proxyService.SetEditorSettings("SpellCheckSettings:CheckEconomy", "Yes");
-                    proxyService.SetEditorSettings("SpellCheckSettings:KeepValues", "No");
-
-                    proxyService.SetEditorSettings("AutoJumpOnFirstApply", "True");
-                    proxyService.SetEditorSettings("EntryCursor", "True");
-
-                }
-                else
-                {
-                    DataRow userSettingsRow = userSettings.DataTable.Rows[0];
-                    // An empty Theme keeps the current theme, though OldTheme is still set from
-                    // it.
-                    if (userSettingsRow["Theme"].ToString() != "")
-                        this.SwitchStyle(WinFormsContainer.CurrentTheme = (Theme)Enum.Parse(typeof(Theme), (string)userSettingsRow["Theme"]));
-                    this.EditPanel.EditorVM.OldTheme = WinFormsContainer.CurrentTheme;
-                    // Line width and height are stored as decimal text and cut to whole numbers,
-                    // for example "380,0" gives 380 once converted with the matching culture.
-                    this.wbComb[workbook].EditorQickLook.SetPageWidth((int)Convert.ToSingle(userSettingsRow["EditorLineWidth"]));
-                    this.wbComb[workbook].EditorQickLook.SetPageHeigth((int)Convert.ToSingle(userSettingsRow["EditorLineHeight"]));
-
-                    ((DataModel)this.CalendarControl.DataContext).Format = CalendarSettings.DataTable.Rows[0]["Date Format"].ToString();
-
-                    this.generalOptions.WordWrapLength = Convert.ToInt32(userSettingsRow["EditorWordPerLine"]);
-                    this.useCellFonts = userSettingsRow["FontPerTable"].ToString() == "On";
-
-                    this.generalOptions.HistoryRowsSize = Convert.ToInt32(userSettingsRow["HYPageSize"]);
-
-                }
-                // Opening with job loading needs a current page on the server; without one the
-                // user is logged out, the dispatcher shut down and the add-in marked unlicensed.
-                if (getJobs && Globals.Proxy.GetCurrentPage() == null)
-                {
-                    MessageBox.Show("You are not logged in!");
-                    proxyService.Logout();
-                    this.Dispatcher.InvokeShutdown();
-                    ChangeLicenseState(LicenseState.NotLicensed);
-                    return;
-                }
-                else
-                {
-                    ChangeLicenseState(LicenseState.Licensed);
-                }
-                WindowsUIButtonCollection wbc = new WindowsUIButtonCollection();
-                NavigationButtonConnect(wbc);
-
-                SimpleButton autoFillButton = (SimpleButton)wbc[this.EditPanel.WinFormsContainer.AutoFillButton];
-                SimpleButton autoCalculateButton = (SimpleButton)wbc[this.EditPanel.WinFormsContainer.AutoCalculateButton];
-                // AutoFill stays disabled until the license check below turns it back on.
-                autoFillButton.Enabled = false;
-                Run(new Action(() =>
-                {
-
-                    Boolean licensed = bool.Parse(Globals.Proxy.CheckLicense());
-
-                    if (licensed)
-                    {
-                        WinFormsContainer.AFOn = proxyService.GetAFStatus();
-                        autoFillButton.Enabled = true;
-                        autoCalculateButton.Enabled = true;
-                    }
-                    else
-                    {
-                        autoCalculateButton.Enabled = false;
-                    }
-                    if (this.mainFrm != null)
-                    {
-                        this.mainFrm.LoginBox = new LoginBox();
-                    }
-
-                }));
-
-
-
-                EditPanel.BringToFront();
-                Page.SelectedTemplateID = 0;
-
-                // The ELBEZO sheet is made very hidden so users cannot show it from the Excel
-                // UI; only code can.
-                Worksheet sheet = workbook.Worksheets["ELBEZO"];
-
-                if (sheet != null)
-                {
-
-                    sheet.Visible = XlSheetVisibility.xlSheetVeryHidden;
-                }
-
-                if (getJobs)
-                {
-                    if (Globals.Proxy.GetCurrentPage() == null)
-                    {
-                        MessageBox.Show("Please, check if you have sufficient permissions.");
-                        Run(new Action(() =>
-                        {
-
-                            this.Dispatcher.InvokeShutdown();
-                        }));
-                        return;
-                    }
-                    this.EditPanel.WinFormsContainer.LookupEditControls =
-                            this.EditPanel.WinFormsContainer.LookupEditControls;
-
-                    this.advanceOptions = proxyService.GetAdvanceOptions();
-                    // Unlicensed users get the GetJobsForm overload that also returns workload
-                    // tables; those tables are not used here.
-                    if (this.licenseState == LicenseState.Licensed)
-                        this.getJobsForm = new GetJobsForm(proxyService, advanceOptions.Path);
-                    else
-                    {
-                        DataTable workLoadTables;
-                        this.getJobsForm = new GetJobsForm(proxyService, advanceOptions.Path, out workLoadTables);
-                    }
-
-                    this.getJobsForm.TreeView = this.TreeView;
-                    this.getJobsForm.treeView3.LargeImageList.Images.Clear();
-                    this.getJobsForm.treeView3.SmallImageList.Images.Clear();
-                    this.getJobsForm.treeView3.LargeImageList.Images.Add(Properties.Resources.Vi14);
-                    this.getJobsForm.treeView3.SmallImageList.Images.Add(Properties.Resources.Vi14);
-                    this.ClearAllCaptions("Please Select a Subject");
-
-                    this.ConvertFormat(workbook.Sheets);
-                }
-
-                this.acActionExMap = new Dictionary<XmlNode, ActionXMLObject>();
-
-
-                this.EditPanel.WinFormsContainer.LookupEditControls =
-                        this.EditPanel.WinFormsContainer.LookupEditControls;
-                this.CurDocID = DocumentHelper.GetCardFieldName(workbook);
-                this.lastHistogramFieldName = "";
-
-                Run(new Action(() =>
-                {
-                    // Hiding and then showing the buttons forces them to redraw with their new
-                    // enabled state.
-                    autoCalculateButton.Visible = false;
-                    autoCalculateButton.Visible = true;
-
-
-                    autoFillButton.Visible = false;
-                    autoFillButton.Visible = true;
-                }));
-                ResourceData dt = null;
-                if (getJobs)
-                {
-                    docState = "startup";
-
-                    dt = proxyService.GetVPReport(this.getJobsForm?.jobId);
-
-                    VPPanelBase.JobID = this.getJobsForm?.jobId;
-
-                    proxyService.JobID = this.getJobsForm?.jobId;
-                    this.TreeViewModel.JobId = this.getJobsForm?.jobId;
-
-                    proxyService.TemplateID = this.getJobsForm?.mcbTemplate.SelectedValue;
-                    // The job and template ids are read from the form before it is closed.
-                    this.getJobsForm.Close();
-
-                    FieldBase.HighlightArt = this.advanceOptions.FieldHighliting.ToPriceHighlighter();
-
-                    Dictionary<string, int> cellsPositions = new Dictionary<string, int>();
-
-                    docState = "postload";
-
-
-                    ((SimpleButton)wbc["AF FormulaButton"]).Visible = licenseState == LicenseState.Licensed && proxyService.AFStatus();
-
-
-                    this.ConvertFormat(workbook.Sheets);
-
-
-                    {
-                        Run(new Action(() =>
-                        {
-                            // Cell positions for every lookup sheet are gathered and then
-                            // published once, so VPPanelBase never sees a half-filled map.
-                            foreach (Worksheet sh in workbook.Worksheets)
-                            {
-                                GetLookUpSheet(sh, ref cellsPositions, null);
-                            }
-                            VPPanelBase.CellsPositions = cellsPositions;
-                        }));
-                    }
-                }
-
-                if (CheckAccessAndCredentianal())
-                {
-                    if (getJobs)
-                    {
-                        // The dispatcher is taken from the current thread, and the workbook data
-                        // is created fresh, replacing anything cached for this workbook.
-                        this.Dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
-                        ControlFactory.Dispatcher = this.Dispatcher;
-                        this.wbComb[workbook] = new WorkbookData(workbook);
-                        wbComb[workbook].TreeViewModel.JobId = CurDocID;
-                        this.captionBox = new CaptionBox();
-
-                        this.captionBox.CrrentDisplay = CaptionBox.ButtonSelected.Range;
-                        this.captionBox.ButtonRange.Visible = false;
-
-                        var paneCollection = new WinFormsContainer(wbComb[workbook].EditPanelVM, this.TreeView, this.captionBox);
-                        this.windowsUICollection = paneCollection.WindowsUICollection;
-                        docState = "drawing";
-
-                        // dt is set only when getJobs is true, the same condition that guards this
-                        // block.
-                        wbComb[workbook].CurReportTables = dt.CurrentPage;
-                    }
-                }
-                this.InitialSetup();
-                if (this.GetCurWB() != null)
-                    this.GetCurWB().CurNavigationLevel = NavigationObject.CurLevel;
-                Globals.ElbeZoPages.Initialized = true;
-
-                var menu = EditPanel.WinFormsContainer.MainMenu;
-                MainItems mainMenu = EditPanel.WinFormsContainer.MainMenuControl.MainMenu;
-
-                Run(new Action(() =>
-                {
-                    this.popupMenu2 = new System.Windows.Controls.ContextMenu();
-                    System.Windows.Controls.MenuItem lockIt = new System.Windows.Controls.MenuItem() { Header = "Lock Current Quote" };
-                    lockIt.Click += LockCurrentQuote;
-                    this.popupMenu2.Items.Add(lockIt);
-
-                    System.Windows.Controls.MenuItem unlockIt = new System.Windows.Controls.MenuItem() { Header = "Unlock Current Quote" };
-                    unlockIt.Click += UnlockCurrentQuote;
-                    this.popupMenu2.Items.Add(unlockIt);
-                }));
-
-
-                Run(new Action(() =>
-                {
-                    menu.FileItems.PropDown += DropDownOpening;
-
-                    menu.LMFileItems.PropDown += DropDownOpeningLM;
-
-
-                    mainMenu.windowsItem.PropDown += this.DropDownOpening;
-                    menu.ReportOptionsItems.PropDown += Report_Options_Opening;
-                    mainMenu.optionsItem.PropDown += this.DropDownOpening;
-                    mainMenu.helpItem.PropDown += this.DropDownOpening;
-                    mainMenu.reportsItem.PropDown += this.Reports_Opening;
-                }));
-            }
-            catch (ServerNotRespondingException snre)
-            {
-                VPLogger.Error(snre.Message + " | " + snre.StackTrace);
-            }
-            catch (Exception ex)
-            {
-                // This array-copy message is taken as the sign of a client older than the server's
-                // data format, so the user is sent to the download location in the assembly
-                // description.
-                if (ex.Message == "Source array was not long enough. Check srcIndex and length, and the array's lower bounds.")
-                {
-                    Assembly assem = Assembly.GetExecutingAssembly();
-
-                    AssemblyDescriptionAttribute myAttribute = (AssemblyDescriptionAttribute)AssemblyDescriptionAttribute.GetCustomAttribute(assem, typeof(AssemblyDescriptionAttribute));
-                    MessageBox.Show("A newer version of ElbeZo is available. To download the latest version, go to the following link: " + myAttribute.Description);
-                }
-                else
-                {
-                    VPLogger.Error($"RunOpenDocument: {ex.Message} | {ex.StackTrace}");
-                    this.ShowError("Open Document", $"Error in state {docState}:\n{ex.Message}\n{ex.StackTrace}");
-                }
-
-            }
-
-        }
 
 
         private static void AddRightbackToFormulaCell(Range TargetRange)
