@@ -1,3 +1,4 @@
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TalvaVex.Tests")]
 namespace TalvaVex
 {
     internal sealed partial class Globals

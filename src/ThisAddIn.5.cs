@@ -509,13 +509,14 @@ namespace TalvaVex
             Excel.Worksheet sheet = (Excel.Worksheet)Sh;
             Excel.Workbook wkb = Application.ActiveWorkbook;
 
-            // Only a change the tracker reports as a structure change is processed. Any other code
-            // goes straight to the common tail.
+            // A structure change re-reads the named ranges when whole rows or columns moved; a
+            // plain edit (any other code) has its changed cells checked and sent.
             var changeCode = wbData.WorksheetTracker.Update(sheet);
 
             switch (changeCode)
             {
                 case WorksheetProxy.STRUCTURE_CHANGED:
+                default:
 
                     // When a whole row or whole column is inserted or deleted, cell addresses
                     // shift, so every named range is re-read instead of handling the individual
@@ -667,8 +668,6 @@ namespace TalvaVex
                         timer.Stop();
                     }
 
-                    break;
-                default:
                     break;
             }
 

@@ -399,16 +399,19 @@ namespace TalvaVex
                 // Every return path and both catch blocks decrement this counter again, so it only
                 // counts updates still in flight; any new exit has to do the same.
                 ControlsUpdatingCount += 1;
+                // The toolbar write-back rules run for every edit, also while offline.
+                await UpdateField2(cellValue, tagArray, rangeName, updateStatus, isOADate, jobId);
                 if (!_client.Online)
                 {
                     ControlsUpdatingCount -= 1;
                     return;
                 }
-                // tagArray[2] is "subobject-secondary"; with no dash the secondary id is empty, so
+                // In "AF.cell.field.Table.subobject-secondary.Field.n", tagArray[2] is the field id and
+                // tagArray[4] "subobject-secondary"; with no dash the secondary id is empty, so
                 // "7-3" gives 7 and 3 and "7" gives 7 and "".
-                string subObjID = tagArray[2].Split('-')[0];
-                string secondaryID = tagArray[2].Contains("-") ? tagArray[2].Split('-')[1] : "";
-                string fieldID = tagArray[0];
+                string subObjID = tagArray[4].Split('-')[0];
+                string secondaryID = tagArray[4].Contains("-") ? tagArray[4].Split('-')[1] : "";
+                string fieldID = tagArray[2];
                 Excel.Workbook workbook = Application.ActiveWorkbook;
                 // Field name based, supporting title too, including s.o. & sec.o.
                 Tuple<string, string, string> kvp = WBFieldsIDsInfo.FieldNameFromUri(workbook, rangeName);
@@ -428,7 +431,7 @@ namespace TalvaVex
                 // values are sent with that structure.
                 DataTable dtStructure = SqlCeHelper._ExecDataSet("select Top 0 * From " + tbl).Tables[0];
                 dtStructure.Rows.Add(rowValues);
-                ds.Tables.Add(dtStructure);
+                ds.Tables.Add(dtStructure.Copy());
                 try
                 {
                     // A failure to reach the service is ignored here, so the local save stands
@@ -468,6 +471,8 @@ namespace TalvaVex
                     }
 
                 });
+                // Then the words form is saved to the field's companion and shown in the workbook.
+                await UpdateField(fieldName, workbook, value, updateStatus);
             }
             catch { }
         }

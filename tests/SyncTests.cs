@@ -14,24 +14,31 @@ namespace TalvaVex.Tests
     public sealed class ServerFixture : IDisposable
     {
         private readonly StandInServer _server;
-        private readonly string _data = Path.Combine(Path.GetTempPath(), "talvavex-server-" + Guid.NewGuid().ToString("N"));
+        public readonly string Data = Path.Combine(Path.GetTempPath(), "talvavex-server-" + Guid.NewGuid().ToString("N"));
+        public readonly StringWriter Requests = new StringWriter();
 
         public ServerFixture()
         {
-            _server = new StandInServer(new Uri(Settings.GetSetting("OfficeHub URL")).Port, _data);
+            _server = new StandInServer(new Uri(Settings.GetSetting("OfficeHub URL")).Port, Data) { Log = TextWriter.Synchronized(Requests) };
             _server.Start();
         }
 
         public void Dispose()
         {
             _server.Stop();
-            Directory.Delete(_data, true);
+            Directory.Delete(Data, true);
         }
     }
 
-    public class SyncTests : IClassFixture<ServerFixture>
+    [CollectionDefinition("Server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture>
     {
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+    }
+
+    [Collection("Server")]
+    public class SyncTests
+    {
+        internal static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
         private class RecordingClient : BusClient
         {
@@ -49,7 +56,7 @@ namespace TalvaVex.Tests
             }
         }
 
-        private static string Hash
+        internal static string Hash
         {
             get { return BusClient.GetSha256FromString(Settings.GetConfigValue("MobileBaseURL")); }
         }

@@ -28,6 +28,8 @@ namespace ElbeZo_Office_Plugin_Library.Common
                         cmd.ExecuteNonQuery();
                 }
             }
+            // The add-in saves copies of its workbooks here to render their chunks for the hub.
+            Directory.CreateDirectory(Settings.RootDirectory + "RenderCache");
             VPLogger.Info("Local database built: " + Settings.DatabasePath);
         }
 

@@ -275,10 +275,15 @@ namespace System.Data.SqlServerCe
                 if (System.IO.File.Exists(probe.Inner.DataSource))
                     throw new InvalidOperationException("The database file already exists: " + probe.Inner.DataSource);
             }
+            string path = new SqlCeConnection(LocalConnectionString).Inner.DataSource;
+            System.IO.File.Delete(path + "-wal");
+            System.IO.File.Delete(path + "-shm");
             using (var create = new SqliteConnection(SqlCeConnection.ToSqlite(LocalConnectionString, SqliteOpenMode.ReadWriteCreate)))
             {
                 create.Open();
-                using (var cmd = create.CreateCommand()) { cmd.CommandText = "PRAGMA user_version = 1"; cmd.ExecuteNonQuery(); }
+                // Write-ahead logging lets a writer save while another connection's reader is open,
+                // as SQL CE does (the add-in writes fields while it reads the field list).
+                using (var cmd = create.CreateCommand()) { cmd.CommandText = "PRAGMA user_version = 1; PRAGMA journal_mode = WAL"; cmd.ExecuteNonQuery(); }
             }
         }
 

@@ -1,0 +1,389 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using ElbeZo_Office_Plugin_Library;
+using ElbeZo_Office_Plugin_Library.Common;
+using ElbeZo_Office_Plugin_Library.Model;
+using ElbeZo_Office_Plugin_Library.Synchronization;
+using Microsoft.Office.Interop.Excel;
+using Microsoft.Office.Tools.Excel;
+using TalvaVex.Common;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TalvaVex.Tests.AddIn
+{
+    /// <summary>The add-in loaded into the Excel stand-in as the example host loads it, on the demo job.</summary>
+    internal static class Excel
+    {
+        public static readonly string Example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example"));
+        public static readonly ApplicationClass App = new ApplicationClass();
+        private static ThisAddIn addIn;
+
+        public static ThisAddIn AddIn
+        {
+            get
+            {
+                // The add-in's async void handlers that reach WPF fail under Mono before they can
+                // report completion, which xunit's test context would wait for forever.
+                SynchronizationContext.SetSynchronizationContext(null);
+                if (addIn == null)
+                {
+                    Assert.True(CreateDatabase.RebuildTheDatabase());
+                    LoadDemo();
+                    addIn = new ThisAddIn(new ApplicationFactoryClass(App), null);
+                    addIn.RunLoader();
+                }
+                return addIn;
+            }
+        }
+
+        public static void LoadDemo()
+        {
+            foreach (string statement in File.ReadAllText(Path.Combine(Example, "demo.sql")).Split(new[] { ";\n" }, StringSplitOptions.RemoveEmptyEntries))
+                SqlCeHelper._ExecNonQuery(statement);
+            Directory.CreateDirectory(Settings.RootDirectory + "Templates");
+            File.Copy(Path.Combine(Example, "Templates/Residential.xlsx"), Settings.RootDirectory + "Templates/Residential.xlsx", true);
+            FieldFactory.ClearJob("42");
+        }
+
+        public static Dictionary<string, WorkbookData> Books =>
+            (Dictionary<string, WorkbookData>)typeof(ThisAddIn).GetField("_workbookData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AddIn);
+
+        /// <summary>
+        /// Opens a copy of the demo job's workbook. Under Mono the add-in's open stops where WPF
+        /// is called (IsValidValuerNJob), so its workbook state is set up here as RunOpenDocument
+        /// does, then the add-in's own SetupPanels runs.
+        /// </summary>
+        public static WorkbookData OpenJob()
+        {
+            ThisAddIn addIn = AddIn;
+            string copy = Path.Combine(Path.GetTempPath(), "Job42-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            File.Copy(Path.Combine(Example, "Job42.xlsx"), copy);
+            Workbook workbook = App.OpenFile(copy);
+            var data = new WorkbookData(workbook, "42", "7");
+            data.TreePanelViewModel = new ElbeZo_Office_Plugin_Library.UI.TreePanel.TreeBuilder("42").BuildTree(3);
+            data.TreePanelModel = new ElbeZo_Office_Plugin_Library.UI.TreePanel.TreePanelModelExcel("42");
+            data.TreePanelViewModel.TreePanelModel = (ElbeZo_Office_Plugin_Library.UI.TreePanel.TreePanelModel)data.TreePanelModel;
+            foreach (Name name in workbook.Names)
+                if (AFTag.Test(name.Name))
+                {
+                    string[] tokens = name.Name.Split('.');
+                    data.NamedRangeValues[name.Name] = name.RefersToRange.Text;
+                    FieldFactory.GetField(tokens[2] + tokens[4], "42").AddControl(tokens[1]);
+                }
+            data.CollectChuncksNCharts();
+            Books["42-7"] = data;
+            addIn.SetupPanels(42, 1, 7, App.ActiveWindow);
+            return data;
+        }
+
+        public static void Eventually(Func<bool> condition, string what)
+        {
+            for (var watch = Stopwatch.StartNew(); !condition(); Thread.Sleep(100))
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15), what);
+        }
+
+        public static object Stored(string sql) => SqlCeHelper._ExecScalar(sql);
+    }
+
+    [Collection("Server")]
+    public class AddInTests
+    {
+        private readonly ServerFixture server;
+
+        public AddInTests(ServerFixture server)
+        {
+            this.server = server;
+            Excel.LoadDemo();
+        }
+
+        private string Uploaded(string table) => File.ReadAllText(Path.Combine(server.Data, "tables", table + ".xml"));
+
+        [Fact]
+        public void TheHostStartsTheAddInWhichBuildsItsDatabaseAndLeavesTheHubOnShutdown()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "talvavex-home-" + Guid.NewGuid().ToString("N"));
+            var start = new ProcessStartInfo("mono", "ExcelHost.exe")
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
+            int aborts = server.Requests.ToString().Split('\n').Count(l => l.Contains("/signalr/abort"));
+            using (Process host = Process.Start(start))
+            {
+                host.StandardInput.WriteLine("quit");
+                string output = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+                Assert.Contains("Excel started with TalvaVex.ThisAddIn", output);
+                Assert.Contains("Excel closed", output);
+            }
+            Assert.True(File.Exists(Path.Combine(home, "ElbeZo", "ElbeZo.sdf")));
+            Assert.Contains("ThisAddIn_Shutdown", File.ReadAllText(Path.Combine(home, "ElbeZo", "ElbeZo.log")));
+            Assert.Equal(aborts + 1, server.Requests.ToString().Split('\n').Count(l => l.Contains("/signalr/abort")));
+            Directory.Delete(home, true);
+        }
+        [Fact]
+        public void OpeningAJobsWorkbookJoinsTheJobsGroupAndSelectsItsValuerAndJob()
+        {
+            Excel.OpenJob();
+
+            MainRibbon ribbon = Globals.Ribbons.MainRibbon;
+            Assert.Equal("1", ribbon.cboValuers.SelectedItem.Tag.ToString());
+            Assert.Equal("42", ribbon.cboJobs.SelectedItem.Tag.ToString());
+            Assert.Equal("false", Excel.App.ActiveWorkbook.CustomDocumentProperties["IsDocSavedToUploadDocuments"].Value);
+            Assert.Contains(server.Requests.ToString().Split('\n'), l => l.Contains("JoinGroup") && l.Contains("42"));
+        }
+
+        [Fact]
+        public void EditingBoundCellsSavesThemLocallyAndOnTheServer()
+        {
+            Excel.OpenJob();
+            // With no toolbar write-back for the rent, only the edit's own save can store it.
+            SqlCeHelper._ExecNonQuery("UPDATE Fields SET AllowWriteBackFromOfficeToolBar = 0 WHERE FieldID = 111");
+
+            Excel.App.TypeValue("Report!B10", "4500");
+            Excel.App.TypeValue("Report!B1", "2 Side St");
+            Excel.App.TypeValue("Report!B9", "abc");
+
+            Excel.Eventually(() => Excel.Stored("SELECT RentAmount FROM so_Rent WHERE RentID = 6").ToString() == "4500", "so_Rent 6 not saved");
+            Excel.Eventually(() => Excel.Stored("SELECT PropertyAddress FROM Valuations WHERE JobID = 42").ToString() == "2 Side St", "address not saved");
+            Assert.Equal("48000", Excel.Stored("SELECT RentAmount FROM so_Rent WHERE RentID = 5").ToString());
+            Excel.Eventually(() => Uploaded("so_Rent").Contains("4500") && Uploaded("Valuations").Contains("2 Side St"), "not uploaded");
+        }
+
+        [Fact]
+        public void ActivatingAJobsWindowSetsUpTheRibbonForItsJob()
+        {
+            string job = ((dynamic)Excel.OpenJob().Workbook).Name;
+            MainRibbon ribbon = Globals.Ribbons.MainRibbon;
+            Excel.App.OpenFile(Path.Combine(Excel.Example, "Templates/Residential.xlsx"));
+            Assert.False(ribbon.grpTools.Visible);
+            ribbon.cboJobs.SelectedItemIndex = 1;
+
+            Excel.App.ActivateWorkbook(job);
+
+            Assert.Equal("42", ribbon.cboJobs.SelectedItem.Tag.ToString());
+            Assert.Equal("1", ribbon.cboScenarios.SelectedItem.Tag.ToString());
+            Assert.True(ribbon.grpTools.Visible && ribbon.btnGenerateReport.Enabled);
+        }
+
+        [Fact]
+        public void AHubUpdateWritesTheFieldsCellsAndAStatusUpdateTheRibbon()
+        {
+            Excel.OpenJob();
+            var other = new BusClient();
+            other.SetupConnection(Settings.GetSetting("OfficeHub URL"), SyncTests.Hash);
+            other.JoinGroup("42");
+            try
+            {
+                other.SendValues("42", "so_Rent", "5", "RentAmount", "Amount", "Currency", "51000");
+                Excel.Eventually(() => Excel.App.GetRange("Report!B9").Text == "51,000", "cell not written");
+
+                other.SendValues("42", "Valuations", "42", "StatusID", "Status", "Number", "2");
+                Excel.Eventually(() => Excel.Stored("SELECT StatusID FROM Valuations WHERE JobID = 42").ToString() == "2", "status not stored");
+            }
+            finally
+            {
+                other.ForceCloseConnection(true);
+            }
+        }
+        [Fact]
+        public void AJobStatusIsSentToTheOtherClientsOfTheJob()
+        {
+            var other = new Listener();
+            other.SetupConnection(Settings.GetSetting("OfficeHub URL"), SyncTests.Hash);
+            other.JoinGroup("42");
+            try
+            {
+                Excel.AddIn.UpdateJobStatus(42, 3);
+
+                Assert.True(other.Got.Task.Wait(SyncTests.Wait), "no status");
+                Assert.Equal(("StatusID", "3"), (other.Got.Task.Result.FieldName, other.Got.Task.Result.Value));
+            }
+            finally
+            {
+                other.ForceCloseConnection(true);
+            }
+        }
+
+        private class Listener : BusClient
+        {
+            public readonly System.Threading.Tasks.TaskCompletionSource<UpdateValueData> Got = new System.Threading.Tasks.TaskCompletionSource<UpdateValueData>();
+
+            public override void ValuesUpdated(UpdateValueData data) => Got.TrySetResult(data);
+        }
+
+        private static BusClient Client => (BusClient)typeof(ThisAddIn).GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Excel.AddIn);
+
+        [Fact]
+        public void PanelMessagesWriteTheFieldsCellsAndSwitchTheHubConnection()
+        {
+            Excel.OpenJob();
+            FieldBase value = FieldFactory.GetField("EMarketValue", "42", "42");
+            value.Value = "1400000";
+
+            EventAggregator.ev.GetEvent<ValueChangedMessage>().Publish(value);
+            Assert.Equal("1,400,000", Excel.App.GetRange("Report!B2").Text);
+
+            EventAggregator.ev.GetEvent<SignalRReconnectMessage>().Publish(false);
+            Assert.False(Client.IsConnected);
+            EventAggregator.ev.GetEvent<SignalRReconnectMessage>().Publish(true);
+            Assert.True(Client.IsConnected);
+        }
+
+        [Fact]
+        public void AFieldFindsAndSelectsItsCellsAndACellGivesItsFieldsTag()
+        {
+            Excel.OpenJob();
+            FieldBase rent = FieldFactory.GetField("RentalMarketValue", "42", "42");
+
+            Range cell = Excel.AddIn.GetCellsByField(rent).Single();
+            Assert.Equal("$B$6", cell.Address[true, true, XlReferenceStyle.xlA1, Type.Missing, Type.Missing]);
+            Excel.AddIn.SelectCellWithNameId("6");
+            Assert.True(cell.Equals(Excel.App.ActiveCell));
+            Assert.Equal("AF.6.108.Valuations.42.RentalMarketValue.Currency", Excel.AddIn.GetAFTagFromRange(cell));
+            Assert.Equal("", Excel.AddIn.GetAFTagFromRange(Excel.App.GetRange("Report!D3")));
+        }
+
+        [Fact]
+        public void TheLegacyQAWindowListsTheJobsChecks()
+        {
+            Excel.OpenJob();
+
+            Excel.AddIn.SwitchToLegacyQA();
+
+            System.Windows.Forms.Form form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Single(f => f.Text == "QA - 42");
+            var rows = ((System.Windows.Forms.ListView)form.Controls[0]).Items.Cast<System.Windows.Forms.ListViewItem>().Select(i => i.SubItems[0].Text + " " + i.SubItems[2].Text).ToList();
+            form.Close();
+            Assert.Contains("EMarketValue Failed", rows);
+            Assert.Contains("PropertyAddress Passed", rows);
+        }
+
+        [Fact]
+        public void ANumberIsSavedInWordsToItsCompanionFieldAndShown()
+        {
+            Excel.OpenJob();
+
+            Excel.AddIn.ProcessInWords("EMarketValue", Excel.App.ActiveWorkbook, "1300000").Wait();
+
+            Assert.Equal("one million three hundred thousand", Excel.Stored("SELECT MarketValueInWords FROM Valuations WHERE JobID = 42"));
+            Assert.Equal("one million three hundred thousand", Excel.App.GetRange("Report!B3").Text);
+        }
+
+        [Fact]
+        public void OfflineEditsAreSavedOnlyForFieldsWrittenBackFromTheToolbar()
+        {
+            Excel.OpenJob();
+            SqlCeHelper._ExecNonQuery("UPDATE Fields SET AllowWriteBackFromOfficeToolBar = 0 WHERE FieldID = 110");
+            EventAggregator.ev.GetEvent<SignalRReconnectMessage>().Publish(false);
+            try
+            {
+                Excel.App.TypeValue("Report!B10", "4500");
+                Excel.App.TypeValue("Report!A10", "Garage");
+                Excel.App.TypeValue("Report!B4", "46000");
+            }
+            finally
+            {
+                EventAggregator.ev.GetEvent<SignalRReconnectMessage>().Publish(true);
+            }
+
+            Assert.Equal("4500", Excel.Stored("SELECT RentAmount FROM so_Rent WHERE RentID = 6").ToString());
+            Assert.Equal("Parking", Excel.Stored("SELECT Title FROM so_Rent WHERE RentID = 6"));
+            Assert.StartsWith("2025-12-09", Excel.Stored("SELECT ValuationDate FROM Valuations WHERE JobID = 42").ToString());
+        }
+
+        [Fact]
+        public void TheLocalValuesFillTheNamedRangesTableAndTheJobsWorkbookIsActivated()
+        {
+            Workbook job = Excel.OpenJob().Workbook;
+            Excel.App.OpenFile(Path.Combine(Excel.Example, "Templates/Residential.xlsx"));
+            var table = new System.Data.DataTable();
+            foreach (string column in new[] { "Id", "FieldID", "RangeName", "RangeValue", "SheetName", "CellLocation", "ExactCell" })
+                table.Columns.Add(column);
+
+            RenderDataSetLoaderMin.PopulateTableWithNamedRanges(job, Excel.AddIn.GetValuationsTablesFromLocalDb(42), ref table);
+
+            var values = table.Rows.Cast<DataRow>().ToDictionary(r => r["RangeName"].ToString(), r => r["RangeValue"].ToString());
+            Assert.Equal("1 Main St", values["AF.1.101.Valuations.42.PropertyAddress.Text"]);
+            Assert.Equal("52000", values["AF.6.108.Valuations.42.RentalMarketValue.Currency"]);
+            Assert.True(Excel.AddIn.ActiveOpenedDocument(42));
+            Assert.Equal("42", DocumentHelper.ReadDocumentProperty(Excel.App.ActiveWorkbook, "JobID"));
+            Assert.False(Excel.AddIn.ActiveOpenedDocument(43));
+        }
+
+        [Fact]
+        public void EditingARecordsTitleRenamesItsTabInTheTree()
+        {
+            WorkbookData data = Excel.OpenJob();
+
+            Excel.App.TypeValue("Report!A9", "Shop rent");
+
+            Assert.Equal("Shop rent", data.TreePanelViewModel.FindNodeByNameID(data.TreePanelViewModel.RootNode, "5", true).Label);
+        }
+
+        [Fact]
+        public void RecordsAndValuesGoStraightToTheService()
+        {
+            DataSet rent = SqlCeHelper._ExecDataSet("SELECT * FROM so_Rent WHERE RentID = 5");
+            rent.Tables[0].Rows[0]["_Record_Action"] = "A";
+
+            int first = Convert.ToInt32(ThisAddIn.AddRecord(rent).Tables[0].Rows[0]["NewKey"]);
+            int second = Convert.ToInt32(ThisAddIn.AddRecord(rent).Tables[0].Rows[0]["NewKey"]);
+            Assert.Equal(first + 1, second);
+
+            DataSet job = Excel.AddIn.GetValuationsTablesFromLocalDb(42);
+            Assert.Equal(new[] { "Valuations", "Valuations2" }, job.Tables.Cast<DataTable>().Where(t => t.Rows.Count == 1).Select(t => t.TableName).ToArray());
+            job.Tables["Valuations2"].Rows[0]["RentalMarketValue"] = 53000;
+            Assert.NotEmpty(ThisAddIn.InstantUpdate(job));
+            Assert.Contains("53000", Uploaded("Valuations2"));
+        }
+        [Fact]
+        public void ACompletedJobsWorkbookIsUploadedAndClosed()
+        {
+            WorkbookData data = Excel.OpenJob();
+
+            Globals.Ribbons.MainRibbon.shared.JobStatusChanged("42", 3);
+
+            Assert.DoesNotContain(data.Workbook, Excel.App.Workbooks.Cast<Workbook>());
+            Assert.False(Excel.Books.ContainsKey("42-7"));
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(server.Data, "subreports"), "42_7_1_*"));
+            Assert.Contains(server.Requests.ToString().Split('\n'), l => l.Contains("LeaveGroup"));
+        }
+
+        [Fact]
+        public void AnEditedChunkIsRenderedAndSentToTheHub()
+        {
+            Excel.OpenJob();
+
+            Excel.App.TypeValue("Report!B6", "53000");
+
+            Excel.Eventually(() => server.Requests.ToString().Contains("UpdateRenderRanges"), "no chunk sent");
+            Excel.Eventually(() => Globals.Ribbons.MainRibbon.btnQASent.Label.StartsWith("Sent "), "not counted");
+        }
+        [Fact]
+        public void RightClickingARecordRowOffersToAddOrDeleteTheRecord()
+        {
+            Excel.OpenJob();
+            Func<string[]> captions = () =>
+            {
+                var controls = Excel.App.CommandBars["Cell"].Controls;
+                return Enumerable.Range(1, controls.Count).Select(i => (string)controls[i].Caption).ToArray();
+            };
+
+            Assert.True(Excel.App.RightClick("Report!A10"));
+            Assert.Equal(new[] { "Add record", "Delete record" }, captions().Take(2));
+            Assert.True(Excel.App.RightClick("Report!A2"));
+            Assert.DoesNotContain("Add record", captions());
+        }
+    }
+}
