@@ -270,12 +270,11 @@ namespace System.Data.SqlServerCe
         // As SQL CE does, creating over an existing file fails.
         public void CreateDatabase()
         {
+            string path;
             using (var probe = new SqlCeConnection(LocalConnectionString))
-            {
-                if (System.IO.File.Exists(probe.Inner.DataSource))
-                    throw new InvalidOperationException("The database file already exists: " + probe.Inner.DataSource);
-            }
-            string path = new SqlCeConnection(LocalConnectionString).Inner.DataSource;
+                path = probe.Inner.DataSource;
+            if (System.IO.File.Exists(path))
+                throw new InvalidOperationException("The database file already exists: " + path);
             System.IO.File.Delete(path + "-wal");
             System.IO.File.Delete(path + "-shm");
             using (var create = new SqliteConnection(SqlCeConnection.ToSqlite(LocalConnectionString, SqliteOpenMode.ReadWriteCreate)))

@@ -132,6 +132,7 @@ namespace TalvaVex.Tests.AddIn
             Assert.Equal(aborts + 1, server.Requests.ToString().Split('\n').Count(l => l.Contains("/signalr/abort")));
             Directory.Delete(home, true);
         }
+
         [Fact]
         public void OpeningAJobsWorkbookJoinsTheJobsGroupAndSelectsItsValuerAndJob()
         {
@@ -197,6 +198,7 @@ namespace TalvaVex.Tests.AddIn
                 other.ForceCloseConnection(true);
             }
         }
+
         [Fact]
         public void AJobStatusIsSentToTheOtherClientsOfTheJob()
         {
@@ -347,6 +349,7 @@ namespace TalvaVex.Tests.AddIn
             Assert.NotEmpty(ThisAddIn.InstantUpdate(job));
             Assert.Contains("53000", Uploaded("Valuations2"));
         }
+
         [Fact]
         public void ACompletedJobsWorkbookIsUploadedAndClosed()
         {
@@ -370,6 +373,7 @@ namespace TalvaVex.Tests.AddIn
             Excel.Eventually(() => server.Requests.ToString().Contains("UpdateRenderRanges"), "no chunk sent");
             Excel.Eventually(() => Globals.Ribbons.MainRibbon.btnQASent.Label.StartsWith("Sent "), "not counted");
         }
+
         [Fact]
         public void RightClickingARecordRowOffersToAddOrDeleteTheRecord()
         {
