@@ -116,6 +116,8 @@ namespace TalvaVex
             ClientReconnect();
 
             Application.WorkbookOpen += Application_WorkbookOpen;
+            // Workbooks.Add (a generated report) raises NewWorkbook, not WorkbookOpen.
+            ((Excel.AppEvents_Event)Application).NewWorkbook += Application_WorkbookOpen;
             Application.WorkbookBeforeClose += Application_WorkbookBeforeClose;
             Application.WindowActivate += Application_WindowActivate;
             Application.SheetChange += CurrentExcelDoc_SheetChange;

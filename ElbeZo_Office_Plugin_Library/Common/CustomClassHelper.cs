@@ -9,7 +9,8 @@ namespace ElbeZo_Office_Plugin_Library.Common
     {
         /// <summary>
         /// SQL that saves one field value into its record and returns that record, so it can be
-        /// run as a query (to read the saved row) and again as a command. The field is found by
+        /// run as a query (to read the saved row) and again as a command: a batch, which
+        /// SqlCeHelper runs one statement at a time. The field is found by
         /// FieldID, else by table (title) and name; its value (as TypeConversion.ToDbValue gives
         /// it) goes to the field's storage table: the job's row for tables keyed by JobID
         /// (created when missing), else the sub-object record subObjID, whose key alone

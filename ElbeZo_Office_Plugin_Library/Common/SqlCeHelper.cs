@@ -13,11 +13,28 @@ namespace ElbeZo_Office_Plugin_Library.Common
     {
         private static readonly Regex TableOfStatement = new Regex(@"\b(?:FROM|UPDATE|INTO)\s+(\[(?:[^\]]|\]\])+\]|[A-Za-z_][\w]*)", RegexOptions.IgnoreCase);
 
+        // A ';' with an even number of quotes after it ends a statement.
+        private static readonly Regex StatementEnd = new Regex(";(?=(?:[^']*'[^']*')*[^']*$)");
+
         /// <summary>
         /// Fills a DataSet; its first table is named after the table the statement reads or
-        /// writes (the first one named after FROM, UPDATE or INTO).
+        /// writes (the first one named after FROM, UPDATE or INTO). SQL CE runs one statement per
+        /// command, so a batch runs statement by statement and the DataSet holds what its last
+        /// SELECT returns.
         /// </summary>
-        public static DataSet _ExecDataSet(string sql) => ExecDataSet(sql);
+        public static DataSet _ExecDataSet(string sql)
+        {
+            var ds = new DataSet();
+            foreach (string statement in Statements(sql))
+            {
+                DataSet result = ExecDataSet(statement);
+                if (result.Tables.Count > 0)
+                {
+                    ds = result;
+                }
+            }
+            return ds;
+        }
 
         internal static DataSet ExecDataSet(string sql, params SqlCeParameter[] parameters)
         {
@@ -31,7 +48,16 @@ namespace ElbeZo_Office_Plugin_Library.Common
             return ds;
         }
 
-        public static int _ExecNonQuery(string sql) => ExecNonQuery(sql);
+        /// <summary>Runs a batch statement by statement; the rows its statements changed.</summary>
+        public static int _ExecNonQuery(string sql)
+        {
+            int changed = 0;
+            foreach (string statement in Statements(sql))
+            {
+                changed += Math.Max(0, ExecNonQuery(statement));
+            }
+            return changed;
+        }
 
         internal static int ExecNonQuery(string sql, params SqlCeParameter[] parameters)
         {
@@ -95,6 +121,19 @@ namespace ElbeZo_Office_Plugin_Library.Common
             {
                 return null;
             }
+        }
+
+        private static List<string> Statements(string sql)
+        {
+            var statements = new List<string>();
+            foreach (string statement in StatementEnd.Split(sql))
+            {
+                if (statement.Trim().Length > 0)
+                {
+                    statements.Add(statement);
+                }
+            }
+            return statements;
         }
 
         internal static string Quote(string identifier) => "[" + identifier.Replace("]", "]]") + "]";

@@ -72,8 +72,9 @@ namespace ElbeZo_Office_Plugin_Library.UI
                 grid.Columns.Add("Field", "Field");
                 grid.Columns.Add("Workbook", "Workbook value");
                 grid.Columns.Add("Database", "Database value");
+                // Each row keeps its field, as a click on a column header sorts the rows.
                 foreach (var conflict in jobConflicts)
-                    grid.Rows.Add(true, string.IsNullOrEmpty(conflict.Key.DisplayName) ? conflict.Key.FieldName : conflict.Key.DisplayName, conflict.Value, conflict.Key.Value);
+                    grid.Rows[grid.Rows.Add(true, string.IsNullOrEmpty(conflict.Key.DisplayName) ? conflict.Key.FieldName : conflict.Key.DisplayName, conflict.Value, conflict.Key.Value)].Tag = conflict.Key;
                 for (int i = 1; i < grid.Columns.Count; i++)
                     grid.Columns[i].ReadOnly = true;
 
@@ -89,7 +90,7 @@ namespace ElbeZo_Office_Plugin_Library.UI
                 if (form.ShowDialog(new WindowOwner((IntPtr)hwnd)) != DialogResult.OK)
                     return new List<FieldBase>();
                 grid.EndEdit();
-                return jobConflicts.Where((c, i) => Equals(grid.Rows[i].Cells[0].Value, true)).Select(c => c.Key).ToList();
+                return grid.Rows.Cast<DataGridViewRow>().Where(r => Equals(r.Cells[0].Value, true)).Select(r => (FieldBase)r.Tag).ToList();
             }
         }
 

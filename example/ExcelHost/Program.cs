@@ -131,10 +131,15 @@ namespace ExcelHost
         {
             var controls = ribbons.Ribbons.OfType<RibbonBase>().SelectMany(r => r.Tabs).SelectMany(t => t.Groups).SelectMany(g => g.Items)
                 .SelectMany(c => c is RibbonMenu menu ? menu.Items.Prepend(c) : new[] { c }).ToList();
-            var button = controls.OfType<RibbonButton>().FirstOrDefault(b => b.Label == label && b.Enabled);
-            if (button != null)
+            var button = controls.FirstOrDefault(c => c.Label == label && c.Enabled && (c is RibbonButton || c is RibbonToggleButton));
+            if (button is RibbonButton plain)
             {
-                button.PerformClick();
+                plain.PerformClick();
+                return true;
+            }
+            if (button is RibbonToggleButton toggle)
+            {
+                toggle.PerformClick();
                 return true;
             }
             foreach (RibbonDropDown dropDown in controls.OfType<RibbonDropDown>().Where(d => d.Enabled))

@@ -47,6 +47,7 @@ namespace Microsoft.Office.Interop.Excel
             set => _statusBar = value == null || value is bool ? (object)false : Convert.ToString(value);
         }
 
+        public event AppEvents_NewWorkbookEventHandler NewWorkbook;
         public event AppEvents_WorkbookOpenEventHandler WorkbookOpen;
         public event AppEvents_WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
         public event AppEvents_WindowActivateEventHandler WindowActivate;
@@ -90,11 +91,7 @@ namespace Microsoft.Office.Interop.Excel
                 return book;
             }
             book = new WorkbookClass(this, path, Path.GetFileName(path), false);
-            Books.Add(book);
-            _active = book;
-            Host.Fire(WorkbookOpen, h => h(book));
-            if (Books.Contains(book))
-                Activate(book, true);
+            Opened(book, () => Host.Fire(WorkbookOpen, h => h(book)));
             return book;
         }
 
@@ -161,9 +158,19 @@ namespace Microsoft.Office.Interop.Excel
             while (Books.Any(b => b.Name == stem + n))
                 n++;
             var book = new WorkbookClass(this, template, stem + n, true);
-            Books.Add(book);
-            Activate(book, false);
+            Opened(book, () => Host.Fire(NewWorkbook, h => h(book)));
             return book;
+        }
+
+        /// <summary>A workbook opened or made becomes the active one and its event is raised; then
+        /// its window is activated, unless a handler closed it.</summary>
+        private void Opened(WorkbookClass book, Action raise)
+        {
+            Books.Add(book);
+            _active = book;
+            raise();
+            if (Books.Contains(book))
+                Activate(book, true);
         }
 
         internal void Activate(WorkbookClass book, bool always)
@@ -228,7 +235,7 @@ namespace Microsoft.Office.Interop.Excel
         internal WorkbooksClass(ApplicationClass app) => _app = app;
 
         /// <summary>A new workbook from the template file, as Excel makes it: a copy named after the
-        /// template with a number ("Report1"), never saved.</summary>
+        /// template with a number ("Report1"), never saved; NewWorkbook is raised.</summary>
         public Workbook Add([Optional] object Template) => _app.AddFromTemplate((string)Template);
 
         public IEnumerator GetEnumerator() => _app.Books.ToList().GetEnumerator();

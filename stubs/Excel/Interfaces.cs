@@ -14,6 +14,7 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlSaveAsAccessMode { xlNoChange = 1 }
     public enum XlSheetVisibility { xlSheetVisible = -1, xlSheetHidden = 0, xlSheetVeryHidden = 2 }
 
+    public delegate void AppEvents_NewWorkbookEventHandler(Workbook Wb);
     public delegate void AppEvents_WorkbookOpenEventHandler(Workbook Wb);
     public delegate void AppEvents_WorkbookBeforeCloseEventHandler(Workbook Wb, ref bool Cancel);
     public delegate void AppEvents_WindowActivateEventHandler(Workbook Wb, Window Wn);
@@ -22,7 +23,14 @@ namespace Microsoft.Office.Interop.Excel
     public delegate void AppEvents_SheetCalculateEventHandler(object Sh);
     public delegate void AppEvents_SheetBeforeRightClickEventHandler(object Sh, Range Target, ref bool Cancel);
 
-    public interface Application
+    /// <summary>Excel's Application shares the name NewWorkbook between a property and this event,
+    /// so the event is reached through this interface.</summary>
+    public interface AppEvents_Event
+    {
+        event AppEvents_NewWorkbookEventHandler NewWorkbook;
+    }
+
+    public interface Application : AppEvents_Event
     {
         Range ActiveCell { get; }
         ProtectedViewWindow ActiveProtectedViewWindow { get; }

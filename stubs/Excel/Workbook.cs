@@ -1,6 +1,6 @@
 // Stand-in for Excel's Workbook, Sheets, Names and Name objects (Microsoft.Office.Interop.Excel):
 // the workbook is kept in ClosedXML; what ClosedXML does not keep (text custom document
-// properties, sheet code names, charts) is read from and written to the package with
+// properties, sheet code names and custom properties, charts) is read from and written to the package with
 // DocumentFormat.OpenXml. Defined names follow inserted and deleted rows as in Excel.
 using System;
 using System.Collections;
@@ -9,6 +9,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.CustomProperties;
 using DocumentFormat.OpenXml.Packaging;
@@ -16,6 +17,8 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml.VariantTypes;
 using Microsoft.Office.Core;
 using C = DocumentFormat.OpenXml.Drawing.Charts;
+using SheetCustomProperties = DocumentFormat.OpenXml.Spreadsheet.CustomProperties;
+using SheetCustomProperty = DocumentFormat.OpenXml.Spreadsheet.CustomProperty;
 using Xdr = DocumentFormat.OpenXml.Drawing.Spreadsheet;
 
 namespace Microsoft.Office.Interop.Excel
@@ -53,7 +56,11 @@ namespace Microsoft.Office.Interop.Excel
                 {
                     if (part.GetPartById(sheet.Id) is WorksheetPart sheetPart)
                     {
-                        SheetList.Add(new WorksheetClass(this, Xl.Worksheet(sheet.Name), sheetPart.Worksheet.SheetProperties?.CodeName?.Value ?? ""));
+                        var worksheet = new WorksheetClass(this, Xl.Worksheet(sheet.Name), sheetPart.Worksheet.SheetProperties?.CodeName?.Value ?? "");
+                        foreach (var property in sheetPart.Worksheet.Elements<SheetCustomProperties>().SelectMany(p => p.Elements<SheetCustomProperty>()))
+                            using (var reader = new StreamReader(sheetPart.GetPartById(property.Id).GetStream(), Encoding.Unicode))
+                                worksheet.CustomProperties.Add(property.Name, reader.ReadToEnd());
+                        SheetList.Add(worksheet);
                         drawings.Add(sheetPart.DrawingsPart);
                     }
                 }
@@ -129,11 +136,13 @@ namespace Microsoft.Office.Interop.Excel
                 var part = package.WorkbookPart;
                 foreach (var sheet in part.Workbook.Sheets.Elements<Sheet>())
                 {
-                    string codeName = SheetList.First(s => s.Name == sheet.Name.Value).CodeName;
-                    if (codeName.Length > 0 && part.GetPartById(sheet.Id) is WorksheetPart sheetPart)
+                    WorksheetClass sheetClass = SheetList.First(s => s.Name == sheet.Name.Value);
+                    if (part.GetPartById(sheet.Id) is WorksheetPart sheetPart)
                     {
                         var worksheet = sheetPart.Worksheet;
-                        (worksheet.SheetProperties ?? worksheet.InsertAt(new SheetProperties(), 0)).CodeName = codeName;
+                        if (sheetClass.CodeName.Length > 0)
+                            (worksheet.SheetProperties ?? worksheet.InsertAt(new SheetProperties(), 0)).CodeName = sheetClass.CodeName;
+                        WriteCustomProperties(sheetPart, sheetClass);
                     }
                 }
             }
@@ -143,6 +152,25 @@ namespace Microsoft.Office.Interop.Excel
                 Name = Path.GetFileName(file);
                 Saved = true;
             }
+        }
+
+        // As Excel saves them: the sheet's customProperties element names each property and the
+        // part holding its value as UTF-16 text.
+        private static void WriteCustomProperties(WorksheetPart sheetPart, WorksheetClass sheet)
+        {
+            sheetPart.Worksheet.RemoveAllChildren<SheetCustomProperties>();
+            sheetPart.DeleteParts(sheetPart.GetPartsOfType<CustomPropertyPart>().ToList());
+            var properties = new SheetCustomProperties();
+            foreach (CustomPropertyClass property in sheet.CustomProperties)
+            {
+                var part = sheetPart.AddNewPart<CustomPropertyPart>("application/vnd.openxmlformats-officedocument.spreadsheetml.customProperty", null);
+                byte[] value = Encoding.Unicode.GetBytes(Convert.ToString(property.Value, CultureInfo.InvariantCulture));
+                using (var stream = part.GetStream(FileMode.Create))
+                    stream.Write(value, 0, value.Length);
+                properties.AppendChild(new SheetCustomProperty { Name = property.Name, Id = sheetPart.GetIdOfPart(part) });
+            }
+            if (properties.HasChildren)
+                sheetPart.Worksheet.AddChild(properties, true);
         }
 
         private static object Read(DocumentFormat.OpenXml.OpenXmlElement value)

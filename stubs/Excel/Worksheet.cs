@@ -1,5 +1,5 @@
 // Stand-in for Excel's Worksheet and its parts (Microsoft.Office.Interop.Excel): a ClosedXML
-// worksheet with its code name, custom properties (kept in memory), pictures, and the embedded
+// worksheet with its code name, custom properties (saved with the workbook), pictures, and the embedded
 // charts read from the package, whose series values are taken from the current cells.
 using System;
 using System.Collections;

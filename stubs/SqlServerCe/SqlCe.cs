@@ -1,11 +1,13 @@
 // Stand-in for System.Data.SqlServerCe (SQL Server Compact 4.0), which is not served here.
 // The local database is a SQLite file (Microsoft.Data.Sqlite over Debian's libsqlite3) at the
-// path the connection string names. Command text is rewritten only for the T-SQL the code uses:
-// TOP n / TOP (n) becomes LIMIT n at the end of its statement, and WITH (NOLOCK) is dropped.
+// path the connection string names. As in SQL CE, a command runs one statement: a command text
+// holding more throws. It is rewritten only for the T-SQL the code uses: TOP n / TOP (n) becomes
+// LIMIT n at the end of the statement, and WITH (NOLOCK) is dropped.
 using System;
 using System.Collections;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
@@ -104,10 +106,18 @@ namespace System.Data.SqlServerCe
         public override void Cancel() => Inner.Cancel();
         public override void Prepare() => Inner.Prepare();
         protected override DbParameter CreateDbParameter() => new SqlCeParameter();
-        public override int ExecuteNonQuery() => Inner.ExecuteNonQuery();
-        public override object ExecuteScalar() => Inner.ExecuteScalar();
+        public override int ExecuteNonQuery() => OneStatement().ExecuteNonQuery();
+        public override object ExecuteScalar() => OneStatement().ExecuteScalar();
         public new SqlCeDataReader ExecuteReader() => ExecuteReader(CommandBehavior.Default);
-        public new SqlCeDataReader ExecuteReader(CommandBehavior behavior) => new SqlCeDataReader(Inner.ExecuteReader(behavior));
+        public new SqlCeDataReader ExecuteReader(CommandBehavior behavior) => new SqlCeDataReader(OneStatement().ExecuteReader(behavior));
+
+        // SQL CE parses one statement per command and refuses a batch.
+        private SqliteCommand OneStatement()
+        {
+            if (SplitOutsideQuotes(_text, ';').Count(s => s.Trim().Length > 0) > 1)
+                throw new SqlCeException("There was an error parsing the query: a command holds one statement. [ " + _text + " ]");
+            return Inner;
+        }
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => ExecuteReader(behavior);
 
         private static readonly Regex Top = new Regex(@"\bTOP\s*(?:\(\s*(\d+)\s*\)|(\d+))", RegexOptions.IgnoreCase);
@@ -155,14 +165,18 @@ namespace System.Data.SqlServerCe
             return parts;
         }
 
+        // Splits outside quoted literals and -- comments.
         private static System.Collections.Generic.IEnumerable<string> SplitOutsideQuotes(string sql, char separator)
         {
             var current = new StringBuilder();
-            bool quoted = false;
-            foreach (char c in sql)
+            bool quoted = false, comment = false;
+            for (int i = 0; i < sql.Length; i++)
             {
-                if (c == '\'') quoted = !quoted;
-                if (c == separator && !quoted) { yield return current.ToString(); current.Clear(); continue; }
+                char c = sql[i];
+                if (comment) comment = c != '\n';
+                else if (c == '\'') quoted = !quoted;
+                else if (!quoted && c == '-' && i + 1 < sql.Length && sql[i + 1] == '-') comment = true;
+                else if (c == separator && !quoted) { yield return current.ToString(); current.Clear(); continue; }
                 current.Append(c);
             }
             yield return current.ToString();
@@ -173,6 +187,11 @@ namespace System.Data.SqlServerCe
             if (disposing) Inner.Dispose();
             base.Dispose(disposing);
         }
+    }
+
+    public sealed class SqlCeException : DbException
+    {
+        internal SqlCeException(string message) : base(message) { }
     }
 
     public sealed class SqlCeParameter : DbParameter

@@ -143,22 +143,26 @@ namespace Microsoft.Office.Tools.Ribbon
         public Image Image { get; set; }
         public event RibbonControlEventHandler Click;
 
-        /// <summary>The user clicks the button (a toggle button changes its state first).</summary>
-        public void PerformClick()
-        {
-            if (this is RibbonToggleButton toggle)
-                toggle.Checked = !toggle.Checked;
-            Click?.Invoke(this, new RibbonControlEventArgs(this));
-        }
+        /// <summary>The user clicks the button.</summary>
+        public void PerformClick() => Click?.Invoke(this, new RibbonControlEventArgs(this));
     }
 
-    public class RibbonToggleButton : RibbonButton
+    /// <summary>As in VSTO, not a RibbonButton: both derive from RibbonControl.</summary>
+    public class RibbonToggleButton : RibbonControl
     {
         internal RibbonToggleButton()
         {
         }
 
         public bool Checked { get; set; }
+        public event RibbonControlEventHandler Click;
+
+        /// <summary>The user clicks the button: it changes its state, then Click is raised.</summary>
+        public void PerformClick()
+        {
+            Checked = !Checked;
+            Click?.Invoke(this, new RibbonControlEventArgs(this));
+        }
     }
 
     public class RibbonDropDownItem : RibbonComponent

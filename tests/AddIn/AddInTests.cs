@@ -101,6 +101,8 @@ namespace TalvaVex.Tests.AddIn
         public AddInTests(ServerFixture server)
         {
             this.server = server;
+            // The first test to run builds the database and loads the add-in.
+            Assert.NotNull(Excel.AddIn);
             Excel.LoadDemo();
         }
 
@@ -143,6 +145,55 @@ namespace TalvaVex.Tests.AddIn
             Assert.Equal("42", ribbon.cboJobs.SelectedItem.Tag.ToString());
             Assert.Equal("false", Excel.App.ActiveWorkbook.CustomDocumentProperties["IsDocSavedToUploadDocuments"].Value);
             Assert.Contains(server.Requests.ToString().Split('\n'), l => l.Contains("JoinGroup") && l.Contains("42"));
+        }
+
+        [Fact]
+        public void AGeneratedReportOpensAsAJobsWorkbookWithTheJobsIdInItsNames()
+        {
+            MainRibbon ribbon = Globals.Ribbons.MainRibbon;
+            ribbon.shared.LoadJobs("1", 42);
+            ribbon.shared.LoadScenarios(42);
+            ribbon.cboTemplate.SelectedItem = ribbon.cboTemplate.Items.Single(i => i.Tag.ToString() == "7");
+            Func<int> joins = () => server.Requests.ToString().Split('\n').Count(l => l.Contains("JoinGroup") && l.Contains("42"));
+            int before = joins();
+
+            // Under Mono LoadAndRenderFile fails before its first line (its catch names WPF's
+            // MessageBox), so the report the click made is opened as that line opens it.
+            Assert.Throws<FileNotFoundException>(() => ribbon.btnGenerateReport.PerformClick());
+            RenderDataSetLoaderMin.LoadRenderFile(Path.Combine(Settings.RootDirectory, "Reports", "42-7-1.xlsx"));
+
+            string[] names = Excel.App.ActiveWorkbook.Names.Cast<Name>().Select(n => n.Name).ToArray();
+            Assert.Contains("AF.1.101.Valuations.42.PropertyAddress.Text", names);
+            Assert.Contains("AF.7.110.so_Rent.0.Title.Text", names);
+            Excel.Eventually(() => joins() == before + 1, "the report's job group not joined");
+        }
+
+        [Fact]
+        public void ASheetsIdPropertyIsSavedWithTheWorkbook()
+        {
+            Workbook job = Excel.OpenJob().Workbook;
+            string copy = Path.Combine(Path.GetTempPath(), "Job42-" + Guid.NewGuid().ToString("N") + ".xlsx");
+
+            job.SaveCopyAs(copy);
+
+            Workbook saved = new ApplicationClass().OpenFile(copy);
+            Assert.Equal("Report", ThisAddIn.GetSheetCodeName(saved.Worksheets.Cast<Worksheet>().Single()));
+        }
+
+        [Fact]
+        public void TheEditPanelLeavesAFieldThatIsNotUpdatableAsItIs()
+        {
+            WorkbookData data = Excel.OpenJob();
+            FieldBase value = FieldFactory.GetField("EMarketValue", "42", "42");
+            string shown = Excel.App.GetRange("Report!B2").Text;
+            // As RunOpenDocument marks the fields of formula and write-back cells.
+            value.IsUpdatable = false;
+            data.EditorModel.CurField = value;
+
+            data.EditPanelVM.EditorVM.CommitValue("1400000");
+
+            Assert.True(data.EditPanelVM.EditorVM.IsReadOnly);
+            Assert.Equal(shown, Excel.App.GetRange("Report!B2").Text);
         }
 
         [Fact]

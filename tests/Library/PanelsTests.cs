@@ -213,6 +213,7 @@ namespace TalvaVex.Tests.Library
             Assert.Equal(new[] { "sync 42 True" }, plugin.Calls);
             shared.JobStatusChanged("43", 1);
             Assert.Single(plugin.Calls);
+            shared.LoadAll();
             shared.Shutdown();
         }
     }

@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using System.Linq;
+using System.Windows.Forms;
 using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.Model;
 using ElbeZo_Office_Plugin_Library.UDF;
@@ -50,6 +53,29 @@ namespace TalvaVex.Tests.Library
         {
             var field = new FieldBase { BaseDataType = baseDataType, DataType = dataType, DecimalPlaces = decimals };
             Assert.Equal(conflict, ConflictFinder.IsConflict(cell, stored, field, mode));
+        }
+
+        [Fact]
+        public void TheConflictDialogGivesTheFieldsOfTheTickedRowsAfterASort()
+        {
+            var finder = new ConflictFinder();
+            foreach (string name in new[] { "Alpha", "Beta", "Gamma" })
+                finder.FindConflict("workbook", new FieldBase { JobID = "42", FieldName = name, BaseDataType = "Text", DataType = "Text", Value = "database" }, "");
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+                if (form == null)
+                    return;
+                timer.Stop();
+                DataGridView grid = form.Controls.OfType<DataGridView>().Single();
+                grid.Sort(grid.Columns[1], ListSortDirection.Descending);
+                grid.Rows[0].Cells[0].Value = false;
+                ((Button)form.AcceptButton).PerformClick();
+            };
+            timer.Start();
+
+            Assert.Equal(new[] { "Beta", "Alpha" }, finder.TriggerWindow("42", 0).Select(f => f.FieldName));
         }
 
         [Fact]

@@ -4,8 +4,9 @@ using ElbeZo_Office_Plugin_Library.Common;
 namespace ElbeZo_Office_Plugin_Library.UI.CredentialWindow
 {
     /// <summary>
-    /// Local sign-in: the user named in the settings (UserName, UserType) is stored in the
-    /// Credentials table; there is no password, licence or key.
+    /// Stand-in for the company's sign-in, which cannot be had here: the user named in the
+    /// settings (UserName, UserType) is stored in the Credentials table; there is no password,
+    /// licence or key.
     /// </summary>
     public class CredentialModel
     {

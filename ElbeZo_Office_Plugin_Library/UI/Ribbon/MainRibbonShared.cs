@@ -1,8 +1,13 @@
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlServerCe;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
-using ClosedXML.Excel;
+using DocumentFormat.OpenXml.CustomProperties;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using DocumentFormat.OpenXml.VariantTypes;
 using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.Properties;
 using ElbeZo_Office_Plugin_Library.Synchronization;
@@ -155,23 +160,45 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         private void Shutdown(RibbonMenu menu)
         {
             foreach (RibbonControl button in menu.Items)
-                ((RibbonButton)button).Click -= StatusClicked;
+                ((RibbonToggleButton)button).Click -= StatusClicked;
         }
 
-        /// <summary>A copy of the template's file in Reports/ under the root directory with the text properties JobID, ReportTemplateID, ScenarioID.</summary>
+        /// <summary>
+        /// Stand-in for the company server's report renderer, which cannot be had here: a copy of
+        /// the template's file in Reports/ under the root directory with the text properties
+        /// JobID, ReportTemplateID, ScenarioID. The AF names of tables keyed by JobID get the
+        /// job's id as their key; sub-object rows stay as the template has them.
+        /// </summary>
         internal static string CreateReport(int jobId, int templateId, int scenarioId)
         {
             string template = LookupHelper.GetReportTemplatePath(templateId.ToString());
             string path = Path.Combine(Settings.RootDirectory, "Reports", jobId + "-" + templateId + "-" + scenarioId + Path.GetExtension(template));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (var workbook = new XLWorkbook(template))
+            File.Copy(template, path, true);
+            using (SpreadsheetDocument report = SpreadsheetDocument.Open(path, true))
             {
-                foreach (var (name, id) in new[] { ("JobID", jobId), ("ReportTemplateID", templateId), ("ScenarioID", scenarioId) })
+                foreach (DefinedName name in report.WorkbookPart.Workbook.Descendants<DefinedName>())
                 {
-                    workbook.CustomProperties.Delete(name);
-                    workbook.CustomProperties.Add(name, id.ToString());
+                    string[] tokens = name.Name.Value.Split('.');
+                    if (AFTag.Test(name.Name.Value) && DataSetHelper.GetKeyFieldName(DataSetHelper.GetRealTableName(tokens[3])) == "JobID")
+                    {
+                        tokens[4] = jobId.ToString();
+                        name.Name = string.Join(".", tokens);
+                    }
                 }
-                workbook.SaveAs(path);
+                CustomFilePropertiesPart part = report.CustomFilePropertiesPart ?? report.AddCustomFilePropertiesPart();
+                var properties = part.Properties ?? (part.Properties = new DocumentFormat.OpenXml.CustomProperties.Properties());
+                var ids = new Dictionary<string, int> { { "JobID", jobId }, { "ReportTemplateID", templateId }, { "ScenarioID", scenarioId } };
+                foreach (KeyValuePair<string, int> id in ids)
+                {
+                    properties.Elements<CustomDocumentProperty>().FirstOrDefault(p => p.Name == id.Key)?.Remove();
+                    properties.AppendChild(new CustomDocumentProperty(new VTLPWSTR(id.Value.ToString())) { FormatId = "{D5CDD505-2E9C-101B-9397-08002B2CF9AE}", Name = id.Key });
+                }
+                int propertyId = 2;
+                foreach (CustomDocumentProperty property in properties.Elements<CustomDocumentProperty>())
+                {
+                    property.PropertyId = propertyId++;
+                }
             }
             return path;
         }

@@ -2,11 +2,16 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
 using ElbeZo_Office_Plugin_Library.UI.ViewModel;
 
 namespace ElbeZo_Office_Plugin_Library.UI.View
 {
-    /// <summary>The tree panel (DataContext: a TreePanelViewModel): the job's tabs, records and fields.</summary>
+    /// <summary>
+    /// The tree panel (DataContext: a TreePanelViewModel): the job's tabs, records and fields,
+    /// each with its count of failed QA checks while ShowQACount is set, under a notice while QA
+    /// is unavailable (QAServiceDisabled).
+    /// </summary>
     public class TreePanel : UserControl
     {
         // Only selections the user makes (click, key) go to the view model; those made by the
@@ -17,12 +22,19 @@ namespace ElbeZo_Office_Plugin_Library.UI.View
         {
             var label = new FrameworkElementFactory(typeof(TextBlock));
             label.SetBinding(TextBlock.TextProperty, new Binding(nameof(TreeNodeViewModel.Label)));
-            label.SetBinding(ToolTipProperty, new Binding(nameof(TreeNodeViewModel.QAMessage)));
+            var count = new FrameworkElementFactory(typeof(TextBlock));
+            count.SetBinding(TextBlock.TextProperty, new Binding(nameof(TreeNodeViewModel.QACount)) { StringFormat = " ({0})" });
+            count.SetBinding(VisibilityProperty, new Binding("ContainingTreePanelVM.ShowQACount") { Converter = new BooleanToVisibilityConverter() });
+            var node = new FrameworkElementFactory(typeof(StackPanel));
+            node.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            node.SetBinding(ToolTipProperty, new Binding(nameof(TreeNodeViewModel.QAMessage)));
+            node.AppendChild(label);
+            node.AppendChild(count);
             var item = new Style(typeof(TreeViewItem));
             item.Setters.Add(new Setter(TreeViewItem.IsSelectedProperty, new Binding(nameof(TreeNodeViewModel.IsSelected)) { Mode = BindingMode.TwoWay }));
             var tree = new TreeView
             {
-                ItemTemplate = new HierarchicalDataTemplate { ItemsSource = new Binding(nameof(TreeNodeViewModel.Children)), VisualTree = label },
+                ItemTemplate = new HierarchicalDataTemplate { ItemsSource = new Binding(nameof(TreeNodeViewModel.Children)), VisualTree = node },
                 ItemContainerStyle = item,
             };
             tree.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("RootNode.Children"));
@@ -42,7 +54,13 @@ namespace ElbeZo_Office_Plugin_Library.UI.View
                 if (byUser && DataContext is TreePanelViewModel vm && e.NewValue is TreeNodeViewModel node)
                     vm.SelectionChanged(node);
             };
-            Content = tree;
+            var unavailable = new TextBlock { Text = "QA is unavailable", Foreground = Brushes.DarkRed };
+            unavailable.SetBinding(VisibilityProperty, new Binding(nameof(TreePanelViewModel.QAServiceDisabled)) { Converter = new BooleanToVisibilityConverter() });
+            var panel = new DockPanel();
+            DockPanel.SetDock(unavailable, Dock.Top);
+            panel.Children.Add(unavailable);
+            panel.Children.Add(tree);
+            Content = panel;
         }
     }
 }

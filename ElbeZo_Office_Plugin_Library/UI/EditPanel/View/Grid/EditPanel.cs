@@ -12,13 +12,14 @@ using ElbeZo_Office_Plugin_Library.UI.TreePanel.ViewModel;
 
 namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.View.Grid
 {
-    /// <summary>The edit panel (DataContext: an EditPanelVM): the current field's editor, photos and documents, QA count.</summary>
+    /// <summary>The edit panel (DataContext: an EditPanelVM): the current field's editor, photos and documents, QA count while it is shown.</summary>
     public class EditPanel : UserControl
     {
         public EditPanel()
         {
             var value = new TextBox { AcceptsReturn = false };
             value.SetBinding(TextBox.TextProperty, new Binding("EditorVM.Value") { Mode = BindingMode.OneWay });
+            value.SetBinding(TextBoxBase.IsReadOnlyProperty, new Binding("EditorVM.IsReadOnly"));
             value.KeyDown += (s, e) =>
             {
                 if (e.Key == Key.Enter)
@@ -36,11 +37,13 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.View.Grid
                 if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
                     Vm?.AddDocuments(files);
             };
+            var qaCount = Text("PropertyTypeDropDownVM.QACount", Brushes.DarkRed);
+            qaCount.SetBinding(VisibilityProperty, new Binding("PropertyTypeDropDownVM.ShowQACount") { Converter = new BooleanToVisibilityConverter() });
             var fields = new StackPanel();
             foreach (UIElement element in new UIElement[]
             {
                 Text("EditorVM.SelectedFieldName", Brushes.Black), value, bind, Text("UploadError", Brushes.Red),
-                Text("PropertyTypeDropDownVM.QACount", Brushes.DarkRed), legacyQA, Items("PhotosVM", vm => vm.PhotosVM), documents,
+                qaCount, legacyQA, Items("PhotosVM", vm => vm.PhotosVM), documents,
             })
                 fields.Children.Add(element);
             var resize = new Thumb { Width = 4, Cursor = Cursors.SizeWE };

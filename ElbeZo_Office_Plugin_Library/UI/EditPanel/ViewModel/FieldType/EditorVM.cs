@@ -5,7 +5,10 @@ using ElbeZo_Office_Plugin_Library.UI.TreePanel;
 
 namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel.FieldType
 {
-    /// <summary>Shows the model's current field; a value the user commits publishes ValueChangedMessage.</summary>
+    /// <summary>
+    /// Shows the model's current field; a value the user commits publishes ValueChangedMessage.
+    /// A field that is not updatable (formula and write-back cells) is read-only.
+    /// </summary>
     public class EditorVM : ObservableObject
     {
         private EditorModel editorModel;
@@ -56,10 +59,15 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel.FieldType
 
         public string Value => EditorModel?.CurField?.Value ?? "";
 
+        public bool IsReadOnly
+        {
+            get { return EditorModel?.CurField != null && !EditorModel.CurField.IsUpdatable; }
+        }
+
         public void CommitValue(string text)
         {
             FieldBase field = EditorModel?.CurField;
-            if (field == null || text == field.Value)
+            if (field == null || IsReadOnly || text == field.Value)
                 return;
             UseFormula = text.StartsWith("=");
             field.Value = text;
@@ -73,6 +81,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel.FieldType
             EditorType = field?.DataType ?? "";
             SelectedFieldName = field == null ? "" : string.IsNullOrEmpty(field.DisplayName) ? field.FieldName : field.DisplayName;
             Raise(nameof(Value));
+            Raise(nameof(IsReadOnly));
         }
     }
 }
