@@ -1,17 +1,15 @@
--- The example's job: valuer, job 42 with its report template, fields, tree, records, statuses
--- and QA rules, put into the add-in's local database by ExcelHost --demo.
-DELETE FROM Valuers;
-DELETE FROM Valuations;
-DELETE FROM Valuations2;
-DELETE FROM ReportTemplates;
-DELETE FROM Scenarios;
-DELETE FROM JobStatuses;
-DELETE FROM Fields;
-DELETE FROM SubObjects;
-DELETE FROM Tabs;
-DELETE FROM TabFields;
-DELETE FROM so_Rent;
-DELETE FROM QARules;
+-- The example's job: its sub-object table so_Rent, valuer, job 42 with its report template,
+-- fields, tree, records, statuses and QA rules, put into a new local database by ExcelHost --demo.
+CREATE TABLE so_Rent (
+    RentID int NOT NULL PRIMARY KEY,
+    JobID int,
+    LeaseID int,
+    Title nvarchar(255),
+    RentAmount float,
+    RentReviewDate datetime,
+    _Record_Action nvarchar(1),
+    SubObjectGUID nvarchar(36)
+);
 INSERT INTO Valuers (ValuerID, ValuerName) VALUES (1, 'Ann Valuer'), (2, 'Bob Valuer');
 INSERT INTO Valuations (JobID, ValuerID, JobName, StatusID, DataEntryTemplateID, ReportTemplateID, PropertyAddress, ValuationDate, EMarketValue, MarketValueInWords)
     VALUES (42, 1, '1 Main St', 1, 3, 7, '1 Main St', '2026-11-30', 1250000, 'one million two hundred and fifty thousand'),

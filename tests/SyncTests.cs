@@ -25,7 +25,6 @@ namespace TalvaVex.Tests
 
         public void Dispose()
         {
-            _server.Stop();
             Directory.Delete(Data, true);
         }
     }

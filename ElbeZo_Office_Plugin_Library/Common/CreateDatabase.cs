@@ -41,7 +41,6 @@ namespace ElbeZo_Office_Plugin_Library.Common
         {
             try
             {
-                Settings.CloseGlobalConnection();
                 File.Delete(Settings.DatabasePath);
                 BuildTheDatabase();
                 new CredentialModel().SaveCredentials();

@@ -131,16 +131,6 @@ CREATE TABLE TblSalesCapture (
     _Record_Action nvarchar(1),
     SubObjectGUID nvarchar(36)
 );
-CREATE TABLE so_Rent (
-    RentID int NOT NULL PRIMARY KEY,
-    JobID int,
-    LeaseID int,
-    Title nvarchar(255),
-    RentAmount float,
-    RentReviewDate datetime,
-    _Record_Action nvarchar(1),
-    SubObjectGUID nvarchar(36)
-);
 
 -- Photos and documents of a job; files lie under the root directory in Photos/<JobID>/ and
 -- Documents/<JobID>/.

@@ -59,38 +59,26 @@ namespace ElbeZo_Office_Plugin_Library.Common
         }
 
         /// <summary>
-        /// Builds a field ("VPObjectType" Field) or a tab (Tab) from the columns of its row plus
-        /// ID, KeyID, SubKeyID and Value, and keeps it as the job's object with that ID.
+        /// Builds a field from the columns of its row plus ID, KeyID, SubKeyID and Value, and
+        /// keeps it as the job's object with that ID.
         /// </summary>
         public static VPObject GetVPObject(Dictionary<string, string> columns, string jobId)
         {
             string Get(string key) => columns.TryGetValue(key, out string v) ? v ?? "" : "";
-            VPObject obj;
-            switch (Get("VPObjectType"))
+            var obj = new FieldBase
             {
-                case "Field":
-                    var field = new FieldBase
-                    {
-                        FieldId = Get("FieldID"),
-                        FieldName = Get("FieldName"),
-                        Table = Get("Table"),
-                        DataType = Get("DataType"),
-                        BaseDataType = Get("BaseDataType"),
-                        DecimalPlaces = Utils.ConvertToInt(Get("DecimalPlaces")),
-                        AlwaysShowDecimals = Utils.ConvertToBoolean(Get("AlwaysShowDecimals")),
-                        IsExcludeConflict = Utils.ConvertToBoolean(Get("IsExcludeConflict")),
-                        DisplayName = Get("FriendlyFieldName"),
-                        Value = Get("Value"),
-                    };
-                    field.IsValueChanged = false;
-                    obj = field;
-                    break;
-                case "Tab":
-                    obj = new Tab { DisplayName = Get("DisplayName"), DisplayPosition = Utils.ConvertToInt(Get("DisplayPosition")), ParentTabID = Get("ParentTabID") };
-                    break;
-                default:
-                    throw new NotSupportedException("VPObjectType " + Get("VPObjectType"));
-            }
+                FieldId = Get("FieldID"),
+                FieldName = Get("FieldName"),
+                Table = Get("Table"),
+                DataType = Get("DataType"),
+                BaseDataType = Get("BaseDataType"),
+                DecimalPlaces = Utils.ConvertToInt(Get("DecimalPlaces")),
+                AlwaysShowDecimals = Utils.ConvertToBoolean(Get("AlwaysShowDecimals")),
+                IsExcludeConflict = Utils.ConvertToBoolean(Get("IsExcludeConflict")),
+                DisplayName = Get("FriendlyFieldName"),
+                Value = Get("Value"),
+            };
+            obj.IsValueChanged = false;
             obj.ID = Get("ID");
             obj.KeyID = Get("KeyID");
             obj.SubKeyID = Get("SubKeyID");
@@ -101,7 +89,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
 
         public static Tab CreateTab(TabOptions options, string jobId)
         {
-            var tab = new Tab { ID = options.ID, DisplayName = options.DisplayName, DisplayPosition = options.DisplayPosition, ParentTabID = options.ParentTabID, JobID = jobId };
+            var tab = new Tab { ID = options.ID, DisplayName = options.DisplayName, JobID = jobId };
             Keep(jobId, tab);
             return tab;
         }
@@ -218,7 +206,6 @@ namespace ElbeZo_Office_Plugin_Library.Common
                         columnValues["ID"] = definition["FieldID"] + key;
                         columnValues["KeyID"] = key;
                         columnValues["Value"] = DisplayValue(record[fieldName], columnValues["BaseDataType"], columnValues["DataType"]);
-                        columnValues["VPObjectType"] = "Field";
                         GetVPObject(columnValues, jobId);
                     }
                 }

@@ -13,7 +13,6 @@ namespace ElbeZo_Office_Plugin_Library.Common
     public static class Settings
     {
         private static readonly Dictionary<string, string> values = Load();
-        private static SqlCeConnection globalConnection;
 
         public static string CurrentApp { get; set; }
         public static string AppFullName { get; set; }
@@ -36,30 +35,10 @@ namespace ElbeZo_Office_Plugin_Library.Common
         internal static string DatabasePath => RootDirectory + "ElbeZo.sdf";
         public static string ConnectionString => "Data Source=" + DatabasePath;
 
-        /// <summary>A connection kept open for the session; a new one is opened after it was disposed.</summary>
+        /// <summary>A connection to the local database, not opened: the add-in only disposes it when it lets a workbook go.</summary>
         public static SqlCeConnection GlobalConnection
         {
-            get
-            {
-                lock (values)
-                {
-                    if (globalConnection == null || globalConnection.State != System.Data.ConnectionState.Open)
-                    {
-                        globalConnection = new SqlCeConnection(ConnectionString);
-                        globalConnection.Open();
-                    }
-                    return globalConnection;
-                }
-            }
-        }
-
-        internal static void CloseGlobalConnection()
-        {
-            lock (values)
-            {
-                globalConnection?.Dispose();
-                globalConnection = null;
-            }
+            get { return new SqlCeConnection(ConnectionString); }
         }
 
         /// <summary>The folder of the library dll (its original place, not a shadow copy).</summary>

@@ -93,16 +93,15 @@ namespace ElbeZo_Office_Plugin_Library.Common
         }
 
         /// <summary>
-        /// A reader over the given database; with useGlobalConnection it runs on
-        /// Settings.GlobalConnection, otherwise on its own connection, closed with the reader.
+        /// A reader over the given database on its own connection, closed with the reader (the
+        /// add-in passes useGlobalConnection false).
         /// </summary>
         public static IDataReader ExecuteReader(string connectionString, CommandType commandType, string commandText, bool useGlobalConnection)
         {
-            SqlCeConnection conn = useGlobalConnection ? Settings.GlobalConnection : new SqlCeConnection(connectionString);
-            if (!useGlobalConnection)
-                conn.Open();
+            var conn = new SqlCeConnection(connectionString);
+            conn.Open();
             var cmd = new SqlCeCommand(commandText, conn) { CommandType = commandType };
-            return cmd.ExecuteReader(useGlobalConnection ? CommandBehavior.Default : CommandBehavior.CloseConnection);
+            return cmd.ExecuteReader(CommandBehavior.CloseConnection);
         }
 
         public static bool HasTable(string tableName) => GetColumns(tableName) != null;

@@ -31,8 +31,7 @@ namespace ElbeZo_Office_Plugin_Library.Model
 
         public string KeyId
         {
-            get => KeyID;
-            set => KeyID = value;
+            get { return KeyID; }
         }
 
         /// <summary>The value as shown; setting a different one marks the field changed until it is saved.</summary>
@@ -73,8 +72,6 @@ namespace ElbeZo_Office_Plugin_Library.Model
 
     public class Tab : VPObject
     {
-        public int DisplayPosition { get; set; }
-        public string ParentTabID { get; set; }
     }
 
     public class TabOptions

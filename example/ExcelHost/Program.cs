@@ -80,11 +80,13 @@ namespace ExcelHost
         }
 
         /// <summary>
-        /// The example's data (not the host's part proper): the demo job's rows go into the
-        /// add-in's local database and its report template into the templates folder.
+        /// The example's data (not the host's part proper): the add-in's local database is built
+        /// anew with the demo job, and its report template goes into the templates folder.
         /// </summary>
         private static void LoadDemo(string folder)
         {
+            if (!ElbeZo_Office_Plugin_Library.Common.CreateDatabase.RebuildTheDatabase())
+                throw new InvalidOperationException("The local database could not be built again; the add-in's log says why.");
             foreach (string statement in File.ReadAllText(Path.Combine(folder, "demo.sql")).Split(new[] { ";\n" }, StringSplitOptions.RemoveEmptyEntries))
                 if (statement.Trim().Length > 0)
                     ElbeZo_Office_Plugin_Library.Common.SqlCeHelper._ExecNonQuery(statement);

@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.Office.Interop.Excel
 {
-    public enum XlFileFormat { xlOpenXMLWorkbookMacroEnabled = 52, xlOpenXMLWorkbook = 51 }
+    public enum XlFileFormat { xlOpenXMLWorkbookMacroEnabled = 52 }
     public enum XlInsertShiftDirection { xlShiftDown = -4121 }
     public enum XlReferenceStyle { xlA1 = 1 }
     public enum XlSaveAsAccessMode { xlNoChange = 1 }
@@ -100,7 +100,7 @@ namespace Microsoft.Office.Interop.Excel
         Range Rows { get; }
         Shapes Shapes { get; }
         XlSheetVisibility Visible { get; set; }
-        dynamic ChartObjects([Optional] object Index);
+        dynamic ChartObjects();
         void Move([Optional] object Before, [Optional] object After);
         void Select([Optional] object Replace);
     }
@@ -115,7 +115,7 @@ namespace Microsoft.Office.Interop.Excel
         Comment Comment { get; }
         int Count { get; }
         Range EntireRow { get; }
-        dynamic Formula { get; set; }
+        dynamic Formula { get; }
         dynamic HasFormula { get; }
         dynamic Left { get; }
         dynamic MergeCells { get; }
@@ -142,7 +142,7 @@ namespace Microsoft.Office.Interop.Excel
     public interface Name
     {
         string Name { get; set; }
-        string NameLocal { get; set; }
+        string NameLocal { get; }
         Range RefersToRange { get; }
         string Value { get; }
     }
@@ -172,7 +172,7 @@ namespace Microsoft.Office.Interop.Excel
     public interface Chart
     {
         string Name { get; }
-        dynamic SeriesCollection([Optional] object Index);
+        dynamic SeriesCollection();
     }
 
     public interface SeriesCollection

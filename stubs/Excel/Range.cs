@@ -77,11 +77,7 @@ namespace Microsoft.Office.Interop.Excel
         public Range EntireRow => Sub(R1, 1, R2, MaxColumns, Kind.Rows);
 
         /// <summary>"=..." for a formula, else the constant as text.</summary>
-        public dynamic Formula
-        {
-            get => Each(c => c.HasFormula ? "=" + c.FormulaA1 : Constant(c));
-            set => Assign(value);
-        }
+        public dynamic Formula => Each(c => c.HasFormula ? "=" + c.FormulaA1 : Constant(c));
 
         /// <summary>true or false when all cells agree, else DBNull.</summary>
         public dynamic HasFormula => Agree(Used().Count(c => c.HasFormula));

@@ -370,11 +370,7 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        public string NameLocal
-        {
-            get => Name;
-            set => Name = value;
-        }
+        public string NameLocal => Name;
 
         /// <summary>Throws when the name refers to no range, e.g. after its rows were deleted.</summary>
         public Range RefersToRange => Target == null || Target.Gone ? throw ApplicationClass.Fail() : Target.Clone();

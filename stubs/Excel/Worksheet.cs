@@ -50,8 +50,8 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        /// <summary>The chart objects, each with its Chart; with an index, the one at that 1-based position.</summary>
-        public dynamic ChartObjects([Optional] object Index) => RangeClass.IsMissing(Index) ? Charts.ToArray() : (object)Charts[Convert.ToInt32(Index) - 1];
+        /// <summary>The chart objects, each with its Chart.</summary>
+        public dynamic ChartObjects() => Charts.ToArray();
 
         public void Move([Optional] object Before, [Optional] object After)
         {
@@ -149,7 +149,7 @@ namespace Microsoft.Office.Interop.Excel
         public string Name { get; }
         public int Count => _series.Count;
 
-        public dynamic SeriesCollection([Optional] object Index) => RangeClass.IsMissing(Index) ? this : (object)Item(Index);
+        public dynamic SeriesCollection() => this;
 
         public Series Item(object Index) => _series[Convert.ToInt32(Index) - 1];
     }

@@ -11,11 +11,11 @@ using System.Runtime.InteropServices;
 namespace Microsoft.Office.Core
 {
     public enum MsoControlType { msoControlButton = 1 }
-    public enum MsoButtonStyle { msoButtonAutomatic = 0, msoButtonIcon = 1, msoButtonCaption = 2, msoButtonIconAndCaption = 3 }
+    public enum MsoButtonStyle { msoButtonCaption = 2 }
     public enum MsoCTPDockPosition { msoCTPDockPositionLeft = 0, msoCTPDockPositionRight = 2 }
-    public enum MsoTriState { msoTrue = -1, msoFalse = 0, msoCTrue = 1 }
+    public enum MsoTriState { msoFalse = 0, msoCTrue = 1 }
     public enum MsoAppLanguageID { msoLanguageIDUI = 2 }
-    public enum MsoDocProperties { msoPropertyTypeNumber = 1, msoPropertyTypeBoolean = 2, msoPropertyTypeDate = 3, msoPropertyTypeString = 4, msoPropertyTypeFloat = 5 }
+    public enum MsoDocProperties { msoPropertyTypeString = 4 }
 
     public delegate void _CommandBarButtonEvents_ClickEventHandler(CommandBarButton Ctrl, ref bool CancelDefault);
 
@@ -30,7 +30,7 @@ namespace Microsoft.Office.Core
         void Reset();
     }
 
-    public interface CommandBarControls : IEnumerable
+    public interface CommandBarControls
     {
         int Count { get; }
         CommandBarControl this[object Index] { get; }
@@ -90,13 +90,12 @@ namespace Microsoft.Office.Core
         public CommandBarControls Controls => this;
         public int Count => _controls.Count;
         public CommandBarControl this[object Index] => _controls[Convert.ToInt32(Index) - 1];
-        public IEnumerator GetEnumerator() => _controls.ToList().GetEnumerator();
 
         public void Reset()
         {
             _controls.Clear();
             foreach (var caption in Defaults)
-                _controls.Add(new CommandBarButtonClass(this) { Caption = caption, BuiltIn = true });
+                _controls.Add(new CommandBarButtonClass(this) { Caption = caption });
         }
 
         /// <summary>Adds a button before the 1-based position <paramref name="Before"/>, or last.</summary>
@@ -129,7 +128,6 @@ namespace Microsoft.Office.Core
         public string Caption { get; set; } = "";
         public bool BeginGroup { get; set; }
         public MsoButtonStyle Style { get; set; }
-        public bool BuiltIn { get; internal set; }
         public event _CommandBarButtonEvents_ClickEventHandler Click;
 
         public void Delete([Optional] object Temporary) => _bar.Remove(this);
@@ -154,41 +152,21 @@ namespace Microsoft.Office.Core
         }
 
         public object Parent { get; }
-        public int Count => _items.Count;
         public IEnumerator GetEnumerator() => _items.ToList().GetEnumerator();
 
-        /// <summary>By 1-based position or by name; an unknown name throws as Office does.</summary>
-        public DocumentProperty this[object Index] => Index is string name
-            ? _items.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("Value does not fall within the expected range.")
-            : _items[Convert.ToInt32(Index) - 1];
+        /// <summary>By name; an unknown name throws as Office does.</summary>
+        public DocumentProperty this[string Index] =>
+            _items.FirstOrDefault(p => string.Equals(p.Name, Index, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("Value does not fall within the expected range.");
 
         public DocumentProperty Add(string Name, bool LinkToContent, [Optional] object Type, [Optional] object Value, [Optional] object LinkSource)
         {
             if (_items.Any(p => string.Equals(p.Name, Name, StringComparison.OrdinalIgnoreCase)))
                 throw new ArgumentException("A property named " + Name + " already exists.");
             var property = new DocumentPropertyClass(this, Name);
-            property.Set(Type is MsoDocProperties t ? Typed(t, Value) : Value);
+            property.Set(Type is MsoDocProperties ? Convert.ToString(Value, CultureInfo.CurrentCulture) : Value);
             _items.Add(property);
             _changed();
             return property;
-        }
-
-        private static object Typed(MsoDocProperties type, object value)
-        {
-            switch (type)
-            {
-                case MsoDocProperties.msoPropertyTypeNumber: return Convert.ToInt32(value, CultureInfo.CurrentCulture);
-                case MsoDocProperties.msoPropertyTypeBoolean: return Convert.ToBoolean(value, CultureInfo.CurrentCulture);
-                case MsoDocProperties.msoPropertyTypeDate: return Convert.ToDateTime(value, CultureInfo.CurrentCulture);
-                case MsoDocProperties.msoPropertyTypeFloat: return Convert.ToDouble(value, CultureInfo.CurrentCulture);
-                default: return Convert.ToString(value, CultureInfo.CurrentCulture);
-            }
-        }
-
-        internal void Remove(DocumentPropertyClass property)
-        {
-            _items.Remove(property);
-            _changed();
         }
 
         internal void Changed() => _changed();
@@ -206,7 +184,6 @@ namespace Microsoft.Office.Core
         }
 
         public string Name { get; }
-        public object Parent => _owner.Parent;
 
         /// <summary>A text property gives a string, a number an int or double, a yes/no a bool,
         /// a date a DateTime. Setting keeps the value's own type.</summary>
@@ -221,18 +198,19 @@ namespace Microsoft.Office.Core
         }
 
         internal void Set(object value) => _value = value;
-
-        public void Delete() => _owner.Remove(this);
     }
 
-    /// <summary>The IRibbonUI Office hands a ribbon when it loads; it records what was asked of it.</summary>
+    /// <summary>The IRibbonUI Office hands a ribbon when it loads; it records the active tab.</summary>
     public class RibbonUIClass : IRibbonUI
     {
         public string ActiveTab { get; private set; }
-        public int Invalidations { get; private set; }
 
         public void ActivateTab(string ControlID) => ActiveTab = ControlID;
-        public void Invalidate() => Invalidations++;
+
+        /// <summary>The host reads the controls each time it shows the ribbon: nothing is kept to redraw.</summary>
+        public void Invalidate()
+        {
+        }
     }
 
     /// <summary>The Office UI language is the UI culture the host process started with.</summary>

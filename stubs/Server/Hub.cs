@@ -2,7 +2,7 @@
 // transport as the .NET client speaks it: negotiate, connect, start, poll, reconnect, send,
 // abort, ping. Groups are the job ids clients join; SendValues goes on as ValuesUpdated to the
 // other members of the job's group and is answered to the sender with ValuesSent;
-// UpdateRenderRanges documents are kept per job and go on as RenderRangesUpdated.
+// UpdateRenderRanges documents are saved per job in its folder and go on as RenderRangesUpdated.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -33,8 +33,6 @@ namespace ServerStandIn
         private readonly object _lock = new object();
         private readonly Dictionary<string, Connection> _connections = new Dictionary<string, Connection>();
         private readonly Dictionary<string, HashSet<string>> _groups = new Dictionary<string, HashSet<string>>();
-        private readonly Dictionary<string, JToken> _values = new Dictionary<string, JToken>();
-        private readonly Dictionary<string, byte[]> _ranges = new Dictionary<string, byte[]>();
         private readonly string _folder;
 
         public Hub(string folder)
@@ -154,15 +152,13 @@ namespace ServerStandIn
                     case "SendValues":
                         JToken data = args[0];
                         string job = Job(data);
-                        _values[job + "|" + data["TableName"] + "|" + data["KeyValue"] + "|" + data["FieldName"]] = data;
                         File.AppendAllText(Path.Combine(_folder, FileName(job) + ".values"), data.ToString(Formatting.None) + Environment.NewLine);
                         int delivered = Relay(caller, job, "ValuesUpdated", data);
                         Queue(caller, "ValuesSent", delivered > 0);
                         break;
                     case "UpdateRenderRanges":
                         string rendered = Job(args[0]);
-                        _ranges[rendered] = Convert.FromBase64String((string)args[0]["Document"]);
-                        File.WriteAllBytes(Path.Combine(_folder, FileName(rendered) + ".xlsx"), _ranges[rendered]);
+                        File.WriteAllBytes(Path.Combine(_folder, FileName(rendered) + ".xlsx"), Convert.FromBase64String((string)args[0]["Document"]));
                         Relay(caller, rendered, "RenderRangesUpdated", args[0]);
                         break;
                     default:

@@ -34,12 +34,6 @@ namespace ServerStandIn
             Task.Run(Accept);
         }
 
-        public void Stop()
-        {
-            _listener.Stop();
-            _listener.Close();
-        }
-
         private async Task Accept()
         {
             while (_listener.IsListening)

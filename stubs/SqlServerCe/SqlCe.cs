@@ -19,8 +19,6 @@ namespace System.Data.SqlServerCe
         internal readonly SqliteConnection Inner;
         private string _connectionString;
 
-        public SqlCeConnection() : this("") { }
-
         public SqlCeConnection(string connectionString)
         {
             Inner = new SqliteConnection();
@@ -57,8 +55,7 @@ namespace System.Data.SqlServerCe
         public override void ChangeDatabase(string databaseName) => Inner.ChangeDatabase(databaseName);
         public override void Close() => Inner.Close();
         public override void Open() => Inner.Open();
-        public new SqlCeCommand CreateCommand() => new SqlCeCommand("", this);
-        protected override DbCommand CreateDbCommand() => CreateCommand();
+        protected override DbCommand CreateDbCommand() => new SqlCeCommand("", this);
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => Inner.BeginTransaction(isolationLevel);
 
         protected override void Dispose(bool disposing)
@@ -74,9 +71,11 @@ namespace System.Data.SqlServerCe
         private SqlCeConnection _connection;
         private string _text = "";
 
-        public SqlCeCommand() { }
-        public SqlCeCommand(string commandText) { CommandText = commandText; }
-        public SqlCeCommand(string commandText, SqlCeConnection connection) : this(commandText) { Connection = connection; }
+        public SqlCeCommand(string commandText, SqlCeConnection connection)
+        {
+            CommandText = commandText;
+            Connection = connection;
+        }
 
         public override string CommandText
         {
@@ -105,7 +104,7 @@ namespace System.Data.SqlServerCe
         public override UpdateRowSource UpdatedRowSource { get; set; }
         public override void Cancel() => Inner.Cancel();
         public override void Prepare() => Inner.Prepare();
-        protected override DbParameter CreateDbParameter() => new SqlCeParameter();
+        protected override DbParameter CreateDbParameter() => new SqlCeParameter(new SqliteParameter());
         public override int ExecuteNonQuery() => OneStatement().ExecuteNonQuery();
         public override object ExecuteScalar() => OneStatement().ExecuteScalar();
         public new SqlCeDataReader ExecuteReader() => ExecuteReader(CommandBehavior.Default);
@@ -197,7 +196,6 @@ namespace System.Data.SqlServerCe
     public sealed class SqlCeParameter : DbParameter
     {
         private readonly SqliteParameter _inner;
-        public SqlCeParameter() : this(new SqliteParameter()) { }
         public SqlCeParameter(string parameterName, object value) : this(new SqliteParameter(parameterName, value ?? DBNull.Value)) { }
         internal SqlCeParameter(SqliteParameter inner) { _inner = inner; }
         internal SqliteParameter Inner => _inner;
@@ -216,8 +214,6 @@ namespace System.Data.SqlServerCe
     {
         private readonly SqliteParameterCollection _inner;
         internal SqlCeParameterCollection(SqliteParameterCollection inner) { _inner = inner; }
-        public int Count => _inner.Count;
-        public SqlCeParameter AddWithValue(string parameterName, object value) => Add(new SqlCeParameter(parameterName, value));
         public SqlCeParameter Add(SqlCeParameter parameter) { _inner.Add(parameter.Inner); return parameter; }
     }
 
@@ -268,23 +264,13 @@ namespace System.Data.SqlServerCe
 
     public sealed class SqlCeDataAdapter : DbDataAdapter
     {
-        public SqlCeDataAdapter() { }
         public SqlCeDataAdapter(SqlCeCommand selectCommand) { SelectCommand = selectCommand; }
-        public SqlCeDataAdapter(string selectCommandText, SqlCeConnection connection) : this(new SqlCeCommand(selectCommandText, connection)) { }
-        public SqlCeDataAdapter(string selectCommandText, string connectionString) : this(selectCommandText, new SqlCeConnection(connectionString)) { }
-
-        public new SqlCeCommand SelectCommand
-        {
-            get => (SqlCeCommand)base.SelectCommand;
-            set => base.SelectCommand = value;
-        }
     }
 
     public sealed class SqlCeEngine : IDisposable
     {
-        public SqlCeEngine() { }
         public SqlCeEngine(string connectionString) { LocalConnectionString = connectionString; }
-        public string LocalConnectionString { get; set; }
+        public string LocalConnectionString { get; }
 
         // As SQL CE does, creating over an existing file fails.
         public void CreateDatabase()

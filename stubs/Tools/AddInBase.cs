@@ -18,9 +18,9 @@ namespace Microsoft.VisualStudio.Tools.Applications.Runtime
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class StartupObjectAttribute : Attribute
     {
-        public StartupObjectAttribute(int index) => Index = index;
-
-        public int Index { get; }
+        public StartupObjectAttribute(int index)
+        {
+        }
     }
 }
 
@@ -120,17 +120,13 @@ namespace Microsoft.Office.Tools
     {
         private readonly CustomTaskPaneCollection _owner;
 
-        internal CustomTaskPane(CustomTaskPaneCollection owner, UserControl control, string title, object window)
+        internal CustomTaskPane(CustomTaskPaneCollection owner, UserControl control)
         {
             _owner = owner;
             Control = control;
-            Title = title;
-            Window = window;
         }
 
         public UserControl Control { get; }
-        public string Title { get; }
-        public object Window { get; }
         public MsoCTPDockPosition DockPosition { get; set; } = MsoCTPDockPosition.msoCTPDockPositionRight;
         public bool Visible { get; set; }
         public int Width { get; set; }
@@ -146,16 +142,18 @@ namespace Microsoft.Office.Tools
     public class CustomTaskPaneCollection : IEnumerable<CustomTaskPane>, ISupportInitialize, IDisposable
     {
         private readonly List<CustomTaskPane> _panes = new List<CustomTaskPane>();
-        private readonly Excel.ApplicationFactoryClass _factory;
 
-        internal CustomTaskPaneCollection(Excel.ApplicationFactoryClass factory) => _factory = factory;
+        internal CustomTaskPaneCollection()
+        {
+        }
 
-        /// <summary>A new, hidden pane in the active window.</summary>
-        public CustomTaskPane Add(UserControl control, string title) => Add(control, title, _factory.Application.ActiveWindow);
+        /// <summary>A new, hidden pane (in the active window).</summary>
+        public CustomTaskPane Add(UserControl control, string title) => Add(control, title, null);
 
+        /// <summary>A new, hidden pane; the host shows no panes, so their title and window are not kept.</summary>
         public CustomTaskPane Add(UserControl control, string title, object window)
         {
-            var pane = new CustomTaskPane(this, control, title, window);
+            var pane = new CustomTaskPane(this, control);
             _panes.Add(pane);
             return pane;
         }
@@ -222,7 +220,7 @@ namespace Microsoft.Office.Tools.Excel
         public RibbonFactory GetRibbonFactory() => _ribbonFactory;
 
         public CustomTaskPaneCollection CreateCustomTaskPaneCollection(IServiceProvider serviceProvider, object hostItemProvider, string primaryCookie, string identifier, object containerComponent) =>
-            new CustomTaskPaneCollection(this);
+            new CustomTaskPaneCollection();
 
         public SmartTagCollection CreateSmartTagCollection(IServiceProvider serviceProvider, object hostItemProvider, string primaryCookie, string identifier, object containerComponent) =>
             new SmartTagCollection();

@@ -19,16 +19,16 @@ namespace Microsoft.Office.Tools.Ribbon
 
     public class RibbonUIEventArgs : EventArgs
     {
-        internal RibbonUIEventArgs(IRibbonUI ribbonUI) => RibbonUI = ribbonUI;
-
-        public IRibbonUI RibbonUI { get; }
+        internal RibbonUIEventArgs()
+        {
+        }
     }
 
     public class RibbonControlEventArgs : EventArgs
     {
-        internal RibbonControlEventArgs(RibbonControl control) => Control = control;
-
-        public RibbonControl Control { get; }
+        internal RibbonControlEventArgs()
+        {
+        }
     }
 
     public class RibbonFactory
@@ -71,12 +71,6 @@ namespace Microsoft.Office.Tools.Ribbon
             item.Parent = _owner;
             base.InsertItem(index, item);
         }
-
-        protected override void SetItem(int index, T item)
-        {
-            item.Parent = _owner;
-            base.SetItem(index, item);
-        }
     }
 
     public abstract class RibbonBase : RibbonComponent, IRibbonExtension
@@ -96,7 +90,7 @@ namespace Microsoft.Office.Tools.Ribbon
         internal void RaiseLoad()
         {
             OwnRibbonUI = new RibbonUIClass();
-            Load?.Invoke(this, new RibbonUIEventArgs(OwnRibbonUI));
+            Load?.Invoke(this, new RibbonUIEventArgs());
         }
     }
 
@@ -144,7 +138,7 @@ namespace Microsoft.Office.Tools.Ribbon
         public event RibbonControlEventHandler Click;
 
         /// <summary>The user clicks the button.</summary>
-        public void PerformClick() => Click?.Invoke(this, new RibbonControlEventArgs(this));
+        public void PerformClick() => Click?.Invoke(this, new RibbonControlEventArgs());
     }
 
     /// <summary>As in VSTO, not a RibbonButton: both derive from RibbonControl.</summary>
@@ -161,7 +155,7 @@ namespace Microsoft.Office.Tools.Ribbon
         public void PerformClick()
         {
             Checked = !Checked;
-            Click?.Invoke(this, new RibbonControlEventArgs(this));
+            Click?.Invoke(this, new RibbonControlEventArgs());
         }
     }
 
@@ -201,7 +195,7 @@ namespace Microsoft.Office.Tools.Ribbon
         public void Choose(RibbonDropDownItem item)
         {
             SelectedItem = item;
-            SelectionChanged?.Invoke(this, new RibbonControlEventArgs(this));
+            SelectionChanged?.Invoke(this, new RibbonControlEventArgs());
         }
     }
 

@@ -35,8 +35,6 @@ namespace TalvaVex.Tests.AddIn
                 SynchronizationContext.SetSynchronizationContext(null);
                 if (addIn == null)
                 {
-                    Assert.True(CreateDatabase.RebuildTheDatabase());
-                    LoadDemo();
                     addIn = new ThisAddIn(new ApplicationFactoryClass(App), null);
                     addIn.RunLoader();
                 }
@@ -44,8 +42,10 @@ namespace TalvaVex.Tests.AddIn
             }
         }
 
+        /// <summary>A new local database with the demo job, as ExcelHost --demo builds it.</summary>
         public static void LoadDemo()
         {
+            Assert.True(CreateDatabase.RebuildTheDatabase());
             foreach (string statement in File.ReadAllText(Path.Combine(Example, "demo.sql")).Split(new[] { ";\n" }, StringSplitOptions.RemoveEmptyEntries))
                 SqlCeHelper._ExecNonQuery(statement);
             Directory.CreateDirectory(Settings.RootDirectory + "Templates");
@@ -101,9 +101,9 @@ namespace TalvaVex.Tests.AddIn
         public AddInTests(ServerFixture server)
         {
             this.server = server;
-            // The first test to run builds the database and loads the add-in.
-            Assert.NotNull(Excel.AddIn);
+            // The add-in reads its ribbon's lists when it starts, so the database comes first.
             Excel.LoadDemo();
+            Assert.NotNull(Excel.AddIn);
         }
 
         private string Uploaded(string table) => File.ReadAllText(Path.Combine(server.Data, "tables", table + ".xml"));

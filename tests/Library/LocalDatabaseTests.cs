@@ -21,6 +21,7 @@ namespace TalvaVex.Tests.Library
             Assert.True(CreateDatabase.RebuildTheDatabase());
             foreach (string sql in new[]
             {
+                "CREATE TABLE so_Rent (RentID int NOT NULL PRIMARY KEY, JobID int, LeaseID int, Title nvarchar(255), RentAmount float, _Record_Action nvarchar(1))",
                 "INSERT INTO Valuers (ValuerID, ValuerName) VALUES (1, 'Ann Valuer')",
                 "INSERT INTO ReportTemplates (ReportTemplateID, TemplateName, FileName) VALUES (7, 'Residential', 'Residential.xlsx')",
                 "INSERT INTO Valuations (JobID, ValuerID, JobName, DataEntryTemplateID, ReportTemplateID, CardNumberFormatMode, PropertyAddress, ValuationDate, EMarketValue) VALUES (42, 1, 'Job 42', 3, 7, 'en-AU', '1 Main St', '2021-03-05', 1250000)",

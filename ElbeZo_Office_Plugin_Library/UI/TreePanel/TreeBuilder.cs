@@ -38,7 +38,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
             string jobName = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT JobName FROM Valuations WHERE JobID = @job", SqlCeHelper.P("@job", jobId)));
             TreeNode<VPObject> root = ConvertToTreeNodes(new Tab { ID = "0", JobID = jobId, DisplayName = jobName });
             AddTabs(root, dataEntryTemplateId, "", jobId);
-            return new TreePanelViewModel(jobId, root);
+            return new TreePanelViewModel(root);
         }
 
         /// <summary>SQL selecting the Fields rows (and TabID) of a sub-object's tabs, without MasterUserOnly fields for others and NoAdminView ones for admins.</summary>
@@ -63,7 +63,6 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
             values["KeyID"] = keyId;
             values["SubKeyID"] = subKeyId;
             values["Value"] = FieldFactory.DisplayValue(stored, values["BaseDataType"], values["DataType"]);
-            values["VPObjectType"] = "Field";
             return (FieldBase)FieldFactory.GetVPObject(values, jobId);
         }
 
@@ -97,8 +96,6 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
                 {
                     ID = tabId,
                     DisplayName = row["DisplayName"].ToString(),
-                    DisplayPosition = Utils.ConvertToInt(row["DisplayPosition"]),
-                    ParentTabID = parentTab,
                 }, jobId));
                 parent.Children.Add(node);
                 if (Utils.ConvertToInt(row["SubObjectID"]) > 0)
@@ -129,8 +126,6 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
                 {
                     ID = FieldFactory.GetFreeID(jobId),
                     DisplayName = title.Length > 0 ? title : tabNode.Value.DisplayName + " " + key,
-                    DisplayPosition = tabNode.Children.Count,
-                    ParentTabID = tabId,
                 }, jobId);
                 recordTab.KeyID = key;
                 TreeNode<VPObject> node = ConvertToTreeNodes(recordTab);

@@ -7,13 +7,6 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
     {
         private string curControlId = "";
 
-        public TreePanelModel(string jobId)
-        {
-            JobId = jobId;
-        }
-
-        public string JobId { get; }
-
         public string CurControlId
         {
             get => curControlId;
@@ -24,7 +17,8 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
     /// <summary>The tree panel model of an Excel workbook, whose controls are the AF names of its cells.</summary>
     public class TreePanelModelExcel : TreePanelModel
     {
-        public TreePanelModelExcel(string jobId) : base(jobId)
+        /// <summary>The job is not kept.</summary>
+        public TreePanelModelExcel(string jobId)
         {
         }
     }

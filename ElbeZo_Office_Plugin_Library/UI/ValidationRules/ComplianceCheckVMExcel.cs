@@ -26,14 +26,12 @@ namespace ElbeZo_Office_Plugin_Library.UI.ValidationRules
     /// </summary>
     public class ComplianceCheckVMExcel
     {
-        private readonly int jobId;
         private readonly bool listPassed;
         private readonly TreePanelViewModel tree;
 
-        /// <summary>tree null: the job's tree is built from the local database.</summary>
+        /// <summary>tree null: the job's tree is built from the local database; the job is the one ListErrors is given.</summary>
         public ComplianceCheckVMExcel(int jobId, bool listPassed, TreePanelViewModel tree)
         {
-            this.jobId = jobId;
             this.listPassed = listPassed;
             this.tree = tree;
         }

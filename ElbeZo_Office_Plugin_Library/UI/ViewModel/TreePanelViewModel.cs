@@ -22,13 +22,11 @@ namespace ElbeZo_Office_Plugin_Library.UI.ViewModel
         private TreePanelModel treePanelModel;
         private bool showQACount, qaServiceDisabled;
 
-        public TreePanelViewModel(string jobId, TreeNode<VPObject> root)
+        public TreePanelViewModel(TreeNode<VPObject> root)
         {
-            JobId = jobId;
             RootNode = new TreeNodeViewModel(root, null, this);
         }
 
-        public string JobId { get; }
         public TreeNodeViewModel RootNode { get; }
 
         /// <summary>Set by PanelsShared.</summary>

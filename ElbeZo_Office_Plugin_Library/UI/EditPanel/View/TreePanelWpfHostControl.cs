@@ -21,8 +21,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.View
         /// <summary>The view model of the hosted panel.</summary>
         public object ViewDataContext
         {
-            get => ((FrameworkElement)WpfElementHost.HostContainer.Children[0]).DataContext;
-            set => ((FrameworkElement)WpfElementHost.HostContainer.Children[0]).DataContext = value;
+            set { ((FrameworkElement)WpfElementHost.HostContainer.Children[0]).DataContext = value; }
         }
 
         public static TreePanelWpfHostControl ForTreePanel(object viewModel) => Host(new TreePanelView { DataContext = viewModel });

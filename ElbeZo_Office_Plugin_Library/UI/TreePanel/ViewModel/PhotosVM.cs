@@ -13,15 +13,12 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel.ViewModel
     {
         private List<VPObject> items;
 
+        /// <summary>The job and the owning edit panel are not kept.</summary>
         public PhotosVM(string jobId, List<VPObject> items, EditPanelVM owner)
         {
-            JobId = jobId;
             this.items = items;
-            Owner = owner;
         }
 
-        public string JobId { get; }
-        public EditPanelVM Owner { get; }
         public EditorModel EditorModel { get; set; }
 
         public List<VPObject> Items
