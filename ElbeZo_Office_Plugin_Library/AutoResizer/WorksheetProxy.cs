@@ -14,7 +14,8 @@ namespace AutoResizer
 
         private const int Rows = 524288, Columns = 8192;
 
-        private readonly Dictionary<Worksheet, KeyValuePair<Range, string>> markers = new Dictionary<Worksheet, KeyValuePair<Range, string>>();
+        private readonly Dictionary<Worksheet, KeyValuePair<Range, string>> markers =
+            new Dictionary<Worksheet, KeyValuePair<Range, string>>();
 
         /// <summary>STRUCTURE_CHANGED when that happened since the last call, else (also at the first call) UNCHANGED.</summary>
         public int Update(Worksheet sheet)
@@ -27,11 +28,16 @@ namespace AutoResizer
             }
             string shape = Shape(marker.Key);
             if (shape == marker.Value)
+            {
                 return UNCHANGED;
+            }
             markers[sheet] = new KeyValuePair<Range, string>(marker.Key, shape);
             return STRUCTURE_CHANGED;
         }
 
-        private static string Shape(Range range) => range.Row + "," + range.Column + "," + range.Rows.Count + "," + range.Columns.Count;
+        private static string Shape(Range range)
+        {
+            return range.Row + "," + range.Column + "," + range.Rows.Count + "," + range.Columns.Count;
+        }
     }
 }

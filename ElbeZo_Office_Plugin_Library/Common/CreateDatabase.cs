@@ -9,7 +9,10 @@ namespace ElbeZo_Office_Plugin_Library.Common
     /// <summary>Creates the local database from the schema script ElbeZo.sql shipped beside the library.</summary>
     public static class CreateDatabase
     {
-        public static bool DBFileExists() => File.Exists(Settings.DatabasePath);
+        public static bool DBFileExists()
+        {
+            return File.Exists(Settings.DatabasePath);
+        }
 
         public static void BuildTheDatabase()
         {
@@ -23,7 +26,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
                 foreach (string statement in Regex.Split(script, @";\s*$", RegexOptions.Multiline))
                 {
                     if (Regex.Replace(statement, @"--.*$", "", RegexOptions.Multiline).Trim().Length == 0)
+                    {
                         continue;
+                    }
                     using (var cmd = new SqlCeCommand(statement, conn))
                         cmd.ExecuteNonQuery();
                 }

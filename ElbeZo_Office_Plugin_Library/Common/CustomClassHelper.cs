@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Text.RegularExpressions;
 using ElbeZo_Office_Plugin_Library.Office;
@@ -17,27 +18,45 @@ namespace ElbeZo_Office_Plugin_Library.Common
         /// identifies it (secondaryID is not needed). The record is marked updated
         /// (_Record_Action U) where the table has the mark.
         /// </summary>
-        public static string CreateSaveSql(string fieldID, string subObjID, string fieldName, string cellValue, string title, bool isOADate, string jobId, string secondaryID)
+        public static string CreateSaveSql(string fieldID, string subObjID, string fieldName, string cellValue, string title, bool isOADate,
+            string jobId, string secondaryID)
         {
-            DataRow field = FindField(fieldID, title, fieldName) ?? throw new ArgumentException("No field " + title + "." + fieldName + " in Fields");
+            DataRow field = FindField(fieldID, title, fieldName);
+            if (field == null)
+            {
+                throw new ArgumentException("No field " + title + "." + fieldName + " in Fields");
+            }
             string storage = FieldFactory.StorageTable(field);
             string table = SqlCeHelper.Quote(storage);
             string keyColumn = DataSetHelper.GetKeyFieldName(storage);
-            string where = " WHERE " + SqlCeHelper.Quote(keyColumn) + " = " + TypeConversion.SqlConvertString(keyColumn == "JobID" ? jobId : subObjID);
-            string value = TypeConversion.ToDbValue(cellValue, field["BaseDataType"].ToString(), field["DataType"].ToString(), isOADate, Essential.GetCardNumberFormatMode(jobId));
-            string action = (SqlCeHelper.GetColumns(storage) ?? throw new ArgumentException("No table " + storage)).Contains("_Record_Action") ? ", [_Record_Action] = 'U'" : "";
-            string sql = "UPDATE " + table + " SET " + SqlCeHelper.Quote(field["FieldName"].ToString()) + " = " + TypeConversion.SqlConvertString(value) + action + where + ";\n"
+            string where = " WHERE " + SqlCeHelper.Quote(keyColumn) + " = "
+                + TypeConversion.SqlConvertString(keyColumn == "JobID" ? jobId : subObjID);
+            string value = TypeConversion.ToDbValue(cellValue, field["BaseDataType"].ToString(), field["DataType"].ToString(), isOADate,
+                Essential.GetCardNumberFormatMode(jobId));
+            List<string> columns = SqlCeHelper.GetColumns(storage);
+            if (columns == null)
+            {
+                throw new ArgumentException("No table " + storage);
+            }
+            string action = columns.Contains("_Record_Action") ? ", [_Record_Action] = 'U'" : "";
+            string sql = "UPDATE " + table + " SET " + SqlCeHelper.Quote(field["FieldName"].ToString()) + " = "
+                + TypeConversion.SqlConvertString(value) + action + where + ";\n"
                 + "SELECT * FROM " + table + where;
             if (keyColumn == "JobID")
-                sql = "INSERT INTO " + table + " (JobID) SELECT " + TypeConversion.SqlConvertString(jobId) + " WHERE NOT EXISTS (SELECT 1 FROM " + table + where + ");\n" + sql;
+            {
+                sql = "INSERT INTO " + table + " (JobID) SELECT " + TypeConversion.SqlConvertString(jobId)
+                    + " WHERE NOT EXISTS (SELECT 1 FROM " + table + where + ");\n" + sql;
+            }
             return sql;
         }
 
         private static DataRow FindField(string fieldID, string table, string fieldName)
         {
             DataTable fields = SqlCeHelper.ExecDataSet(
-                "SELECT * FROM Fields WHERE FieldID = @id OR ([Table] IN (@table, @real) AND FieldName = @name) ORDER BY CASE WHEN FieldID = @id THEN 0 ELSE 1 END",
-                SqlCeHelper.P("@id", fieldID), SqlCeHelper.P("@table", table), SqlCeHelper.P("@real", DataSetHelper.GetRealTableName(table ?? "")), SqlCeHelper.P("@name", fieldName)).Tables[0];
+                "SELECT * FROM Fields WHERE FieldID = @id OR ([Table] IN (@table, @real) AND FieldName = @name)"
+                    + " ORDER BY CASE WHEN FieldID = @id THEN 0 ELSE 1 END",
+                SqlCeHelper.P("@id", fieldID), SqlCeHelper.P("@table", table),
+                SqlCeHelper.P("@real", DataSetHelper.GetRealTableName(table ?? "")), SqlCeHelper.P("@name", fieldName)).Tables[0];
             return fields.Rows.Count > 0 ? fields.Rows[0] : null;
         }
     }
@@ -47,6 +66,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
     {
         private static readonly Regex Pattern = new Regex(@"^AF\.\d+\.\d+\.[^.]+\.[^.]+\.[^.]+\.[^.]+$");
 
-        public static bool Test(string name) => name != null && Pattern.IsMatch(name);
+        public static bool Test(string name)
+        {
+            return name != null && Pattern.IsMatch(name);
+        }
     }
 }

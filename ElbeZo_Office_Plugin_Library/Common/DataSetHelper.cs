@@ -8,7 +8,10 @@ namespace ElbeZo_Office_Plugin_Library.Common
         private static readonly object sessionLock = new object();
         private static int sessionLogId;
 
-        /// <summary>The database table behind a table name the workbook uses (lease and sales evidence names map to their capture tables).</summary>
+        /// <summary>
+        /// The database table behind a table name the workbook uses (lease and sales evidence names
+        /// map to their capture tables).
+        /// </summary>
         public static string GetRealTableName(string tableName)
         {
             switch (tableName)
@@ -31,22 +34,30 @@ namespace ElbeZo_Office_Plugin_Library.Common
         public static string GetKeyFieldName(string tableName)
         {
             if (tableName.StartsWith("Valuations", StringComparison.OrdinalIgnoreCase))
+            {
                 return "JobID";
+            }
             if (tableName.StartsWith("so_") || tableName.StartsWith("Tbl"))
+            {
                 return tableName.Substring(3) + "ID";
+            }
             return tableName + "ID";
         }
 
         /// <summary>The field naming a sub-object record (SubObjects.TitleFieldName, by default Title).</summary>
         public static string GetSubObjectTitleField(string tableName)
         {
-            string field = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT TitleFieldName FROM SubObjects WHERE ChildTableName = @t", SqlCeHelper.P("@t", tableName)));
+            string field = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT TitleFieldName FROM SubObjects WHERE ChildTableName = @t",
+                SqlCeHelper.P("@t", tableName)));
             return field.Length > 0 ? field : "Title";
         }
 
         /// <summary>The ValuerID of the job, or "" when the job is not in the local database.</summary>
-        public static string GetValuerID(int jobId) =>
-            Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT ValuerID FROM Valuations WHERE JobID = @job", SqlCeHelper.P("@job", jobId)));
+        public static string GetValuerID(int jobId)
+        {
+            return Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT ValuerID FROM Valuations WHERE JobID = @job",
+                SqlCeHelper.P("@job", jobId)));
+        }
 
         /// <summary>
         /// The UserLog row of this session (user, machine, application, time), written on first
@@ -59,12 +70,16 @@ namespace ElbeZo_Office_Plugin_Library.Common
                 const string select = "SELECT * FROM UserLog WHERE UserLogID = @id";
                 DataSet ds = SqlCeHelper.ExecDataSet(select, SqlCeHelper.P("@id", sessionLogId));
                 if (ds.Tables[0].Rows.Count > 0)
+                {
                     return ds;
+                }
                 sessionLogId = Utils.ConvertToInt(SqlCeHelper.ExecScalar("SELECT MAX(UserLogID) FROM UserLog")) + 1;
                 string user = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT TOP 1 UserName FROM Credentials"));
-                SqlCeHelper.ExecNonQuery("INSERT INTO UserLog (UserLogID, UserName, MachineName, AppName, LogDate) VALUES (@id, @user, @machine, @app, @date)",
+                SqlCeHelper.ExecNonQuery(
+                    "INSERT INTO UserLog (UserLogID, UserName, MachineName, AppName, LogDate) VALUES (@id, @user, @machine, @app, @date)",
                     SqlCeHelper.P("@id", sessionLogId), SqlCeHelper.P("@user", user), SqlCeHelper.P("@machine", Environment.MachineName),
-                    SqlCeHelper.P("@app", Settings.AppFullName ?? Settings.CurrentApp), SqlCeHelper.P("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+                    SqlCeHelper.P("@app", Settings.AppFullName ?? Settings.CurrentApp),
+                    SqlCeHelper.P("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
                 return SqlCeHelper.ExecDataSet(select, SqlCeHelper.P("@id", sessionLogId));
             }
         }

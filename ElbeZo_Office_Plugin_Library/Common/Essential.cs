@@ -13,10 +13,16 @@ namespace ElbeZo_Office_Plugin_Library.Common
     /// </summary>
     public static class Essential
     {
-        public static string GetCardNumberFormatMode(string jobId) =>
-            Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT CardNumberFormatMode FROM Valuations WHERE JobID = @job", SqlCeHelper.P("@job", jobId)));
+        public static string GetCardNumberFormatMode(string jobId)
+        {
+            return Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT CardNumberFormatMode FROM Valuations WHERE JobID = @job",
+                SqlCeHelper.P("@job", jobId)));
+        }
 
-        public static string GetCurrencySymbol(string cardNumberFormatMode) => CultureOf(cardNumberFormatMode).NumberFormat.CurrencySymbol;
+        public static string GetCurrencySymbol(string cardNumberFormatMode)
+        {
+            return CultureOf(cardNumberFormatMode).NumberFormat.CurrencySymbol;
+        }
 
         /// <summary>
         /// The .NET format of a number field: grouped, with the field's decimals (shown always
@@ -26,34 +32,46 @@ namespace ElbeZo_Office_Plugin_Library.Common
         public static string GetNumberFormatString(int decimalPlaces, bool alwaysShowDecimals, string dataType, string baseDataType)
         {
             if (!TypeConversion.IsNumber(baseDataType, dataType))
+            {
                 return "";
+            }
             string decimals = decimalPlaces > 0 ? "." + new string(alwaysShowDecimals ? '0' : '#', decimalPlaces) : "";
             return dataType == "Percentage" ? "0" + decimals + "%" : "#,##0" + decimals;
         }
 
         /// <summary>A stored number written with the format in the job's mode; text that is no number stays.</summary>
-        public static string ExtractNumericDatarowFieldValue(string value, string format, string cardNumberFormatMode) =>
-            TryParseNumber(value, cardNumberFormatMode, out double number) ? number.ToString(format, CultureOf(cardNumberFormatMode)) : value;
+        public static string ExtractNumericDatarowFieldValue(string value, string format, string cardNumberFormatMode)
+        {
+            return TryParseNumber(value, cardNumberFormatMode, out double number)
+                ? number.ToString(format, CultureOf(cardNumberFormatMode)) : value;
+        }
 
         /// <summary>The field labels (fieldlabels) of the culture's language, by label key.</summary>
         public static Dictionary<string, string> GetLanguageInfos(CultureInfo culture)
         {
             string language = (culture ?? CultureInfo.CurrentUICulture).TwoLetterISOLanguageName;
             var labels = new Dictionary<string, string>();
-            foreach (DataRow row in SqlCeHelper.ExecDataSet("SELECT LabelKey, LabelText FROM fieldlabels WHERE Language = @lang", SqlCeHelper.P("@lang", language)).Tables[0].Rows)
+            foreach (DataRow row in SqlCeHelper.ExecDataSet("SELECT LabelKey, LabelText FROM fieldlabels WHERE Language = @lang",
+                SqlCeHelper.P("@lang", language)).Tables[0].Rows)
+            {
                 labels[row["LabelKey"].ToString()] = row["LabelText"].ToString();
+            }
             return labels;
         }
 
         /// <summary>Whether the report template's file is a macro workbook (.xlsm).</summary>
-        public static bool IsMacroExcel(string reportTemplateId) =>
-            Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT FileName FROM ReportTemplates WHERE ReportTemplateID = @id", SqlCeHelper.P("@id", reportTemplateId)))
-                .EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase);
+        public static bool IsMacroExcel(string reportTemplateId)
+        {
+            return Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT FileName FROM ReportTemplates WHERE ReportTemplateID = @id",
+                SqlCeHelper.P("@id", reportTemplateId))).EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase);
+        }
 
         internal static CultureInfo CultureOf(string cardNumberFormatMode)
         {
             if (string.IsNullOrWhiteSpace(cardNumberFormatMode))
+            {
                 return CultureInfo.CurrentCulture;
+            }
             try
             {
                 return CultureInfo.GetCultureInfo(cardNumberFormatMode.Trim());
@@ -73,7 +91,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
         {
             number = 0;
             if (string.IsNullOrWhiteSpace(text))
+            {
                 return false;
+            }
             CultureInfo culture = CultureOf(cardNumberFormatMode);
             string t = Regex.Replace(text.Replace(culture.NumberFormat.CurrencySymbol, ""), @"[\s$€£]", "");
             return double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out number)

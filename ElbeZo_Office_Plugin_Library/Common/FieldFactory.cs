@@ -55,33 +55,38 @@ namespace ElbeZo_Office_Plugin_Library.Common
         {
             JobCache job = LoadedJob(jobId);
             lock (job)
-                return job.Fields.Values.FirstOrDefault(f => string.Equals(f.FieldName, fieldName, StringComparison.OrdinalIgnoreCase) && f.KeyId == keyValue);
+                return job.Fields.Values.FirstOrDefault(f => string.Equals(f.FieldName, fieldName, StringComparison.OrdinalIgnoreCase)
+                    && f.KeyId == keyValue);
         }
 
         /// <summary>
         /// Builds a field from the columns of its row plus ID, KeyID, SubKeyID and Value, and
         /// keeps it as the job's object with that ID.
         /// </summary>
+        private static string Column(Dictionary<string, string> columns, string key)
+        {
+            return columns.TryGetValue(key, out string v) ? v ?? "" : "";
+        }
+
         public static VPObject GetVPObject(Dictionary<string, string> columns, string jobId)
         {
-            string Get(string key) => columns.TryGetValue(key, out string v) ? v ?? "" : "";
             var obj = new FieldBase
             {
-                FieldId = Get("FieldID"),
-                FieldName = Get("FieldName"),
-                Table = Get("Table"),
-                DataType = Get("DataType"),
-                BaseDataType = Get("BaseDataType"),
-                DecimalPlaces = Utils.ConvertToInt(Get("DecimalPlaces")),
-                AlwaysShowDecimals = Utils.ConvertToBoolean(Get("AlwaysShowDecimals")),
-                IsExcludeConflict = Utils.ConvertToBoolean(Get("IsExcludeConflict")),
-                DisplayName = Get("FriendlyFieldName"),
-                Value = Get("Value"),
+                FieldId = Column(columns, "FieldID"),
+                FieldName = Column(columns, "FieldName"),
+                Table = Column(columns, "Table"),
+                DataType = Column(columns, "DataType"),
+                BaseDataType = Column(columns, "BaseDataType"),
+                DecimalPlaces = Utils.ConvertToInt(Column(columns, "DecimalPlaces")),
+                AlwaysShowDecimals = Utils.ConvertToBoolean(Column(columns, "AlwaysShowDecimals")),
+                IsExcludeConflict = Utils.ConvertToBoolean(Column(columns, "IsExcludeConflict")),
+                DisplayName = Column(columns, "FriendlyFieldName"),
+                Value = Column(columns, "Value"),
             };
             obj.IsValueChanged = false;
-            obj.ID = Get("ID");
-            obj.KeyID = Get("KeyID");
-            obj.SubKeyID = Get("SubKeyID");
+            obj.ID = Column(columns, "ID");
+            obj.KeyID = Column(columns, "KeyID");
+            obj.SubKeyID = Column(columns, "SubKeyID");
             obj.JobID = jobId;
             Keep(jobId, obj);
             return obj;
@@ -101,26 +106,39 @@ namespace ElbeZo_Office_Plugin_Library.Common
             JobCache job = Job(jobId);
             lock (job)
                 foreach (Tab tab in job.Tabs)
+                {
                     max = Math.Max(max, Utils.ConvertToInt(tab.ID));
+                }
             return (max + 1).ToString();
         }
 
         public static IEnumerable<Photo> GetPhotos(string jobId)
         {
             if (Job(jobId).Photos == null)
+            {
                 PhotoAndDocumentLoader.LoadPhotos(jobId);
+            }
             return Job(jobId).Photos;
         }
 
         public static IEnumerable<VPDocument> GetDocuments(string jobId)
         {
             if (Job(jobId).Documents == null)
+            {
                 PhotoAndDocumentLoader.LoadDocuments(jobId);
+            }
             return Job(jobId).Documents;
         }
 
-        internal static void SetPhotos(string jobId, List<Photo> photos) => Job(jobId).Photos = photos;
-        internal static void SetDocuments(string jobId, List<VPDocument> documents) => Job(jobId).Documents = documents;
+        internal static void SetPhotos(string jobId, List<Photo> photos)
+        {
+            Job(jobId).Photos = photos;
+        }
+
+        internal static void SetDocuments(string jobId, List<VPDocument> documents)
+        {
+            Job(jobId).Documents = documents;
+        }
 
         /// <summary>A cached field of a job, without loading the job.</summary>
         internal static FieldBase FindCached(string fieldName, string keyValue, string jobId)
@@ -128,9 +146,12 @@ namespace ElbeZo_Office_Plugin_Library.Common
             JobCache job;
             lock (jobs)
                 if (!jobs.TryGetValue(jobId, out job))
+                {
                     return null;
+                }
             lock (job)
-                return job.Fields.Values.FirstOrDefault(f => string.Equals(f.FieldName, fieldName, StringComparison.OrdinalIgnoreCase) && f.KeyId == keyValue);
+                return job.Fields.Values.FirstOrDefault(f => string.Equals(f.FieldName, fieldName, StringComparison.OrdinalIgnoreCase)
+                    && f.KeyId == keyValue);
         }
 
         /// <summary>The table holding a field's value: its extension table, else its table.</summary>
@@ -140,7 +161,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
             {
                 string table = Utils.ConvertToString(fieldRow[column]);
                 if (table.Length > 0)
+                {
                     return table;
+                }
             }
             return DataSetHelper.GetRealTableName(Utils.ConvertToString(fieldRow["Table"]));
         }
@@ -150,7 +173,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
             lock (jobs)
             {
                 if (!jobs.TryGetValue(jobId, out JobCache job))
+                {
                     jobs[jobId] = job = new JobCache();
+                }
                 return job;
             }
         }
@@ -161,7 +186,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
             lock (job)
             {
                 if (obj is FieldBase field)
+                {
                     job.Fields[field.ID] = field;
+                }
                 else if (obj is Tab tab)
                 {
                     job.Tabs.RemoveAll(t => t.ID == tab.ID);
@@ -180,7 +207,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
             lock (job)
             {
                 if (job.FieldsLoaded)
+                {
                     return job;
+                }
                 var records = new Dictionary<string, DataTable>(StringComparer.OrdinalIgnoreCase);
                 foreach (DataRow definition in SqlCeHelper.ExecDataSet("SELECT * FROM Fields").Tables[0].Rows)
                 {
@@ -191,18 +220,24 @@ namespace ElbeZo_Office_Plugin_Library.Common
                     {
                         List<string> columns = SqlCeHelper.GetColumns(table);
                         rows = columns != null && columns.Contains("JobID") && columns.Contains(keyColumn)
-                            ? SqlCeHelper.ExecDataSet("SELECT * FROM " + SqlCeHelper.Quote(table) + " WHERE JobID = @job", SqlCeHelper.P("@job", jobId)).Tables[0]
+                            ? SqlCeHelper.ExecDataSet("SELECT * FROM " + SqlCeHelper.Quote(table) + " WHERE JobID = @job",
+                                SqlCeHelper.P("@job", jobId)).Tables[0]
                             : null;
                         records[table] = rows;
                     }
                     if (rows == null || !rows.Columns.Contains(fieldName))
+                    {
                         continue;
+                    }
                     foreach (DataRow record in rows.Rows)
                     {
                         string key = record[keyColumn].ToString();
                         if (job.Fields.ContainsKey(definition["FieldID"] + key))
+                        {
                             continue;
-                        Dictionary<string, string> columnValues = definition.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => Utils.ConvertToString(definition[c]));
+                        }
+                        Dictionary<string, string> columnValues = definition.Table.Columns.Cast<DataColumn>()
+                            .ToDictionary(c => c.ColumnName, c => Utils.ConvertToString(definition[c]));
                         columnValues["ID"] = definition["FieldID"] + key;
                         columnValues["KeyID"] = key;
                         columnValues["Value"] = DisplayValue(record[fieldName], columnValues["BaseDataType"], columnValues["DataType"]);
@@ -218,11 +253,18 @@ namespace ElbeZo_Office_Plugin_Library.Common
         internal static string DisplayValue(object stored, string baseDataType, string dataType)
         {
             if (stored == null || stored is DBNull)
+            {
                 return "";
-            if (dataType == "Date" && DateTime.TryParse(stored.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date))
+            }
+            if (dataType == "Date" && DateTime.TryParse(stored.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None,
+                out DateTime date))
+            {
                 return date.ToString("dd MMM yyyy");
+            }
             if (TypeConversion.IsBoolean(baseDataType, dataType))
+            {
                 return Utils.ConvertToBoolean(stored) ? "True" : "False";
+            }
             return Convert.ToString(stored, CultureInfo.InvariantCulture);
         }
     }

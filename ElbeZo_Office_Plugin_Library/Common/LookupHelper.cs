@@ -7,10 +7,16 @@ namespace ElbeZo_Office_Plugin_Library.Common
     public static class LookupHelper
     {
         /// <summary>The data-entry template of the job, 0 when it has none.</summary>
-        public static int GetDataEntryTemplateID(string jobId) =>
-            Utils.ConvertToInt(SqlCeHelper.ExecScalar("SELECT DataEntryTemplateID FROM Valuations WHERE JobID = @id", SqlCeHelper.P("@id", jobId)));
+        public static int GetDataEntryTemplateID(string jobId)
+        {
+            return Utils.ConvertToInt(SqlCeHelper.ExecScalar("SELECT DataEntryTemplateID FROM Valuations WHERE JobID = @id",
+                SqlCeHelper.P("@id", jobId)));
+        }
 
-        /// <summary>The data-entry template of a lease, sale or scenario record ("Lease", "Sale", "Scenario"), 0 when it has none.</summary>
+        /// <summary>
+        /// The data-entry template of a lease, sale or scenario record ("Lease", "Sale", "Scenario"),
+        /// 0 when it has none.
+        /// </summary>
         public static int GetDataEntryTemplateID(string keyValue, string parentType)
         {
             string sql;
@@ -34,16 +40,20 @@ namespace ElbeZo_Office_Plugin_Library.Common
         /// <summary>"name^id" of the report template, or "" when there is no such template.</summary>
         public static string GetReportTemplateName(string reportTemplateId)
         {
-            object[] row = SqlCeHelper.ReadOne("SELECT TemplateName, ReportTemplateID FROM ReportTemplates WHERE ReportTemplateID = @id", SqlCeHelper.P("@id", reportTemplateId));
+            object[] row = SqlCeHelper.ReadOne("SELECT TemplateName, ReportTemplateID FROM ReportTemplates WHERE ReportTemplateID = @id",
+                SqlCeHelper.P("@id", reportTemplateId));
             return row == null ? "" : row[0] + "^" + row[1];
         }
 
         /// <summary>The file of a report template: Templates/&lt;FileName&gt; under Settings.RootDirectory.</summary>
         public static string GetReportTemplatePath(string reportTemplateId)
         {
-            string file = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT FileName FROM ReportTemplates WHERE ReportTemplateID = @id", SqlCeHelper.P("@id", reportTemplateId)));
+            string file = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT FileName FROM ReportTemplates WHERE ReportTemplateID = @id",
+                SqlCeHelper.P("@id", reportTemplateId)));
             if (file.Length == 0)
+            {
                 throw new ArgumentException("No report template " + reportTemplateId + " with a file");
+            }
             return Path.Combine(Settings.RootDirectory, "Templates", file);
         }
 

@@ -20,6 +20,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
             this.key = key;
         }
 
-        public void Send(object message) => Received?.Invoke(key, message);
+        public void Send(object message)
+        {
+            Received?.Invoke(key, message);
+        }
     }
 }

@@ -16,24 +16,42 @@ namespace ElbeZo_Office_Plugin_Library.Common
 
         public static string CurrentApp { get; set; }
         public static string AppFullName { get; set; }
-        public static string Arch => Environment.Is64BitProcess ? "x64" : "x86";
+        public static string Arch
+        {
+            get { return Environment.Is64BitProcess ? "x64" : "x86"; }
+        }
 
-        public static bool IsRTSyncEnabled => Utils.ConvertToBoolean(GetSetting("rtsyncenabled"));
-        public static bool IsEnableAlphaFeatures => Utils.ConvertToBoolean(GetSetting("EnableAlphaFeatures"));
+        public static bool IsRTSyncEnabled
+        {
+            get { return Utils.ConvertToBoolean(GetSetting("rtsyncenabled")); }
+        }
+
+        public static bool IsEnableAlphaFeatures
+        {
+            get { return Utils.ConvertToBoolean(GetSetting("EnableAlphaFeatures")); }
+        }
 
         /// <summary>The local folder under the user's application data, ending with a separator; created when missing.</summary>
         public static string RootDirectory
         {
             get
             {
-                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), GetSetting("RootDirectory") ?? "ElbeZo");
+                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    GetSetting("RootDirectory") ?? "ElbeZo");
                 Directory.CreateDirectory(dir);
                 return dir + Path.DirectorySeparatorChar;
             }
         }
 
-        internal static string DatabasePath => RootDirectory + "ElbeZo.sdf";
-        public static string ConnectionString => "Data Source=" + DatabasePath;
+        internal static string DatabasePath
+        {
+            get { return RootDirectory + "ElbeZo.sdf"; }
+        }
+
+        public static string ConnectionString
+        {
+            get { return "Data Source=" + DatabasePath; }
+        }
 
         /// <summary>A connection to the local database, not opened: the add-in only disposes it when it lets a workbook go.</summary>
         public static SqlCeConnection GlobalConnection
@@ -52,9 +70,20 @@ namespace ElbeZo_Office_Plugin_Library.Common
             }
         }
 
-        public static string GetSetting(string key) => values.TryGetValue(key, out string value) ? value : null;
-        public static string GetConfigValue(string key) => GetSetting(key);
-        public static object GetSettingItem(string key) => GetSetting(key);
+        public static string GetSetting(string key)
+        {
+            return values.TryGetValue(key, out string value) ? value : null;
+        }
+
+        public static string GetConfigValue(string key)
+        {
+            return GetSetting(key);
+        }
+
+        public static object GetSettingItem(string key)
+        {
+            return GetSetting(key);
+        }
 
         private static Dictionary<string, string> Load()
         {
@@ -63,7 +92,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
             {
                 int eq = line.IndexOf('=');
                 if (line.TrimStart().StartsWith("#") || eq < 0)
+                {
                     continue;
+                }
                 result[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
             return result;

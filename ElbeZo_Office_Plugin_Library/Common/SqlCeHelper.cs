@@ -11,7 +11,8 @@ namespace ElbeZo_Office_Plugin_Library.Common
     /// </summary>
     public static class SqlCeHelper
     {
-        private static readonly Regex TableOfStatement = new Regex(@"\b(?:FROM|UPDATE|INTO)\s+(\[(?:[^\]]|\]\])+\]|[A-Za-z_][\w]*)", RegexOptions.IgnoreCase);
+        private static readonly Regex TableOfStatement = new Regex(@"\b(?:FROM|UPDATE|INTO)\s+(\[(?:[^\]]|\]\])+\]|[A-Za-z_][\w]*)",
+            RegexOptions.IgnoreCase);
 
         // A ';' with an even number of quotes after it ends a statement.
         private static readonly Regex StatementEnd = new Regex(";(?=(?:[^']*'[^']*')*[^']*$)");
@@ -44,7 +45,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
                 new SqlCeDataAdapter(cmd).Fill(ds);
             Match m = TableOfStatement.Match(sql);
             if (ds.Tables.Count > 0 && m.Success)
+            {
                 ds.Tables[0].TableName = Unquote(m.Groups[1].Value);
+            }
             return ds;
         }
 
@@ -66,7 +69,10 @@ namespace ElbeZo_Office_Plugin_Library.Common
                 return cmd.ExecuteNonQuery();
         }
 
-        public static object _ExecScalar(string sql) => ExecScalar(sql);
+        public static object _ExecScalar(string sql)
+        {
+            return ExecScalar(sql);
+        }
 
         internal static object ExecScalar(string sql, params SqlCeParameter[] parameters)
         {
@@ -76,7 +82,10 @@ namespace ElbeZo_Office_Plugin_Library.Common
         }
 
         /// <summary>The values of the first row, or null when there is none.</summary>
-        public static object[] _ReadOne(string sql) => ReadOne(sql);
+        public static object[] _ReadOne(string sql)
+        {
+            return ReadOne(sql);
+        }
 
         internal static object[] ReadOne(string sql, params SqlCeParameter[] parameters)
         {
@@ -85,7 +94,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
             using (var reader = cmd.ExecuteReader())
             {
                 if (!reader.Read())
+                {
                     return null;
+                }
                 var row = new object[reader.FieldCount];
                 reader.GetValues(row);
                 return row;
@@ -96,7 +107,8 @@ namespace ElbeZo_Office_Plugin_Library.Common
         /// A reader over the given database on its own connection, closed with the reader (the
         /// add-in passes useGlobalConnection false).
         /// </summary>
-        public static IDataReader ExecuteReader(string connectionString, CommandType commandType, string commandText, bool useGlobalConnection)
+        public static IDataReader ExecuteReader(string connectionString, CommandType commandType, string commandText,
+            bool useGlobalConnection)
         {
             var conn = new SqlCeConnection(connectionString);
             conn.Open();
@@ -104,7 +116,10 @@ namespace ElbeZo_Office_Plugin_Library.Common
             return cmd.ExecuteReader(CommandBehavior.CloseConnection);
         }
 
-        public static bool HasTable(string tableName) => GetColumns(tableName) != null;
+        public static bool HasTable(string tableName)
+        {
+            return GetColumns(tableName) != null;
+        }
 
         /// <summary>The column names of a table, or null when the database has no such table.</summary>
         internal static List<string> GetColumns(string tableName)
@@ -113,7 +128,9 @@ namespace ElbeZo_Office_Plugin_Library.Common
             {
                 var columns = new List<string>();
                 foreach (DataColumn c in ExecDataSet("SELECT TOP 0 * FROM " + Quote(tableName)).Tables[0].Columns)
+                {
                     columns.Add(c.ColumnName);
+                }
                 return columns;
             }
             catch (System.Data.Common.DbException)
@@ -135,10 +152,15 @@ namespace ElbeZo_Office_Plugin_Library.Common
             return statements;
         }
 
-        internal static string Quote(string identifier) => "[" + identifier.Replace("]", "]]") + "]";
+        internal static string Quote(string identifier)
+        {
+            return "[" + identifier.Replace("]", "]]") + "]";
+        }
 
-        private static string Unquote(string identifier) =>
-            identifier.StartsWith("[") ? identifier.Substring(1, identifier.Length - 2).Replace("]]", "]") : identifier;
+        private static string Unquote(string identifier)
+        {
+            return identifier.StartsWith("[") ? identifier.Substring(1, identifier.Length - 2).Replace("]]", "]") : identifier;
+        }
 
         private static SqlCeConnection Open()
         {
@@ -151,11 +173,18 @@ namespace ElbeZo_Office_Plugin_Library.Common
         {
             var cmd = new SqlCeCommand(sql, conn);
             if (parameters != null)
+            {
                 foreach (SqlCeParameter p in parameters)
+                {
                     cmd.Parameters.Add(p);
+                }
+            }
             return cmd;
         }
 
-        internal static SqlCeParameter P(string name, object value) => new SqlCeParameter(name, value ?? DBNull.Value);
+        internal static SqlCeParameter P(string name, object value)
+        {
+            return new SqlCeParameter(name, value ?? DBNull.Value);
+        }
     }
 }

@@ -10,13 +10,25 @@ namespace ElbeZo_Office_Plugin_Library.Common
     {
         private static readonly object fileLock = new object();
 
-        public static void Debug(string message) => Write("DEBUG", message);
-        public static void Info(string message) => Write("INFO", message);
-        public static void Error(Exception ex) => Write("ERROR", ex?.ToString());
+        public static void Debug(string message)
+        {
+            Write("DEBUG", message);
+        }
+
+        public static void Info(string message)
+        {
+            Write("INFO", message);
+        }
+
+        public static void Error(Exception ex)
+        {
+            Write("ERROR", ex?.ToString());
+        }
 
         private static void Write(string level, string message)
         {
-            string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1,-5} [{2}] {3}", DateTime.Now, level, Thread.CurrentThread.ManagedThreadId, message);
+            string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1,-5} [{2}] {3}", DateTime.Now, level,
+                Thread.CurrentThread.ManagedThreadId, message);
             Trace.WriteLine(line);
             lock (fileLock)
                 File.AppendAllText(Settings.RootDirectory + "ElbeZo.log", line + Environment.NewLine);
@@ -29,10 +41,16 @@ namespace ElbeZo_Office_Plugin_Library.Common
         public static void PublishEx(Exception ex)
         {
             if (ex is AggregateException aggregate)
+            {
                 foreach (Exception inner in aggregate.Flatten().InnerExceptions)
+                {
                     VPLogger.Error(inner);
+                }
+            }
             else
+            {
                 VPLogger.Error(ex);
+            }
         }
     }
 

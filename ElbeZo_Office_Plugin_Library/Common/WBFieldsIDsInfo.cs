@@ -13,9 +13,13 @@ namespace ElbeZo_Office_Plugin_Library.Common
         public static Tuple<string, string, string> FieldNameFromUri(Workbook workbook, string rangeName)
         {
             if (!AFTag.Test(rangeName))
+            {
                 rangeName = AFNameOfSameCells(workbook, rangeName);
+            }
             if (rangeName == null)
+            {
                 return null;
+            }
             string[] parts = rangeName.Split('.');
             return Tuple.Create(parts[3], parts[5], parts[4]);
         }
@@ -24,12 +28,22 @@ namespace ElbeZo_Office_Plugin_Library.Common
         {
             string refersTo = null;
             foreach (Name name in workbook.Names)
+            {
                 if (name.Name == rangeName)
+                {
                     refersTo = name.Value;
+                }
+            }
             if (refersTo != null)
+            {
                 foreach (Name name in workbook.Names)
+                {
                     if (AFTag.Test(name.Name) && name.Value == refersTo)
+                    {
                         return name.Name;
+                    }
+                }
+            }
             return null;
         }
     }

@@ -15,7 +15,8 @@ namespace ElbeZo_Office_Plugin_Library.Helpers
         public static void LoadPhotos(string jobId)
         {
             var photos = new List<Photo>();
-            foreach (DataRow row in SqlCeHelper.ExecDataSet("SELECT * FROM Photos WHERE JobID = @job ORDER BY DisplayPosition, PhotoID", SqlCeHelper.P("@job", jobId)).Tables[0].Rows)
+            foreach (DataRow row in SqlCeHelper.ExecDataSet("SELECT * FROM Photos WHERE JobID = @job ORDER BY DisplayPosition, PhotoID",
+                SqlCeHelper.P("@job", jobId)).Tables[0].Rows)
             {
                 photos.Add(new Photo
                 {
@@ -32,19 +33,25 @@ namespace ElbeZo_Office_Plugin_Library.Helpers
         {
             var documents = new List<VPDocument>();
             var byId = new Dictionary<string, VPDocument>();
-            foreach (DataRow row in SqlCeHelper.ExecDataSet("SELECT * FROM Documents WHERE JobID = @job ORDER BY DocumentID", SqlCeHelper.P("@job", jobId)).Tables[0].Rows)
+            foreach (DataRow row in SqlCeHelper.ExecDataSet("SELECT * FROM Documents WHERE JobID = @job ORDER BY DocumentID",
+                SqlCeHelper.P("@job", jobId)).Tables[0].Rows)
             {
                 var document = new VPDocument { ID = row["DocumentID"].ToString(), JobID = jobId, DisplayName = row["Caption"].ToString() };
                 documents.Add(document);
                 byId[document.ID] = document;
             }
-            const string pages = "SELECT p.DocumentID, p.FileName FROM DocumentPages p INNER JOIN Documents d ON d.DocumentID = p.DocumentID WHERE d.JobID = @job ORDER BY p.DocumentID, p.PageNumber";
+            const string pages = "SELECT p.DocumentID, p.FileName FROM DocumentPages p "
+                + "INNER JOIN Documents d ON d.DocumentID = p.DocumentID WHERE d.JobID = @job ORDER BY p.DocumentID, p.PageNumber";
             foreach (DataRow row in SqlCeHelper.ExecDataSet(pages, SqlCeHelper.P("@job", jobId)).Tables[0].Rows)
+            {
                 byId[row["DocumentID"].ToString()].AllPagesPaths.Add(FilePath("Documents", jobId, row["FileName"].ToString()));
+            }
             FieldFactory.SetDocuments(jobId, documents);
         }
 
-        private static string FilePath(string folder, string jobId, string fileName) =>
-            Path.IsPathRooted(fileName) ? fileName : Path.Combine(Settings.RootDirectory, folder, jobId, fileName);
+        private static string FilePath(string folder, string jobId, string fileName)
+        {
+            return Path.IsPathRooted(fileName) ? fileName : Path.Combine(Settings.RootDirectory, folder, jobId, fileName);
+        }
     }
 }

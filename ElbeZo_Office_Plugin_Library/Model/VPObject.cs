@@ -37,11 +37,13 @@ namespace ElbeZo_Office_Plugin_Library.Model
         /// <summary>The value as shown; setting a different one marks the field changed until it is saved.</summary>
         public string Value
         {
-            get => value;
+            get { return value; }
             set
             {
                 if (this.value == value)
+                {
                     return;
+                }
                 this.value = value;
                 IsValueChanged = true;
             }
@@ -53,14 +55,19 @@ namespace ElbeZo_Office_Plugin_Library.Model
         public List<string> Controls { get; } = new List<string>();
 
         /// <summary>The field holding this one's value in words, if it has one.</summary>
-        public FieldBase AssociatedInWordsField =>
-            FieldFactory.InWordsFields.TryGetValue(FieldName ?? "", out string inWords) ? FieldFactory.GetField(inWords, KeyId, JobID) : null;
+        public FieldBase AssociatedInWordsField
+        {
+            get { return FieldFactory.InWordsFields.TryGetValue(FieldName ?? "", out string inWords)
+                ? FieldFactory.GetField(inWords, KeyId, JobID) : null; }
+        }
 
         public void AddControl(string controlId)
         {
             lock (Controls)
                 if (!Controls.Contains(controlId))
+                {
                     Controls.Add(controlId);
+                }
         }
 
         public void RemoveControl(string controlId)

@@ -22,7 +22,10 @@ namespace ElbeZo_Office_Plugin_Library.Model
         public string Value { get; set; }
     }
 
-    /// <summary>An open job workbook: its template, field cells (AF.{control}.{FieldId}.{Table}.{KeyId}.{FieldName}.{DataType}), records, chunks, panes.</summary>
+    /// <summary>
+    /// An open job workbook: its template, field cells
+    /// (AF.{control}.{FieldId}.{Table}.{KeyId}.{FieldName}.{DataType}), records, chunks, panes.
+    /// </summary>
     public class WorkbookData
     {
         /// <summary>A record: its key, its table (as AF names write it), its table range and its blocks of cells.</summary>
@@ -47,7 +50,8 @@ namespace ElbeZo_Office_Plugin_Library.Model
         public readonly Dictionary<string, string> names2Tags = new Dictionary<string, string>();
         public readonly List<Range> VPRanges = new List<Range>();
         public readonly Dictionary<string, TableRange> vpRanges = new Dictionary<string, TableRange>();
-        public readonly Dictionary<string, Dictionary<Range, SubObject>> VPSoRanges = new Dictionary<string, Dictionary<Range, SubObject>>();
+        public readonly Dictionary<string, Dictionary<Range, SubObject>> VPSoRanges =
+            new Dictionary<string, Dictionary<Range, SubObject>>();
         public readonly Dictionary<string, Dictionary<string, VPCell>> vpRightBacks = new Dictionary<string, Dictionary<string, VPCell>>();
         /// <summary>The AF names of the field cells the user selected, with their field.</summary>
         public readonly Dictionary<string, object> SelectedRanges = new Dictionary<string, object>();
@@ -66,9 +70,12 @@ namespace ElbeZo_Office_Plugin_Library.Model
             Workbook = workbook;
             JobId = jobId;
             TemplateId = templateId;
-            highestCellID = workbook.Names.Cast<Name>().Where(n => AFTag.Test(n.Name)).Select(n => int.Parse(n.Name.Split('.')[1])).DefaultIfEmpty().Max();
+            highestCellID = workbook.Names.Cast<Name>().Where(n => AFTag.Test(n.Name))
+                .Select(n => int.Parse(n.Name.Split('.')[1])).DefaultIfEmpty().Max();
             foreach (Worksheet sheet in workbook.Worksheets)
+            {
                 WorksheetTracker.Update(sheet);
+            }
             Template = workbook.Application.Workbooks.Add(LookupHelper.GetReportTemplatePath(templateId));
             workbook.Activate();
             List<KeyValuePair<string, Range>> names = NamedRanges(workbook);
@@ -86,8 +93,8 @@ namespace ElbeZo_Office_Plugin_Library.Model
         /// <summary>The counter of AF names added by binding cells; it is highestCellID, so ids stay unique.</summary>
         public int NumberOfAFFields
         {
-            get => highestCellID;
-            set => highestCellID = value;
+            get { return highestCellID; }
+            set { highestCellID = value; }
         }
 
         public CustomTaskPane LeftTaskPane { get; set; }
@@ -99,14 +106,18 @@ namespace ElbeZo_Office_Plugin_Library.Model
         /// <summary>The editor's model; a field it gets for a selected cell is recorded in SelectedRanges.</summary>
         public EditorModel EditorModel
         {
-            get => editorModel;
+            get { return editorModel; }
             set
             {
                 if (editorModel != null)
+                {
                     editorModel.PropertyChanged -= EditorFieldChanged;
+                }
                 editorModel = value;
                 if (editorModel != null)
+                {
                     editorModel.PropertyChanged += EditorFieldChanged;
+                }
             }
         }
 
@@ -124,21 +135,30 @@ namespace ElbeZo_Office_Plugin_Library.Model
                 foreach (object chartObject in sheet.ChartObjects())
                 {
                     if (!(((dynamic)chartObject).Chart is Chart chart))
+                    {
                         continue;
+                    }
                     ExcelCharts.Add(chart);
                     var values = new List<object>();
                     SeriesCollection series = chart.SeriesCollection();
                     for (int i = 1; i <= series.Count; i++)
+                    {
                         values.AddRange(((Array)series.Item(i).Values).Cast<object>());
+                    }
                     int at = chart.Name.IndexOf(activeSheet, StringComparison.Ordinal);
                     string key = at < 0 ? chart.Name : chart.Name.Remove(at, activeSheet.Length + 1);
                     if (!ExcelChunkAndChartValues.ContainsKey(key))
+                    {
                         ExcelChunkAndChartValues[key] = values;
+                    }
                 }
             }
         }
 
-        /// <summary>The template's names (not AF, vpTable, chunk) over AF-named cells; the workbook's R_{key}X{name} share {name}'s.</summary>
+        /// <summary>
+        /// The template's names (not AF, vpTable, chunk) over AF-named cells; the workbook's
+        /// R_{key}X{name} share {name}'s.
+        /// </summary>
         private void ReadTableRanges(List<KeyValuePair<string, Range>> workbookNames)
         {
             var cellNames = new Dictionary<string, string>();
@@ -148,9 +168,14 @@ namespace ElbeZo_Office_Plugin_Library.Model
                 Range range = name.Value;
                 string cell = CellKey(range.Worksheet, range.Row, range.Column);
                 if (AFTag.Test(name.Key) || range.Count == 1 && !cellNames.ContainsKey(cell))
+                {
                     cellNames[cell] = name.Key;
-                else if (range.Count > 1 && !name.Key.StartsWith("vpTable.") && !name.Key.StartsWith(ChunkPrefix, StringComparison.OrdinalIgnoreCase))
+                }
+                else if (range.Count > 1 && !name.Key.StartsWith("vpTable.")
+                    && !name.Key.StartsWith(ChunkPrefix, StringComparison.OrdinalIgnoreCase))
+                {
                     tables.Add(name);
+                }
             }
             foreach (var table in tables)
             {
@@ -158,20 +183,31 @@ namespace ElbeZo_Office_Plugin_Library.Model
                 int rows = r.Rows.Count, columns = r.Columns.Count;
                 var names = new TableRange();
                 for (int row = r.Row; row < r.Row + rows; row++)
+                {
                     for (int column = r.Column; column < r.Column + columns; column++)
+                    {
                         names.rangeNames.Add(cellNames.TryGetValue(CellKey(r.Worksheet, row, column), out string n) ? n : "");
+                    }
+                }
                 if (names.rangeNames.Any(AFTag.Test))
+                {
                     vpRanges[table.Key] = names;
+                }
             }
             foreach (var name in workbookNames)
             {
                 string[] parts = name.Key.Split(new[] { 'X' }, 2);
                 if (name.Key.StartsWith("R_") && parts.Length == 2 && vpRanges.TryGetValue(parts[1], out TableRange names))
+                {
                     vpRanges[name.Key] = names;
+                }
             }
         }
 
-        /// <summary>The records vpTable.{n}.{rangeName}.{key} per sheet code name (sheets without one are left out, as by the add-in).</summary>
+        /// <summary>
+        /// The records vpTable.{n}.{rangeName}.{key} per sheet code name (sheets without one are
+        /// left out, as by the add-in).
+        /// </summary>
         private void ReadSubObjectRecords(List<KeyValuePair<string, Range>> names)
         {
             var fieldCells = names.Where(n => AFTag.Test(n.Key)).ToList();
@@ -182,35 +218,45 @@ namespace ElbeZo_Office_Plugin_Library.Model
                 string rangeName = record.Key.Split('.')[2], key = record.Key.Split('.')[3];
                 if (!subObjects.TryGetValue(rangeName + "." + key, out SubObject so))
                 {
-                    string afName = fieldCells.FirstOrDefault(f => f.Value.Worksheet.Name == range.Worksheet.Name && Workbook.Application.Intersect(f.Value, range) != null).Key;
-                    subObjects[rangeName + "." + key] = so = new SubObject { id = key, rangeName = rangeName, TblName = afName?.Split('.')[3] ?? "" };
+                    string afName = fieldCells.FirstOrDefault(f => f.Value.Worksheet.Name == range.Worksheet.Name
+                        && Workbook.Application.Intersect(f.Value, range) != null).Key;
+                    subObjects[rangeName + "." + key] = so =
+                        new SubObject { id = key, rangeName = rangeName, TblName = afName?.Split('.')[3] ?? "" };
                 }
                 so.ranges.Add(range);
                 string sheet = SheetCodeName(range.Worksheet);
                 if (sheet.Length == 0)
+                {
                     continue;
+                }
                 if (!VPSoRanges.ContainsKey(sheet))
+                {
                     VPSoRanges[sheet] = new Dictionary<Range, SubObject>();
+                }
                 VPSoRanges[sheet][range] = so;
             }
         }
 
-                private void EditorFieldChanged(object sender, PropertyChangedEventArgs e)
+        private void EditorFieldChanged(object sender, PropertyChangedEventArgs e)
         {
             FieldBase field = editorModel.CurField;
             string control = TreePanelModel?.CurControlId;
             if (e.PropertyName != nameof(EditorModel.CurField) || field == null || string.IsNullOrEmpty(control))
+            {
                 return;
+            }
             string name = NamedRangeValues.Keys.FirstOrDefault(n =>
             {
                 string[] parts = n.Split('.');
                 return parts.Length == 7 && parts[1] == control && parts[2] + parts[4] == field.FieldId + field.KeyId;
             });
             if (name != null)
+            {
                 SelectedRanges[name] = field;
+            }
         }
 
-                /// <summary>The names that refer to a range (not to a constant or deleted cells), with their ranges.</summary>
+        /// <summary>The names that refer to a range (not to a constant or deleted cells), with their ranges.</summary>
         private static List<KeyValuePair<string, Range>> NamedRanges(Workbook workbook)
         {
             var names = new List<KeyValuePair<string, Range>>();
@@ -228,16 +274,25 @@ namespace ElbeZo_Office_Plugin_Library.Model
             return names;
         }
 
-        private static string CellKey(Worksheet sheet, int row, int column) => sheet.Name + "!" + row + "," + column;
+        private static string CellKey(Worksheet sheet, int row, int column)
+        {
+            return sheet.Name + "!" + row + "," + column;
+        }
 
         /// <summary>The code name, else the "wID" custom property (as the add-in keys sheets).</summary>
         private static string SheetCodeName(Worksheet sheet)
         {
             if (sheet.CodeName.Length > 0)
+            {
                 return sheet.CodeName;
+            }
             foreach (CustomProperty property in sheet.CustomProperties)
+            {
                 if (property.Name == "wID")
+                {
                     return property.Value;
+                }
+            }
             return "";
         }
     }

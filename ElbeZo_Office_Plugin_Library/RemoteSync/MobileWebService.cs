@@ -22,21 +22,24 @@ namespace ElbeZo_Office_Plugin_Library.RemoteSync
         }
 
         /// <summary>Stores the rows of every table by their action; returns the server's account of it.</summary>
-        [SoapDocumentMethod(Ns + "SendMobileData", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [SoapDocumentMethod(Ns + "SendMobileData", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal,
+            ParameterStyle = SoapParameterStyle.Wrapped)]
         public string SendMobileData(DataSet data)
         {
             return (string)Invoke("SendMobileData", new object[] { data })[0];
         }
 
         /// <summary>Adds the first table's record; the answer's first table holds its key in NewKey.</summary>
-        [SoapDocumentMethod(Ns + "SaveMobileRecord", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [SoapDocumentMethod(Ns + "SaveMobileRecord", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal,
+            ParameterStyle = SoapParameterStyle.Wrapped)]
         public DataSet SaveMobileRecord(DataSet data)
         {
             return (DataSet)Invoke("SaveMobileRecord", new object[] { data })[0];
         }
 
         /// <summary>Stores a subreport workbook for the job; true when the server kept it.</summary>
-        [SoapDocumentMethod(Ns + "UploadSubreport", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [SoapDocumentMethod(Ns + "UploadSubreport", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal,
+            ParameterStyle = SoapParameterStyle.Wrapped)]
         public bool UploadSubreport(int jobId, int templateId, int scenarioId, string fileName, byte[] content)
         {
             return (bool)Invoke("UploadSubreport", new object[] { jobId, templateId, scenarioId, fileName, content })[0];

@@ -22,7 +22,8 @@ namespace ElbeZo_Office_Plugin_Library.Report
         /// sheet of its own with one row per series (name, then values). Chart names rendered
         /// go to chartNames; names that are neither go to unableToRenderChartNames.
         /// </summary>
-        public static byte[] PreRender(string xlsxPath, List<string> names, ref ArrayList chartNames, ref ArrayList unableToRenderChartNames)
+        public static byte[] PreRender(string xlsxPath, List<string> names, ref ArrayList chartNames,
+            ref ArrayList unableToRenderChartNames)
         {
             using (var source = new XLWorkbook(xlsxPath))
             using (var target = new XLWorkbook())
@@ -34,7 +35,8 @@ namespace ElbeZo_Office_Plugin_Library.Report
                     if (definedName != null && definedName.IsValid && definedName.Ranges.Count == 1)
                     {
                         IXLRange range = definedName.Ranges.First();
-                        IXLWorksheet sheet = target.Worksheets.TryGetWorksheet(range.Worksheet.Name, out var ws) ? ws : target.AddWorksheet(range.Worksheet.Name);
+                        IXLWorksheet sheet = target.Worksheets.TryGetWorksheet(range.Worksheet.Name, out var ws)
+                            ? ws : target.AddWorksheet(range.Worksheet.Name);
                         foreach (IXLCell cell in range.Cells())
                         {
                             sheet.Cell(cell.Address.RowNumber, cell.Address.ColumnNumber).Value = cell.Value;
@@ -136,7 +138,8 @@ namespace ElbeZo_Office_Plugin_Library.Report
             foreach (OpenXmlElement point in part.Descendants().Where(e => e.LocalName == "pt"))
             {
                 string text = point.Descendants<C.NumericValue>().FirstOrDefault()?.Text;
-                values.Add(double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) ? d : (XLCellValue)(text ?? ""));
+                values.Add(double.TryParse(text, System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out double d) ? d : (XLCellValue)(text ?? ""));
             }
             return values;
         }

@@ -17,12 +17,16 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
     {
         private static readonly ConcurrentQueue<DataSet> updates = new ConcurrentQueue<DataSet>();
         // Columns of the tables written to (the capture fields), read once per table.
-        private static readonly ConcurrentDictionary<string, List<string>> captureFields = new ConcurrentDictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        private static readonly ConcurrentDictionary<string, List<string>> captureFields =
+            new ConcurrentDictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         private static volatile bool held;
         private static readonly object sending = new object();
 
         /// <summary>Whether saved records wait to be sent to the server.</summary>
-        public static bool HasUpdates => !updates.IsEmpty;
+        public static bool HasUpdates
+        {
+            get { return !updates.IsEmpty; }
+        }
 
         /// <summary>Discards the waiting records and holds further updates until ResumeUpdates.</summary>
         public static void ClearUpdates()
@@ -33,10 +37,16 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
             }
         }
 
-        public static void ResumeUpdates() => held = false;
+        public static void ResumeUpdates()
+        {
+            held = false;
+        }
 
         /// <summary>Forgets the columns read of the tables, so changed tables are read again.</summary>
-        public static void ClearCaptureFields() => captureFields.Clear();
+        public static void ClearCaptureFields()
+        {
+            captureFields.Clear();
+        }
 
         /// <summary>
         /// Saves the value of a field in the record keyField = keyValue of table (the job's row
@@ -45,9 +55,11 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
         /// Nothing is written while updates are held, without write access, for a column the
         /// table lacks, or for a value that is not of the field's type.
         /// </summary>
-        public static void ValidateNUpdate(string table, string keyField, string keyValue, string fieldName, string baseDataType, string dataType, bool hasWriteAccess, string value, string jobId, string reportTemplateId)
+        public static void ValidateNUpdate(string table, string keyField, string keyValue, string fieldName, string baseDataType,
+            string dataType, bool hasWriteAccess, string value, string jobId, string reportTemplateId)
         {
-            string what = table + "." + fieldName + " (" + keyField + " " + keyValue + ", job " + jobId + ", template " + reportTemplateId + ")";
+            string what = table + "." + fieldName + " (" + keyField + " " + keyValue + ", job " + jobId
+                + ", template " + reportTemplateId + ")";
             if (held || !hasWriteAccess)
             {
                 VPLogger.Info("Not saved, " + (held ? "updates are held: " : "no write access: ") + what);
@@ -71,11 +83,15 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
             }
             string t = SqlCeHelper.Quote(table), k = SqlCeHelper.Quote(keyField), f = SqlCeHelper.Quote(fieldName);
             bool marked = columns.Contains("_Record_Action");
-            int saved = SqlCeHelper.ExecNonQuery("UPDATE " + t + " SET " + f + " = @value" + (marked ? ", [_Record_Action] = 'U'" : "") + " WHERE " + k + " = @key",
+            int saved = SqlCeHelper.ExecNonQuery("UPDATE " + t + " SET " + f + " = @value"
+                + (marked ? ", [_Record_Action] = 'U'" : "") + " WHERE " + k + " = @key",
                 SqlCeHelper.P("@value", stored), SqlCeHelper.P("@key", keyValue));
             if (saved == 0 && keyField == "JobID")
-                SqlCeHelper.ExecNonQuery("INSERT INTO " + t + " (JobID, " + f + (marked ? ", [_Record_Action]) VALUES (@key, @value, 'U')" : ") VALUES (@key, @value)"),
+            {
+                SqlCeHelper.ExecNonQuery("INSERT INTO " + t + " (JobID, " + f
+                    + (marked ? ", [_Record_Action]) VALUES (@key, @value, 'U')" : ") VALUES (@key, @value)"),
                     SqlCeHelper.P("@value", stored), SqlCeHelper.P("@key", keyValue));
+            }
             else if (saved == 0)
             {
                 VPLogger.Info("Not saved, no such record: " + what);
@@ -83,7 +99,9 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
             }
             FieldBase field = FieldFactory.FindCached(fieldName, keyValue, jobId);
             if (field != null)
+            {
                 field.IsValueChanged = false;
+            }
 
             DataSet record = SqlCeHelper.ExecDataSet("SELECT * FROM " + t + " WHERE " + k + " = @key", SqlCeHelper.P("@key", keyValue));
             record.Tables.Add(DataSetHelper.GetUserLogDataSet().Tables[0].Copy());

@@ -118,7 +118,8 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
         }
 
         /// <summary>Sends one field value to the other members of the job's group; offline, nothing is sent.</summary>
-        public void SendValues(string jobId, string table, string keyValue, string fieldName, string friendlyName, string dataType, string value)
+        public void SendValues(string jobId, string table, string keyValue, string fieldName, string friendlyName, string dataType,
+            string value)
         {
             if (!IsConnected)
             {

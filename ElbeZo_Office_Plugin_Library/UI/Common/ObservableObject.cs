@@ -12,12 +12,17 @@ namespace ElbeZo_Office_Plugin_Library.UI.Common
         protected bool Set<T>(ref T field, T value, [CallerMemberName] string name = null)
         {
             if (EqualityComparer<T>.Default.Equals(field, value))
+            {
                 return false;
+            }
             field = value;
             Raise(name);
             return true;
         }
 
-        protected void Raise(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        protected void Raise(string name)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
     }
 }

@@ -14,18 +14,28 @@ namespace ElbeZo_Office_Plugin_Library.UI.CredentialWindow
         {
             string user = Settings.GetSetting("UserName");
             if (string.IsNullOrWhiteSpace(user))
+            {
                 throw new InvalidOperationException("ElbeZo.settings names no UserName to sign in with.");
+            }
             SqlCeHelper.ExecNonQuery("DELETE FROM Credentials");
-            SqlCeHelper.ExecNonQuery("INSERT INTO Credentials (UserName, UserType, ServerURL, SavedDate) VALUES (@user, @type, @url, @date)",
+            SqlCeHelper.ExecNonQuery(
+                "INSERT INTO Credentials (UserName, UserType, ServerURL, SavedDate) VALUES (@user, @type, @url, @date)",
                 SqlCeHelper.P("@user", user), SqlCeHelper.P("@type", Settings.GetSetting("UserType")),
-                SqlCeHelper.P("@url", Settings.GetSetting("MobileBaseURL")), SqlCeHelper.P("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+                SqlCeHelper.P("@url", Settings.GetSetting("MobileBaseURL")),
+                SqlCeHelper.P("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
         }
 
         /// <summary>The stored user's type (IsMasterUser, IsAdmin, IsValuer), "" when none is stored.</summary>
-        public static string UserType() => Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT TOP 1 UserType FROM Credentials"));
+        public static string UserType()
+        {
+            return Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT TOP 1 UserType FROM Credentials"));
+        }
 
         /// <summary>Whether a signed-in user is stored.</summary>
-        public static bool ValidCredentials() =>
-            Utils.ConvertToInt(SqlCeHelper.ExecScalar("SELECT COUNT(*) FROM Credentials WHERE UserName IS NOT NULL AND UserName <> ''")) > 0;
+        public static bool ValidCredentials()
+        {
+            return Utils.ConvertToInt(SqlCeHelper.ExecScalar(
+                "SELECT COUNT(*) FROM Credentials WHERE UserName IS NOT NULL AND UserName <> ''")) > 0;
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel
         /// <summary>Announced even for the same field (its value may be new).</summary>
         public FieldBase CurField
         {
-            get => curField;
+            get { return curField; }
             set
             {
                 curField = value;

@@ -47,8 +47,10 @@ namespace ElbeZo_Office_Plugin_Library.UI.Panels
                 data.TreePanelViewModel.Plugin = plugin;
                 editPanel.EditorVM.TreePanelModel = data.TreePanelViewModel.TreePanelModel;
             }
-            editPanel.PhotosVM = new PhotosVM(job, FieldFactory.GetPhotos(job).Cast<VPObject>().ToList(), editPanel) { EditorModel = data.EditorModel };
-            editPanel.DocumentsVM = new PhotosVM(job, FieldFactory.GetDocuments(job).Cast<VPObject>().ToList(), editPanel) { EditorModel = data.EditorModel };
+            editPanel.PhotosVM = new PhotosVM(job, FieldFactory.GetPhotos(job).Cast<VPObject>().ToList(), editPanel)
+                { EditorModel = data.EditorModel };
+            editPanel.DocumentsVM = new PhotosVM(job, FieldFactory.GetDocuments(job).Cast<VPObject>().ToList(), editPanel)
+                { EditorModel = data.EditorModel };
             data.EditPanelVM?.Dispose();
             data.EditPanelVM = editPanel;
             try
@@ -67,23 +69,31 @@ namespace ElbeZo_Office_Plugin_Library.UI.Panels
         {
             float scale = plugin.GetDisplayScaleFactor(window);
             bool rightToLeft = (CultureInfo.DefaultThreadCurrentUICulture ?? CultureInfo.CurrentUICulture).TextInfo.IsRightToLeft;
-            data.LeftTaskPane = Pane(data.LeftTaskPane, data.TreePanelViewModel, TreePanelWpfHostControl.ForTreePanel, window, scale, !rightToLeft);
+            data.LeftTaskPane = Pane(data.LeftTaskPane, data.TreePanelViewModel, TreePanelWpfHostControl.ForTreePanel, window, scale,
+                !rightToLeft);
             data.RightTaskPane = Pane(data.RightTaskPane, editPanel, TreePanelWpfHostControl.ForEditPanel, null, scale, rightToLeft);
             data.LeftTaskPane.Visible = data.RightTaskPane.Visible = true;
         }
 
-        /// <summary>A new pane (tagged "jobId-templateId" for ClearOrphanedPanes; without a window in the active one), or the existing one given the view model.</summary>
-        private CustomTaskPane Pane(CustomTaskPane pane, object viewModel, Func<object, TreePanelWpfHostControl> host, Window paneWindow, float scale, bool left)
+        /// <summary>
+        /// A new pane (tagged "jobId-templateId" for ClearOrphanedPanes; without a window in the
+        /// active one), or the existing one given the view model.
+        /// </summary>
+        private CustomTaskPane Pane(CustomTaskPane pane, object viewModel, Func<object, TreePanelWpfHostControl> host, Window paneWindow,
+            float scale, bool left)
         {
             if (pane != null)
             {
                 if (pane.Control is TreePanelWpfHostControl existing)
+                {
                     existing.ViewDataContext = viewModel;
+                }
                 return pane;
             }
             TreePanelWpfHostControl control = host(viewModel);
             control.Tag = jobId + "-" + templateId;
-            pane = paneWindow == null ? plugin.GetCustomTaskPanes().Add(control, Title) : plugin.GetCustomTaskPanes().Add(control, Title, paneWindow);
+            pane = paneWindow == null ? plugin.GetCustomTaskPanes().Add(control, Title)
+                : plugin.GetCustomTaskPanes().Add(control, Title, paneWindow);
             pane.Width = Convert.ToInt32(320 * scale);
             pane.DockPosition = left ? MsoCTPDockPosition.msoCTPDockPositionLeft : MsoCTPDockPosition.msoCTPDockPositionRight;
             return pane;

@@ -32,8 +32,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         private readonly RibbonToggleButton btnQA;
         private int sent, received;
 
-        public MainRibbonShared(IOfficePlugin plugin, RibbonFactory factory, RibbonDropDown cboValuers, RibbonDropDown cboJobs, RibbonDropDown cboTemplate, RibbonDropDown cboScenarios,
-            RibbonMenu menuStatus, RibbonButton btnGenerateReport, RibbonToggleButton btnQA, RibbonButton btnShowHide, RibbonButton btnOnline, RibbonButton btnQASent, RibbonButton btnQAReceive)
+        public MainRibbonShared(IOfficePlugin plugin, RibbonFactory factory, RibbonDropDown cboValuers, RibbonDropDown cboJobs,
+            RibbonDropDown cboTemplate, RibbonDropDown cboScenarios, RibbonMenu menuStatus, RibbonButton btnGenerateReport,
+            RibbonToggleButton btnQA, RibbonButton btnShowHide, RibbonButton btnOnline, RibbonButton btnQASent, RibbonButton btnQAReceive)
         {
             this.plugin = plugin;
             this.factory = factory;
@@ -61,9 +62,20 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
 
         public bool HidePanels { get; set; }
         public int InitialJobId { get; set; }
-        public bool HasUpdates => BackgroundUpdate.HasUpdates;
-        public RibbonButton BtnShowHide => btnShowHide;
-        public string LoginUserType => CredentialModel.UserType();
+        public bool HasUpdates
+        {
+            get { return BackgroundUpdate.HasUpdates; }
+        }
+
+        public RibbonButton BtnShowHide
+        {
+            get { return btnShowHide; }
+        }
+
+        public string LoginUserType
+        {
+            get { return CredentialModel.UserType(); }
+        }
 
         /// <summary>Fills every list again, keeping the selected valuer and template; InitialJobId is selected when listed.</summary>
         public void LoadAll()
@@ -73,7 +85,8 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
                 TextHelper.GetTranslatedTextIfCan("LBLSELECTTEMPLATE", "Select a template"), SelectedTag(cboTemplate));
             Shutdown(menuStatus);
             menuStatus.Items.Clear();
-            foreach (DataRow row in SqlCeHelper.ExecDataSet("SELECT StatusID, StatusName FROM JobStatuses ORDER BY DisplayPosition, StatusID").Tables[0].Rows)
+            foreach (DataRow row in SqlCeHelper.ExecDataSet(
+                "SELECT StatusID, StatusName FROM JobStatuses ORDER BY DisplayPosition, StatusID").Tables[0].Rows)
             {
                 RibbonToggleButton button = factory.CreateRibbonToggleButton();
                 button.Label = row["StatusName"].ToString();
@@ -85,45 +98,67 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
             ShowJob(SelectedId(cboJobs));
         }
 
-        /// <summary>The jobs of the valuer ("" for jobs without valuer); selectedJobId is selected when listed, else the first job.</summary>
+        /// <summary>
+        /// The jobs of the valuer ("" for jobs without valuer); selectedJobId is selected when
+        /// listed, else the first job.
+        /// </summary>
         public void LoadJobs(string valuerId, int selectedJobId = 0)
         {
-            string sql = "SELECT JobID, JobName FROM Valuations WHERE " + (string.IsNullOrEmpty(valuerId) ? "ValuerID IS NULL" : "ValuerID = @valuer") + " ORDER BY JobID";
+            string sql = "SELECT JobID, JobName FROM Valuations WHERE "
+                + (string.IsNullOrEmpty(valuerId) ? "ValuerID IS NULL" : "ValuerID = @valuer") + " ORDER BY JobID";
             Fill(cboJobs, sql, null, selectedJobId > 0 ? selectedJobId.ToString() : null, SqlCeHelper.P("@valuer", valuerId));
         }
 
-        public void LoadScenarios(int jobId) =>
-            Fill(cboScenarios, "SELECT ScenarioID, ScenarioName FROM Scenarios WHERE JobID = @job ORDER BY ScenarioID", null, null, SqlCeHelper.P("@job", jobId));
+        public void LoadScenarios(int jobId)
+        {
+            Fill(cboScenarios, "SELECT ScenarioID, ScenarioName FROM Scenarios WHERE JobID = @job ORDER BY ScenarioID", null, null,
+                SqlCeHelper.P("@job", jobId));
+        }
 
         public void RenameLabels()
         {
-            foreach (var (control, key, text) in new (RibbonControl, string, string)[]
-            {
-                (cboValuers, "LBLVALUER", "Valuer"), (cboJobs, "LBLJOB", "Job"), (cboTemplate, "LBLTEMPLATE", "Template"), (cboScenarios, "LBLSCENARIO", "Scenario"),
-                (menuStatus, "LBLSTATUS", "Status"), (btnGenerateReport, "LBLGENERATEREPORT", Resources.TextGenerateReport), (btnQA, "LBLQA", "QA"), (btnShowHide, "LBLSHOWHIDE", "Show/Hide panels"),
-            })
-                control.Label = TextHelper.GetTranslatedTextIfCan(key, text);
+            cboValuers.Label = TextHelper.GetTranslatedTextIfCan("LBLVALUER", "Valuer");
+            cboJobs.Label = TextHelper.GetTranslatedTextIfCan("LBLJOB", "Job");
+            cboTemplate.Label = TextHelper.GetTranslatedTextIfCan("LBLTEMPLATE", "Template");
+            cboScenarios.Label = TextHelper.GetTranslatedTextIfCan("LBLSCENARIO", "Scenario");
+            menuStatus.Label = TextHelper.GetTranslatedTextIfCan("LBLSTATUS", "Status");
+            btnGenerateReport.Label = TextHelper.GetTranslatedTextIfCan("LBLGENERATEREPORT", Resources.TextGenerateReport);
+            btnQA.Label = TextHelper.GetTranslatedTextIfCan("LBLQA", "QA");
+            btnShowHide.Label = TextHelper.GetTranslatedTextIfCan("LBLSHOWHIDE", "Show/Hide panels");
             btnOnline.Label = Online ? Resources.TextOnline : Resources.TextOffline;
         }
 
-        /// <summary>Stores the job's new status, checks it in the menu, and lets the add-in close (and upload) the job's workbook when the status says so.</summary>
+        /// <summary>
+        /// Stores the job's new status, checks it in the menu, and lets the add-in close (and
+        /// upload) the job's workbook when the status says so.
+        /// </summary>
         public void JobStatusChanged(string jobId, int statusId)
         {
-            SqlCeHelper.ExecNonQuery("UPDATE Valuations SET StatusID = @status WHERE JobID = @job", SqlCeHelper.P("@status", statusId), SqlCeHelper.P("@job", jobId));
+            SqlCeHelper.ExecNonQuery("UPDATE Valuations SET StatusID = @status WHERE JobID = @job", SqlCeHelper.P("@status", statusId),
+                SqlCeHelper.P("@job", jobId));
             if (SelectedTag(cboJobs) == jobId)
+            {
                 CheckStatus(statusId);
-            object[] status = SqlCeHelper.ReadOne("SELECT CloseWorkbook, UploadWorkbook FROM JobStatuses WHERE StatusID = @status", SqlCeHelper.P("@status", statusId));
+            }
+            object[] status = SqlCeHelper.ReadOne("SELECT CloseWorkbook, UploadWorkbook FROM JobStatuses WHERE StatusID = @status",
+                SqlCeHelper.P("@status", statusId));
             if (status != null && Utils.ConvertToBoolean(status[0]))
+            {
                 plugin.SyncJobAfterStatusChanged(Utils.ConvertToInt(jobId), Utils.ConvertToBoolean(status[1]));
+            }
         }
 
         /// <summary>The data activity: counts values or ranges sent to the hub (sent) or received from it.</summary>
         public void UpdateLoadingStatus(bool sent, int count = 1)
         {
             if (sent)
+            {
                 btnQASent.Label = "Sent " + (this.sent += count);
+            }
             else
+            {
                 btnQAReceive.Label = "Received " + (received += count);
+            }
             btnQASent.RibbonUI?.Invalidate();
         }
 
@@ -138,9 +173,13 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
             list.Columns.Add("Check", 300);
             list.Columns.Add("Result", 80);
             if (!check.LoadSuccessfully)
+            {
                 list.Items.Add("The QA list could not be computed.");
+            }
             foreach (ComplianceCheck c in check.CheckList)
+            {
                 list.Items.Add(new ListViewItem(new[] { c.Field.FieldName, c.Message, c.Passed ? "Passed" : "Failed" }));
+            }
             var form = new Form { Text = "QA - " + jobId, Width = 560, Height = 400 };
             form.Controls.Add(list);
             form.Show();
@@ -160,7 +199,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         private void Shutdown(RibbonMenu menu)
         {
             foreach (RibbonControl button in menu.Items)
+            {
                 ((RibbonToggleButton)button).Click -= StatusClicked;
+            }
         }
 
         /// <summary>
@@ -172,7 +213,8 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         internal static string CreateReport(int jobId, int templateId, int scenarioId)
         {
             string template = LookupHelper.GetReportTemplatePath(templateId.ToString());
-            string path = Path.Combine(Settings.RootDirectory, "Reports", jobId + "-" + templateId + "-" + scenarioId + Path.GetExtension(template));
+            string path = Path.Combine(Settings.RootDirectory, "Reports",
+                jobId + "-" + templateId + "-" + scenarioId + Path.GetExtension(template));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.Copy(template, path, true);
             using (SpreadsheetDocument report = SpreadsheetDocument.Open(path, true))
@@ -188,11 +230,13 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
                 }
                 CustomFilePropertiesPart part = report.CustomFilePropertiesPart ?? report.AddCustomFilePropertiesPart();
                 var properties = part.Properties ?? (part.Properties = new DocumentFormat.OpenXml.CustomProperties.Properties());
-                var ids = new Dictionary<string, int> { { "JobID", jobId }, { "ReportTemplateID", templateId }, { "ScenarioID", scenarioId } };
+                var ids = new Dictionary<string, int> { { "JobID", jobId }, { "ReportTemplateID", templateId },
+                    { "ScenarioID", scenarioId } };
                 foreach (KeyValuePair<string, int> id in ids)
                 {
                     properties.Elements<CustomDocumentProperty>().FirstOrDefault(p => p.Name == id.Key)?.Remove();
-                    properties.AppendChild(new CustomDocumentProperty(new VTLPWSTR(id.Value.ToString())) { FormatId = "{D5CDD505-2E9C-101B-9397-08002B2CF9AE}", Name = id.Key });
+                    properties.AppendChild(new CustomDocumentProperty(new VTLPWSTR(id.Value.ToString()))
+                        { FormatId = "{D5CDD505-2E9C-101B-9397-08002B2CF9AE}", Name = id.Key });
                 }
                 int propertyId = 2;
                 foreach (CustomDocumentProperty property in properties.Elements<CustomDocumentProperty>())
@@ -214,19 +258,28 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
             int jobId = SelectedId(cboJobs);
             ShowJob(jobId);
             if (jobId > 0)
+            {
                 plugin.ActiveOpenedDocument(jobId);
+            }
         }
 
         private void GenerateReport(object sender, RibbonControlEventArgs e)
         {
             int jobId = SelectedId(cboJobs), templateId = SelectedId(cboTemplate);
             if (jobId <= 0 || templateId <= 0)
+            {
                 plugin.SetStatusBar(Resources.TextNoTemplateWasSelectedPleaseSelectOneFromList);
+            }
             else
+            {
                 plugin.LoadAndRenderFile(CreateReport(jobId, templateId, SelectedId(cboScenarios)));
+            }
         }
 
-        private void QAClicked(object sender, RibbonControlEventArgs e) => plugin.CheckQA(btnQA.Checked);
+        private void QAClicked(object sender, RibbonControlEventArgs e)
+        {
+            plugin.CheckQA(btnQA.Checked);
+        }
 
         private void ShowHideClicked(object sender, RibbonControlEventArgs e)
         {
@@ -246,7 +299,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
             int jobId = SelectedId(cboJobs);
             int statusId = Utils.ConvertToInt(((RibbonControl)sender).Tag);
             if (jobId <= 0)
+            {
                 return;
+            }
             plugin.UpdateJobStatus(jobId, statusId);
             JobStatusChanged(jobId.ToString(), statusId);
         }
@@ -254,17 +309,24 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         private void ShowJob(int jobId)
         {
             LoadScenarios(jobId);
-            object[] job = SqlCeHelper.ReadOne("SELECT ReportTemplateID, StatusID FROM Valuations WHERE JobID = @job", SqlCeHelper.P("@job", jobId));
+            object[] job = SqlCeHelper.ReadOne("SELECT ReportTemplateID, StatusID FROM Valuations WHERE JobID = @job",
+                SqlCeHelper.P("@job", jobId));
             foreach (RibbonDropDownItem item in cboTemplate.Items)
+            {
                 if (job != null && item.Tag.ToString() == Utils.ConvertToString(job[0]))
+                {
                     cboTemplate.SelectedItem = item;
+                }
+            }
             CheckStatus(job == null ? 0 : Utils.ConvertToInt(job[1]));
         }
 
         private void CheckStatus(int statusId)
         {
             foreach (RibbonControl button in menuStatus.Items)
+            {
                 ((RibbonToggleButton)button).Checked = button.Tag.ToString() == statusId.ToString();
+            }
         }
 
         /// <summary>Refills a drop-down with the rows (id, label) of the query; selects the item tagged select, else the first.</summary>
@@ -272,7 +334,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         {
             dropDown.Items.Clear();
             if (firstLabel != null)
+            {
                 dropDown.Items.Add(Item(firstLabel, "0"));
+            }
             RibbonDropDownItem selected = null;
             foreach (DataRow row in SqlCeHelper.ExecDataSet(sql, parameters).Tables[0].Rows)
             {
@@ -280,10 +344,14 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
                 RibbonDropDownItem item = Item(label.Length > 0 ? label : id, id);
                 dropDown.Items.Add(item);
                 if (id == select)
+                {
                     selected = item;
+                }
             }
             if (dropDown.Items.Count > 0)
+            {
                 dropDown.SelectedItem = selected ?? dropDown.Items[0];
+            }
         }
 
         private RibbonDropDownItem Item(string label, string tag)
@@ -294,8 +362,14 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
             return item;
         }
 
-        private static string SelectedTag(RibbonDropDown dropDown) => dropDown.SelectedItem?.Tag?.ToString();
+        private static string SelectedTag(RibbonDropDown dropDown)
+        {
+            return dropDown.SelectedItem?.Tag?.ToString();
+        }
 
-        private static int SelectedId(RibbonDropDown dropDown) => Utils.ConvertToInt(dropDown.SelectedItem?.Tag);
+        private static int SelectedId(RibbonDropDown dropDown)
+        {
+            return Utils.ConvertToInt(dropDown.SelectedItem?.Tag);
+        }
     }
 }

@@ -26,39 +26,61 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
             this.jobId = jobId;
         }
 
-        public static TreeNode<VPObject> ConvertToTreeNodes(VPObject obj) => new TreeNode<VPObject> { Value = obj };
+        public static TreeNode<VPObject> ConvertToTreeNodes(VPObject obj)
+        {
+            return new TreeNode<VPObject> { Value = obj };
+        }
 
-        public string GetUserType() => CredentialModel.UserType();
+        public string GetUserType()
+        {
+            return CredentialModel.UserType();
+        }
 
         public TreePanelViewModel BuildTree(int dataEntryTemplateId)
         {
             string userType = GetUserType();
             isMasterUser = userType == "IsMasterUser";
             isAdmin = userType == "IsAdmin";
-            string jobName = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT JobName FROM Valuations WHERE JobID = @job", SqlCeHelper.P("@job", jobId)));
+            string jobName = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT JobName FROM Valuations WHERE JobID = @job",
+                SqlCeHelper.P("@job", jobId)));
             TreeNode<VPObject> root = ConvertToTreeNodes(new Tab { ID = "0", JobID = jobId, DisplayName = jobName });
             AddTabs(root, dataEntryTemplateId, "", jobId);
             return new TreePanelViewModel(root);
         }
 
-        /// <summary>SQL selecting the Fields rows (and TabID) of a sub-object's tabs, without MasterUserOnly fields for others and NoAdminView ones for admins.</summary>
-        public string CreateFieldQuery(string parentSubObjectId, int dataEntryTemplateId, bool isMasterUser, bool isAdmin) =>
-            FieldQuery(dataEntryTemplateId, " AND t.SubObjectID = " + TypeConversion.SqlConvertString(parentSubObjectId), isMasterUser, isAdmin);
+        /// <summary>
+        /// SQL selecting the Fields rows (and TabID) of a sub-object's tabs, without MasterUserOnly
+        /// fields for others and NoAdminView ones for admins.
+        /// </summary>
+        public string CreateFieldQuery(string parentSubObjectId, int dataEntryTemplateId, bool isMasterUser, bool isAdmin)
+        {
+            return FieldQuery(dataEntryTemplateId, " AND t.SubObjectID = " + TypeConversion.SqlConvertString(parentSubObjectId),
+                isMasterUser, isAdmin);
+        }
 
-        /// <summary>A field of a record not stored under the job's JobID, read by table, name and key; null when there is no such field.</summary>
+        /// <summary>
+        /// A field of a record not stored under the job's JobID, read by table, name and key; null
+        /// when there is no such field.
+        /// </summary>
         public FieldBase LoadSpecialField(string fieldName, string keyId, string subKeyId, string table)
         {
-            DataTable fields = SqlCeHelper.ExecDataSet("SELECT * FROM Fields WHERE FieldName = @name AND ([Table] = @table OR [Table] = @real OR TableName = @real)",
-                SqlCeHelper.P("@name", fieldName), SqlCeHelper.P("@table", table), SqlCeHelper.P("@real", DataSetHelper.GetRealTableName(table))).Tables[0];
+            DataTable fields = SqlCeHelper.ExecDataSet(
+                "SELECT * FROM Fields WHERE FieldName = @name AND ([Table] = @table OR [Table] = @real OR TableName = @real)",
+                SqlCeHelper.P("@name", fieldName), SqlCeHelper.P("@table", table),
+                SqlCeHelper.P("@real", DataSetHelper.GetRealTableName(table))).Tables[0];
             if (fields.Rows.Count == 0)
+            {
                 return null;
+            }
             DataRow definition = fields.Rows[0];
             string storage = FieldFactory.StorageTable(definition), keyColumn = DataSetHelper.GetKeyFieldName(storage);
             List<string> columns = SqlCeHelper.GetColumns(storage);
             object stored = columns != null && columns.Contains(fieldName) && columns.Contains(keyColumn)
-                ? SqlCeHelper.ExecScalar("SELECT " + SqlCeHelper.Quote(fieldName) + " FROM " + SqlCeHelper.Quote(storage) + " WHERE " + SqlCeHelper.Quote(keyColumn) + " = @key", SqlCeHelper.P("@key", keyId))
+                ? SqlCeHelper.ExecScalar("SELECT " + SqlCeHelper.Quote(fieldName) + " FROM " + SqlCeHelper.Quote(storage)
+                    + " WHERE " + SqlCeHelper.Quote(keyColumn) + " = @key", SqlCeHelper.P("@key", keyId))
                 : null;
-            Dictionary<string, string> values = fields.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => Utils.ConvertToString(definition[c]));
+            Dictionary<string, string> values = fields.Columns.Cast<DataColumn>()
+                .ToDictionary(c => c.ColumnName, c => Utils.ConvertToString(definition[c]));
             values["ID"] = values["FieldID"] + keyId;
             values["KeyID"] = keyId;
             values["SubKeyID"] = subKeyId;
@@ -66,21 +88,27 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
             return (FieldBase)FieldFactory.GetVPObject(values, jobId);
         }
 
-        private static string FieldQuery(int dataEntryTemplateId, string condition, bool isMasterUser, bool isAdmin) =>
-            "SELECT f.*, tf.TabID FROM Fields f INNER JOIN TabFields tf ON tf.FieldID = f.FieldID INNER JOIN Tabs t ON t.TabID = tf.TabID"
-            + " WHERE t.DataEntryTemplateID = " + TypeConversion.SqlConvertString(dataEntryTemplateId.ToString()) + condition
-            + (isMasterUser ? "" : " AND (f.MasterUserOnly IS NULL OR f.MasterUserOnly = 0)")
-            + (isAdmin ? " AND (f.NoAdminView IS NULL OR f.NoAdminView = 0)" : "")
-            + " ORDER BY tf.TabID, tf.DisplayPosition";
+        private static string FieldQuery(int dataEntryTemplateId, string condition, bool isMasterUser, bool isAdmin)
+        {
+            return "SELECT f.*, tf.TabID FROM Fields f INNER JOIN TabFields tf ON tf.FieldID = f.FieldID"
+                + " INNER JOIN Tabs t ON t.TabID = tf.TabID"
+                + " WHERE t.DataEntryTemplateID = " + TypeConversion.SqlConvertString(dataEntryTemplateId.ToString()) + condition
+                + (isMasterUser ? "" : " AND (f.MasterUserOnly IS NULL OR f.MasterUserOnly = 0)")
+                + (isAdmin ? " AND (f.NoAdminView IS NULL OR f.NoAdminView = 0)" : "")
+                + " ORDER BY tf.TabID, tf.DisplayPosition";
+        }
 
         private DataTable[] Template(int id)
         {
             if (!templates.TryGetValue(id, out DataTable[] template))
+            {
                 templates[id] = template = new[]
                 {
-                    SqlCeHelper.ExecDataSet("SELECT * FROM Tabs WHERE DataEntryTemplateID = @id ORDER BY DisplayPosition, TabID", SqlCeHelper.P("@id", id)).Tables[0],
+                    SqlCeHelper.ExecDataSet("SELECT * FROM Tabs WHERE DataEntryTemplateID = @id ORDER BY DisplayPosition, TabID",
+                        SqlCeHelper.P("@id", id)).Tables[0],
                     SqlCeHelper.ExecDataSet(FieldQuery(id, "", isMasterUser, isAdmin)).Tables[0],
                 };
+            }
             return template;
         }
 
@@ -90,7 +118,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
             {
                 string parentTab = Utils.ConvertToString(row["ParentTabID"]);
                 if (parentTab != parentTabId && !(parentTabId == "" && parentTab == "0"))
+                {
                     continue;
+                }
                 string tabId = row["TabID"].ToString();
                 TreeNode<VPObject> node = ConvertToTreeNodes(FieldFactory.CreateTab(new TabOptions
                 {
@@ -99,7 +129,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
                 }, jobId));
                 parent.Children.Add(node);
                 if (Utils.ConvertToInt(row["SubObjectID"]) > 0)
+                {
                     AddRecords(node, templateId, Utils.ConvertToInt(row["SubObjectID"]), key);
+                }
                 else
                 {
                     AddFields(node, templateId, tabId, key);
@@ -110,12 +142,17 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
 
         private void AddRecords(TreeNode<VPObject> tabNode, int templateId, int subObjectId, string parentKey)
         {
-            object[] so = SqlCeHelper.ReadOne("SELECT ChildTableName, ParentKeyColumnName FROM SubObjects WHERE SubObjectID = @id", SqlCeHelper.P("@id", subObjectId));
+            object[] so = SqlCeHelper.ReadOne("SELECT ChildTableName, ParentKeyColumnName FROM SubObjects WHERE SubObjectID = @id",
+                SqlCeHelper.P("@id", subObjectId));
             if (so == null)
+            {
                 return;
+            }
             string table = so[0].ToString(), parentColumn = Utils.ConvertToString(so[1]);
             string keyColumn = DataSetHelper.GetKeyFieldName(table), titleColumn = DataSetHelper.GetSubObjectTitleField(table);
-            string sql = "SELECT * FROM " + SqlCeHelper.Quote(table) + " WHERE " + SqlCeHelper.Quote(parentColumn.Length > 0 ? parentColumn : "JobID") + " = @parent ORDER BY " + SqlCeHelper.Quote(keyColumn);
+            string sql = "SELECT * FROM " + SqlCeHelper.Quote(table) + " WHERE "
+                + SqlCeHelper.Quote(parentColumn.Length > 0 ? parentColumn : "JobID") + " = @parent ORDER BY "
+                + SqlCeHelper.Quote(keyColumn);
             DataTable records = SqlCeHelper.ExecDataSet(sql, SqlCeHelper.P("@parent", parentKey)).Tables[0];
             string tabId = tabNode.Value.ID;
             foreach (DataRow record in records.Rows)
@@ -132,9 +169,12 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
                 tabNode.Children.Add(node);
                 AddFields(node, templateId, tabId, key);
                 AddTabs(node, templateId, tabId, key);
-                int recordTemplate = records.Columns.Contains("DataEntryTemplateID") ? Utils.ConvertToInt(record["DataEntryTemplateID"]) : 0;
+                int recordTemplate = records.Columns.Contains("DataEntryTemplateID")
+                    ? Utils.ConvertToInt(record["DataEntryTemplateID"]) : 0;
                 if (recordTemplate > 0 && recordTemplate != templateId)
+                {
                     AddTabs(node, recordTemplate, "", key);
+                }
             }
         }
 
@@ -143,11 +183,15 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
             foreach (DataRow row in Template(templateId)[1].Rows)
             {
                 if (row["TabID"].ToString() != tabId)
+                {
                     continue;
+                }
                 FieldBase field = FieldFactory.GetField(row["FieldID"] + key, jobId)
                     ?? LoadSpecialField(row["FieldName"].ToString(), key, key, row["Table"].ToString());
                 if (field != null)
+                {
                     node.Children.Add(ConvertToTreeNodes(field));
+                }
             }
         }
     }

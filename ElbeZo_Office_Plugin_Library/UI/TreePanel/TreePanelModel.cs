@@ -2,15 +2,18 @@ using ElbeZo_Office_Plugin_Library.UI.Common;
 
 namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
 {
-    /// <summary>What the tree panel shares with its host: the control id (the counter of an AF name) of the selected cell, "-1" or "" for none.</summary>
+    /// <summary>
+    /// What the tree panel shares with its host: the control id (the counter of an AF name) of the
+    /// selected cell, "-1" or "" for none.
+    /// </summary>
     public class TreePanelModel : ObservableObject
     {
         private string curControlId = "";
 
         public string CurControlId
         {
-            get => curControlId;
-            set => Set(ref curControlId, value);
+            get { return curControlId; }
+            set { Set(ref curControlId, value); }
         }
     }
 

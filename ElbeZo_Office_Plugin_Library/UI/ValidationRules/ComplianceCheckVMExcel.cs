@@ -50,20 +50,25 @@ namespace ElbeZo_Office_Plugin_Library.UI.ValidationRules
                 CheckList = await Task.Run(() => Checks(jobId.ToString())).ConfigureAwait(false);
                 LoadSuccessfully = true;
                 if (EditPanel != null)
+                {
                     EditPanel.PropertyTypeDropDownVM.QACount = CheckList.Count(c => !c.Passed);
+                }
             }
             catch (Exception ex)
             {
                 ExceptionPublisher.PublishEx(ex);
                 if (tree != null)
+                {
                     tree.QAServiceDisabled = true;
+                }
             }
         }
 
         private List<ComplianceCheck> Checks(string job)
         {
             TreePanelViewModel checkedTree = tree ?? new TreeBuilder(job).BuildTree(LookupHelper.GetDataEntryTemplateID(job));
-            ILookup<string, FieldBase> fields = checkedTree.RootNode.Descendants().Select(n => n.Field).Where(f => f != null).Distinct().ToLookup(f => f.FieldId);
+            ILookup<string, FieldBase> fields = checkedTree.RootNode.Descendants().Select(n => n.Field).Where(f => f != null)
+                .Distinct().ToLookup(f => f.FieldId);
             string mode = Essential.GetCardNumberFormatMode(job);
             var checks = new List<ComplianceCheck>();
             foreach (DataRow rule in SqlCeHelper.ExecDataSet("SELECT * FROM QARules ORDER BY QARuleID").Tables[0].Rows)
@@ -73,7 +78,10 @@ namespace ElbeZo_Office_Plugin_Library.UI.ValidationRules
                     string value = (field.Value ?? "").Trim(), custom = Utils.ConvertToString(rule["Message"]);
                     bool passed = Passes(rule, value, mode);
                     if (!passed || listPassed)
-                        checks.Add(new ComplianceCheck { Field = field, Passed = passed, Message = custom.Length > 0 ? custom : Name(field) + " (" + value + "): " + Describe(rule) });
+                    {
+                        checks.Add(new ComplianceCheck { Field = field, Passed = passed,
+                            Message = custom.Length > 0 ? custom : Name(field) + " (" + value + "): " + Describe(rule) });
+                    }
                 }
             }
             return checks;
@@ -82,18 +90,27 @@ namespace ElbeZo_Office_Plugin_Library.UI.ValidationRules
         private static bool Passes(DataRow rule, string value, string mode)
         {
             if (value.Length == 0)
+            {
                 return !Utils.ConvertToBoolean(rule["Required"]);
+            }
             bool isNumber = Essential.TryParseNumber(value, mode, out double number);
             return (rule["MinValue"] is DBNull || isNumber && number >= Convert.ToDouble(rule["MinValue"]))
                 && (rule["MaxValue"] is DBNull || isNumber && number <= Convert.ToDouble(rule["MaxValue"]));
         }
 
-        private static string Name(FieldBase field) => string.IsNullOrEmpty(field.DisplayName) ? field.FieldName : field.DisplayName;
+        private static string Name(FieldBase field)
+        {
+            return string.IsNullOrEmpty(field.DisplayName) ? field.FieldName : field.DisplayName;
+        }
+
+        private static string Bound(DataRow rule, string column)
+        {
+            return rule[column] is DBNull ? "" : Convert.ToDouble(rule[column]).ToString(CultureInfo.InvariantCulture);
+        }
 
         private static string Describe(DataRow rule)
         {
-            string Bound(string column) => rule[column] is DBNull ? "" : Convert.ToDouble(rule[column]).ToString(CultureInfo.InvariantCulture);
-            string range = Bound("MinValue") + ".." + Bound("MaxValue");
+            string range = Bound(rule, "MinValue") + ".." + Bound(rule, "MaxValue");
             return Utils.ConvertToBoolean(rule["Required"]) ? "required" + (range == ".." ? "" : ", within " + range) : "within " + range;
         }
     }

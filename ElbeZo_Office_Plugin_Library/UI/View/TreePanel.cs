@@ -24,17 +24,20 @@ namespace ElbeZo_Office_Plugin_Library.UI.View
             label.SetBinding(TextBlock.TextProperty, new Binding(nameof(TreeNodeViewModel.Label)));
             var count = new FrameworkElementFactory(typeof(TextBlock));
             count.SetBinding(TextBlock.TextProperty, new Binding(nameof(TreeNodeViewModel.QACount)) { StringFormat = " ({0})" });
-            count.SetBinding(VisibilityProperty, new Binding("ContainingTreePanelVM.ShowQACount") { Converter = new BooleanToVisibilityConverter() });
+            count.SetBinding(VisibilityProperty,
+                new Binding("ContainingTreePanelVM.ShowQACount") { Converter = new BooleanToVisibilityConverter() });
             var node = new FrameworkElementFactory(typeof(StackPanel));
             node.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
             node.SetBinding(ToolTipProperty, new Binding(nameof(TreeNodeViewModel.QAMessage)));
             node.AppendChild(label);
             node.AppendChild(count);
             var item = new Style(typeof(TreeViewItem));
-            item.Setters.Add(new Setter(TreeViewItem.IsSelectedProperty, new Binding(nameof(TreeNodeViewModel.IsSelected)) { Mode = BindingMode.TwoWay }));
+            item.Setters.Add(new Setter(TreeViewItem.IsSelectedProperty,
+                new Binding(nameof(TreeNodeViewModel.IsSelected)) { Mode = BindingMode.TwoWay }));
             var tree = new TreeView
             {
-                ItemTemplate = new HierarchicalDataTemplate { ItemsSource = new Binding(nameof(TreeNodeViewModel.Children)), VisualTree = node },
+                ItemTemplate = new HierarchicalDataTemplate { ItemsSource = new Binding(nameof(TreeNodeViewModel.Children)),
+                    VisualTree = node },
                 ItemContainerStyle = item,
             };
             tree.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("RootNode.Children"));
@@ -44,7 +47,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.View
             {
                 userInput = true;
                 if (DataContext is TreePanelViewModel vm && (e.Key == Key.Up || e.Key == Key.Down))
+                {
                     vm.LastKey = e.Key == Key.Up ? "UP" : "DOWN";
+                }
             };
             tree.PreviewKeyUp += (s, e) => userInput = false;
             tree.SelectedItemChanged += (s, e) =>
@@ -52,10 +57,13 @@ namespace ElbeZo_Office_Plugin_Library.UI.View
                 bool byUser = userInput;
                 userInput = false;
                 if (byUser && DataContext is TreePanelViewModel vm && e.NewValue is TreeNodeViewModel node)
+                {
                     vm.SelectionChanged(node);
+                }
             };
             var unavailable = new TextBlock { Text = "QA is unavailable", Foreground = Brushes.DarkRed };
-            unavailable.SetBinding(VisibilityProperty, new Binding(nameof(TreePanelViewModel.QAServiceDisabled)) { Converter = new BooleanToVisibilityConverter() });
+            unavailable.SetBinding(VisibilityProperty,
+                new Binding(nameof(TreePanelViewModel.QAServiceDisabled)) { Converter = new BooleanToVisibilityConverter() });
             var panel = new DockPanel();
             DockPanel.SetDock(unavailable, Dock.Top);
             panel.Children.Add(unavailable);

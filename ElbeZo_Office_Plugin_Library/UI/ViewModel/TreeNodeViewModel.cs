@@ -28,36 +28,41 @@ namespace ElbeZo_Office_Plugin_Library.UI.ViewModel
         public TreeNode<VPObject> Node { get; }
         public TreeNodeViewModel Parent { get; }
         public TreePanelViewModel ContainingTreePanelVM { get; }
-        public FieldBase Field => Node.Value as FieldBase;
+        public FieldBase Field
+        {
+            get { return Node.Value as FieldBase; }
+        }
 
         public IList<TreeNodeViewModel> Children
         {
-            get => children;
-            set => Set(ref children, value);
+            get { return children; }
+            set { Set(ref children, value); }
         }
 
         /// <summary>As set, else the object's name (a field's FieldName when it has no display name).</summary>
         public string Label
         {
-            get => label ?? (Field != null && string.IsNullOrEmpty(Field.DisplayName) ? Field.FieldName : Node.Value.DisplayName);
+            get { return label ?? (Field != null && string.IsNullOrEmpty(Field.DisplayName) ? Field.FieldName : Node.Value.DisplayName); }
             set
             {
                 if (Set(ref label, value))
+                {
                     Node.Value.DisplayName = value;
+                }
             }
         }
 
         /// <summary>Setting it publishes nothing (SelectionChanged does).</summary>
         public bool IsSelected
         {
-            get => isSelected;
-            set => Set(ref isSelected, value);
+            get { return isSelected; }
+            set { Set(ref isSelected, value); }
         }
 
         /// <summary>As set, else whether it is a field shown in cells.</summary>
         public bool NodeUsed
         {
-            get => nodeUsed ?? (Field != null && Field.Controls.Count > 0);
+            get { return nodeUsed ?? (Field != null && Field.Controls.Count > 0); }
             set
             {
                 nodeUsed = value;
@@ -68,18 +73,24 @@ namespace ElbeZo_Office_Plugin_Library.UI.ViewModel
         /// <summary>The failed QA checks of the fields at and below the node; QAMessage: those of its field.</summary>
         public int QACount
         {
-            get => qaCount;
-            set => Set(ref qaCount, value);
+            get { return qaCount; }
+            set { Set(ref qaCount, value); }
         }
 
         public string QAMessage
         {
-            get => qaMessage;
-            set => Set(ref qaMessage, value);
+            get { return qaMessage; }
+            set { Set(ref qaMessage, value); }
         }
 
-        public TreeNodeViewModel FindSelected() => IsSelected ? this : Children.Select(c => c.FindSelected()).FirstOrDefault(s => s != null);
+        public TreeNodeViewModel FindSelected()
+        {
+            return IsSelected ? this : Children.Select(c => c.FindSelected()).FirstOrDefault(s => s != null);
+        }
 
-        internal IEnumerable<TreeNodeViewModel> Descendants() => new[] { this }.Concat(Children.SelectMany(c => c.Descendants()));
+        internal IEnumerable<TreeNodeViewModel> Descendants()
+        {
+            return new[] { this }.Concat(Children.SelectMany(c => c.Descendants()));
+        }
     }
 }

@@ -36,14 +36,14 @@ namespace ElbeZo_Office_Plugin_Library.UI.ViewModel
 
         public bool ShowQACount
         {
-            get => showQACount;
-            set => Set(ref showQACount, value);
+            get { return showQACount; }
+            set { Set(ref showQACount, value); }
         }
 
         public bool QAServiceDisabled
         {
-            get => qaServiceDisabled;
-            set => Set(ref qaServiceDisabled, value);
+            get { return qaServiceDisabled; }
+            set { Set(ref qaServiceDisabled, value); }
         }
 
         /// <summary>When set, CheckConflictsQA selects the first node with a failed check.</summary>
@@ -51,26 +51,34 @@ namespace ElbeZo_Office_Plugin_Library.UI.ViewModel
 
         public TreePanelModel TreePanelModel
         {
-            get => treePanelModel;
+            get { return treePanelModel; }
             set
             {
                 if (treePanelModel != null)
+                {
                     treePanelModel.PropertyChanged -= ControlSelected;
+                }
                 treePanelModel = value;
                 if (treePanelModel != null)
+                {
                     treePanelModel.PropertyChanged += ControlSelected;
+                }
             }
         }
 
         /// <summary>The first node (depth first) that is a tab or record with KeyID id (byKeyId), else whose ID is id.</summary>
-        public TreeNodeViewModel FindNodeByNameID(TreeNodeViewModel node, string id, bool byKeyId = true) =>
-            node?.Descendants().FirstOrDefault(n => byKeyId ? n.Field == null && n.Node.Value.KeyID == id : n.Node.Value.ID == id);
+        public TreeNodeViewModel FindNodeByNameID(TreeNodeViewModel node, string id, bool byKeyId = true)
+        {
+            return node?.Descendants().FirstOrDefault(n => byKeyId ? n.Field == null && n.Node.Value.KeyID == id : n.Node.Value.ID == id);
+        }
 
         public void RemoveNode(string id, bool byKeyId)
         {
             TreeNodeViewModel node = FindNodeByNameID(RootNode, id, byKeyId);
             if (node?.Parent == null)
+            {
                 return;
+            }
             node.Parent.Node.Children.Remove(node.Node);
             node.Parent.Children = node.Parent.Children.Where(c => c != node).ToList();
         }
@@ -87,21 +95,29 @@ namespace ElbeZo_Office_Plugin_Library.UI.ViewModel
             EventAggregator.ev.GetEvent<NonEmptyFieldSelectedMessage>().Publish(field);
             string control = field.Controls.FirstOrDefault();
             if (control != null)
+            {
                 Plugin?.SelectCellWithNameId(control);
+            }
         }
 
-        public void SetClearTreeSelection() => Select(null);
+        public void SetClearTreeSelection()
+        {
+            Select(null);
+        }
 
         public void CheckConflictsQA(List<ComplianceCheck> checks, int jobId)
         {
-            ILookup<FieldBase, ComplianceCheck> failed = checks.Where(c => !c.Passed && c.Field.JobID == jobId.ToString()).ToLookup(c => c.Field);
+            ILookup<FieldBase, ComplianceCheck> failed = checks.Where(c => !c.Passed && c.Field.JobID == jobId.ToString())
+                .ToLookup(c => c.Field);
             TreeNodeViewModel first = null;
             foreach (TreeNodeViewModel node in RootNode.Descendants())
             {
                 node.QAMessage = node.Field == null ? "" : string.Join(Environment.NewLine, failed[node.Field].Select(c => c.Message));
                 node.QACount = node.Descendants().Sum(n => n.Field == null ? 0 : failed[n.Field].Count());
                 if (first == null && node.QAMessage.Length > 0)
+                {
                     first = node;
+                }
             }
             if (ShouldChangeTab && first != null)
             {
@@ -120,7 +136,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.ViewModel
         private void Select(TreeNodeViewModel selected)
         {
             foreach (TreeNodeViewModel node in RootNode.Descendants())
+            {
                 node.IsSelected = node == selected;
+            }
         }
 
         private void ControlSelected(object sender, PropertyChangedEventArgs e)
@@ -128,7 +146,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.ViewModel
             string control = treePanelModel.CurControlId;
             TreeNodeViewModel node = RootNode.Descendants().FirstOrDefault(n => n.Field != null && n.Field.Controls.Contains(control));
             if (node != null)
+            {
                 Select(node);
+            }
         }
     }
 }

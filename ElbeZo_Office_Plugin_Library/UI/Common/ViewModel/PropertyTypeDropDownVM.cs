@@ -2,7 +2,10 @@ using ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel;
 
 namespace ElbeZo_Office_Plugin_Library.UI.Common.ViewModel
 {
-    /// <summary>The QA part of the edit panel: whether the count of failed QA checks shows, the count, and the way to the legacy QA list.</summary>
+    /// <summary>
+    /// The QA part of the edit panel: whether the count of failed QA checks shows, the count, and
+    /// the way to the legacy QA list.
+    /// </summary>
     public class PropertyTypeDropDownVM : ObservableObject
     {
         private readonly EditPanelVM owner;
@@ -16,16 +19,19 @@ namespace ElbeZo_Office_Plugin_Library.UI.Common.ViewModel
 
         public bool ShowQACount
         {
-            get => showQACount;
-            set => Set(ref showQACount, value);
+            get { return showQACount; }
+            set { Set(ref showQACount, value); }
         }
 
         public int QACount
         {
-            get => qaCount;
-            set => Set(ref qaCount, value);
+            get { return qaCount; }
+            set { Set(ref qaCount, value); }
         }
 
-        public void OpenLegacyQA() => owner.Plugin?.SwitchToLegacyQA();
+        public void OpenLegacyQA()
+        {
+            owner.Plugin?.SwitchToLegacyQA();
+        }
     }
 }

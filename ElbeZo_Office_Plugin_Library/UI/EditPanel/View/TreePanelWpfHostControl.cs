@@ -24,9 +24,15 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.View
             set { ((FrameworkElement)WpfElementHost.HostContainer.Children[0]).DataContext = value; }
         }
 
-        public static TreePanelWpfHostControl ForTreePanel(object viewModel) => Host(new TreePanelView { DataContext = viewModel });
+        public static TreePanelWpfHostControl ForTreePanel(object viewModel)
+        {
+            return Host(new TreePanelView { DataContext = viewModel });
+        }
 
-        public static TreePanelWpfHostControl ForEditPanel(object viewModel) => Host(new EditPanelView { DataContext = viewModel });
+        public static TreePanelWpfHostControl ForEditPanel(object viewModel)
+        {
+            return Host(new EditPanelView { DataContext = viewModel });
+        }
 
         private static TreePanelWpfHostControl Host(UIElement view)
         {

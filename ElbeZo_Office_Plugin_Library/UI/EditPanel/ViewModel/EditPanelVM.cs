@@ -38,16 +38,24 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel
 
         public string UploadError
         {
-            get => uploadError;
-            private set => Set(ref uploadError, value);
+            get { return uploadError; }
+            private set { Set(ref uploadError, value); }
         }
 
-        public void ShowMessageUploadServerError() =>
+        public void ShowMessageUploadServerError()
+        {
             UploadError = TextHelper.GetTranslatedTextIfCan("ERRUPLOAD", "The document could not be uploaded. Please try again.");
+        }
 
-        public void ResizePanel(int width) => EventAggregator.ev.GetEvent<JobMessage<int>>().Publish(width);
+        public void ResizePanel(int width)
+        {
+            EventAggregator.ev.GetEvent<JobMessage<int>>().Publish(width);
+        }
 
-        /// <summary>Uploads dropped files into the job's one-page documents (Documents/&lt;JobID&gt;/); a failure publishes FileUploadErrorMessage.</summary>
+        /// <summary>
+        /// Uploads dropped files into the job's one-page documents (Documents/&lt;JobID&gt;/); a
+        /// failure publishes FileUploadErrorMessage.
+        /// </summary>
         public void AddDocuments(IEnumerable<string> paths)
         {
             string folder = Path.Combine(Settings.RootDirectory, "Documents", JobId);
@@ -60,18 +68,26 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel
                     File.Copy(path, Path.Combine(folder, name), true);
                     int id = Utils.ConvertToInt(SqlCeHelper.ExecScalar("SELECT MAX(DocumentID) FROM Documents")) + 1;
                     SqlCeHelper.ExecNonQuery("INSERT INTO Documents (DocumentID, JobID, Caption) VALUES (@id, @job, @caption)",
-                        SqlCeHelper.P("@id", id), SqlCeHelper.P("@job", JobId), SqlCeHelper.P("@caption", Path.GetFileNameWithoutExtension(path)));
-                    SqlCeHelper.ExecNonQuery("INSERT INTO DocumentPages (DocumentID, PageNumber, FileName) VALUES (@id, 1, @file)", SqlCeHelper.P("@id", id), SqlCeHelper.P("@file", name));
+                        SqlCeHelper.P("@id", id), SqlCeHelper.P("@job", JobId),
+                        SqlCeHelper.P("@caption", Path.GetFileNameWithoutExtension(path)));
+                    SqlCeHelper.ExecNonQuery("INSERT INTO DocumentPages (DocumentID, PageNumber, FileName) VALUES (@id, 1, @file)",
+                        SqlCeHelper.P("@id", id), SqlCeHelper.P("@file", name));
                 }
-                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                catch (Exception ex)
                 {
+                    if (!(ex is IOException || ex is UnauthorizedAccessException))
+                    {
+                        throw;
+                    }
                     VPLogger.Error(ex);
                     EventAggregator.ev.GetEvent<FileUploadErrorMessage>().Publish(true);
                 }
             }
             PhotoAndDocumentLoader.LoadDocuments(JobId);
             if (DocumentsVM != null)
+            {
                 DocumentsVM.Items = FieldFactory.GetDocuments(JobId).Cast<VPObject>().ToList();
+            }
         }
 
         public void Dispose()

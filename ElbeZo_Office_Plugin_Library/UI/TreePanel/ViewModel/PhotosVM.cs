@@ -23,16 +23,20 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel.ViewModel
 
         public List<VPObject> Items
         {
-            get => items;
-            set => Set(ref items, value);
+            get { return items; }
+            set { Set(ref items, value); }
         }
 
         public void DragItems(IList<VPObject> dragged)
         {
             if (dragged.Count == 1)
+            {
                 EventAggregator.ev.GetEvent<ImageDraggedMessage>().Publish(dragged[0]);
+            }
             else if (dragged.Count > 1)
+            {
                 EventAggregator.ev.GetEvent<MultipleImageDraggedMessage>().Publish(dragged.ToList());
+            }
         }
     }
 }

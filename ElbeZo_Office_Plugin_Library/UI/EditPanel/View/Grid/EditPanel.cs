@@ -12,7 +12,10 @@ using ElbeZo_Office_Plugin_Library.UI.TreePanel.ViewModel;
 
 namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.View.Grid
 {
-    /// <summary>The edit panel (DataContext: an EditPanelVM): the current field's editor, photos and documents, QA count while it is shown.</summary>
+    /// <summary>
+    /// The edit panel (DataContext: an EditPanelVM): the current field's editor, photos and
+    /// documents, QA count while it is shown.
+    /// </summary>
     public class EditPanel : UserControl
     {
         public EditPanel()
@@ -23,7 +26,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.View.Grid
             value.KeyDown += (s, e) =>
             {
                 if (e.Key == Key.Enter)
+                {
                     Vm?.EditorVM.CommitValue(value.Text);
+                }
             };
             value.LostFocus += (s, e) => Vm?.EditorVM.CommitValue(value.Text);
             var bind = new Button { Content = "Bind to the selected cell" };
@@ -35,17 +40,22 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.View.Grid
             documents.Drop += (s, e) =>
             {
                 if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
+                {
                     Vm?.AddDocuments(files);
+                }
             };
             var qaCount = Text("PropertyTypeDropDownVM.QACount", Brushes.DarkRed);
-            qaCount.SetBinding(VisibilityProperty, new Binding("PropertyTypeDropDownVM.ShowQACount") { Converter = new BooleanToVisibilityConverter() });
+            qaCount.SetBinding(VisibilityProperty,
+                new Binding("PropertyTypeDropDownVM.ShowQACount") { Converter = new BooleanToVisibilityConverter() });
             var fields = new StackPanel();
             foreach (UIElement element in new UIElement[]
             {
                 Text("EditorVM.SelectedFieldName", Brushes.Black), value, bind, Text("UploadError", Brushes.Red),
                 qaCount, legacyQA, Items("PhotosVM", vm => vm.PhotosVM), documents,
             })
+            {
                 fields.Children.Add(element);
+            }
             var resize = new Thumb { Width = 4, Cursor = Cursors.SizeWE };
             resize.DragDelta += (s, e) => Vm?.ResizePanel((int)Math.Max(100, ActualWidth - e.HorizontalChange));
             var panel = new DockPanel();
@@ -55,7 +65,10 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.View.Grid
             Content = panel;
         }
 
-        private EditPanelVM Vm => DataContext as EditPanelVM;
+        private EditPanelVM Vm
+        {
+            get { return DataContext as EditPanelVM; }
+        }
 
         private static TextBlock Text(string path, Brush brush)
         {
@@ -67,12 +80,15 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.View.Grid
         /// <summary>Leaving the list with the mouse button down drags the selected items onto the sheet.</summary>
         private ListBox Items(string path, Func<EditPanelVM, PhotosVM> source)
         {
-            var list = new ListBox { SelectionMode = SelectionMode.Extended, DisplayMemberPath = nameof(VPObject.DisplayName), MaxHeight = 200 };
+            var list = new ListBox { SelectionMode = SelectionMode.Extended, DisplayMemberPath = nameof(VPObject.DisplayName),
+                MaxHeight = 200 };
             list.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(path + ".Items"));
             list.MouseLeave += (s, e) =>
             {
                 if (e.LeftButton == MouseButtonState.Pressed && Vm != null && list.SelectedItems.Count > 0)
+                {
                     source(Vm)?.DragItems(list.SelectedItems.Cast<VPObject>().ToList());
+                }
             };
             return list;
         }

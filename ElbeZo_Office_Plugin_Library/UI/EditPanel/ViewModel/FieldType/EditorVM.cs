@@ -17,14 +17,18 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel.FieldType
 
         public EditorModel EditorModel
         {
-            get => editorModel;
+            get { return editorModel; }
             set
             {
                 if (editorModel != null)
+                {
                     editorModel.PropertyChanged -= FieldChanged;
+                }
                 editorModel = value;
                 if (editorModel != null)
+                {
                     editorModel.PropertyChanged += FieldChanged;
+                }
                 FieldChanged(this, null);
             }
         }
@@ -34,30 +38,33 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel.FieldType
         /// <summary>The field's data type, "" without a field.</summary>
         public string EditorType
         {
-            get => editorType;
-            set => Set(ref editorType, value);
+            get { return editorType; }
+            set { Set(ref editorType, value); }
         }
 
         public string SelectedFieldName
         {
-            get => selectedFieldName;
-            set => Set(ref selectedFieldName, value);
+            get { return selectedFieldName; }
+            set { Set(ref selectedFieldName, value); }
         }
 
         public bool ShowConvertToText
         {
-            get => showConvertToText;
-            set => Set(ref showConvertToText, value);
+            get { return showConvertToText; }
+            set { Set(ref showConvertToText, value); }
         }
 
         /// <summary>Whether the value last committed was a formula ("=...").</summary>
         public bool UseFormula
         {
-            get => useFormula;
-            private set => Set(ref useFormula, value);
+            get { return useFormula; }
+            private set { Set(ref useFormula, value); }
         }
 
-        public string Value => EditorModel?.CurField?.Value ?? "";
+        public string Value
+        {
+            get { return EditorModel?.CurField?.Value ?? ""; }
+        }
 
         public bool IsReadOnly
         {
@@ -68,7 +75,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel.FieldType
         {
             FieldBase field = EditorModel?.CurField;
             if (field == null || IsReadOnly || text == field.Value)
+            {
                 return;
+            }
             UseFormula = text.StartsWith("=");
             field.Value = text;
             Raise(nameof(Value));
