@@ -39,8 +39,9 @@ namespace TalvaVex
                     try
                     {
                         // Reset first so that an early return on a short name leaves no control
-                        // from the previous selection selected.
+                        // or field from the previous selection selected.
                         workbookData.TreePanelModel.CurControlId = "-1";
+                        workbookData.EditorModel.CurField = null;
 
                         // A cell with no defined name makes this throw, and the catch clears the
                         // selection.

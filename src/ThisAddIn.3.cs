@@ -88,10 +88,14 @@ namespace TalvaVex
                     }
                     this.SkipControlEvents = false;
                 }
-                // Every path that finds cells ends by writing the top cell, even one with a
-                // formula; the multi-cell loop skips formula cells but then rewrites the first
-                // range again outside the loop.
-                ranges[0].Value2 = value;
+                // Every path that finds cells ends by writing the first cell that has no formula,
+                // with events on, so the normal update path runs for it; formula cells keep their
+                // formulas.
+                Microsoft.Office.Interop.Excel.Range top = ranges.FirstOrDefault(r => !r.HasFormula);
+                if (top != null)
+                {
+                    top.Value2 = value;
+                }
             }
             else //2022/08/24 added the else back, because if user has a few cells selected in excel with same id but different values, we reset the top cell to the entered value, then we skip system wide update
             {
@@ -563,9 +567,7 @@ namespace TalvaVex
         /// </summary>
         public void SetDataActivityToOffline(bool connected, bool signalR)
         {
-            // Globals.Ribbons is read here before its null check below, so a null Ribbons throws
-            // outside the try.
-            MainRibbon ribbon = Globals.Ribbons.MainRibbon;
+            MainRibbon ribbon = Globals.Ribbons?.MainRibbon;
             try
             {
                 if (Globals.Ribbons == null)
@@ -595,12 +597,11 @@ namespace TalvaVex
                 }
 
                 string imagesPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Images");
-                // Both images are loaded from files beside the add-in on every call; a missing
-                // file throws and is logged, leaving the ribbon as it was.
-                Image imageON = Image.FromFile(System.IO.Path.Combine(imagesPath, "Loading_0.png"));
-                Image imageOFF = Image.FromFile(System.IO.Path.Combine(imagesPath, "Loading_offline.png"));
-                ribbon.btnQASent.Image = connected ? imageON : imageOFF;
-                ribbon.btnQAReceive.Image = connected ? imageON : imageOFF;
+                // The image for the state is loaded from a file beside the add-in on every call;
+                // a missing file throws and is logged, leaving the ribbon as it was.
+                Image image = Image.FromFile(System.IO.Path.Combine(imagesPath, connected ? "Loading_0.png" : "Loading_offline.png"));
+                ribbon.btnQASent.Image = image;
+                ribbon.btnQAReceive.Image = image;
                 ribbon.btnQASent.RibbonUI.Invalidate();
             }
             catch (Exception e)

@@ -73,10 +73,10 @@ namespace TalvaVex
                     // Named ranges are dot-separated and at least six parts long; parts 2 and 4
                     // together form the field key, part 1 is the control id and part 5 drives the
                     // in-words lookup. A shorter name throws here and is caught by the outer
-                    // handler.
+                    // handler; a name whose field is not found for the job is skipped.
                     FieldBase field = FieldFactory.GetField(st[2] + st[4], jobId);
                     if (field == null)
-                        return;
+                        continue;
 
                     Name nr;
                     if(nrDict.ContainsKey(name))
@@ -98,7 +98,7 @@ namespace TalvaVex
                             // the field's control being removed.
                             var nrRange = nr.RefersToRange;
                             // This is reached only once the range still resolves; any later
-                            // exception in this block is swallowed and the entry is kept.
+                            // exception in this block is logged and the entry is kept.
                             rangeDeleted = false;
                             string docText = wbData.NamedRangeValues[name];
                             string cellCaption = PrepareDocTextForConflictCheck(nrRange, field);
@@ -134,8 +134,10 @@ namespace TalvaVex
                                 }
 
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            if (!rangeDeleted)
+                                VPLogger.Error(ex);
                         }
                     }
                     if (rangeDeleted)
@@ -245,7 +247,8 @@ namespace TalvaVex
             // The update also runs without a text change when the editor is in formula mode, the
             // cell is the active cell and the editor already holds the same value, so a formula
             // edit that yields the same text is still validated.
-            if (oldval != cellCaption || (editor.UseFormula && Application?.ActiveCell[Missing.Value, Missing.Value] == cell && editor.EditorModel.CurField.Value == cellCaption))
+            if (oldval != cellCaption || (editor.UseFormula && Application?.ActiveCell.Address[true, true, XlReferenceStyle.xlA1, true] ==
+                cell.Address[true, true, XlReferenceStyle.xlA1, true] && editor.EditorModel.CurField.Value == cellCaption))
             {
                 field.Value = cellCaption;
                 UpdateTabs(field, wbData);
@@ -316,8 +319,8 @@ namespace TalvaVex
                     continue;
                 try
                 {
-                    // Reading Name throws for unnamed cells; the catch then ends the whole loop,
-                    // so cells after the first unnamed one are not tagged.
+                    // Reading Name throws for unnamed cells; the catch then goes on with the
+                    // next cell.
                     if (!cell.Name.Name.StartsWith("AF.")) continue;
                     if (!cell.Formula.StartsWith("=")) continue;
                     string[] parsedName = cell.Name.Name.Split('.');
@@ -331,7 +334,7 @@ namespace TalvaVex
                 }
                 catch
                 {
-                    return;
+                    continue;
                 }
 
 

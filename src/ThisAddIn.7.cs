@@ -50,8 +50,7 @@ namespace TalvaVex
 
         private void HandleChangedChunksAndCharts(WorkbookData wbData)
         {
-            chchUpdateSequance++;
-            int curChchSequance = chchUpdateSequance;
+            int curChchSequance = Interlocked.Increment(ref chchUpdateSequance);
             
             if (!Settings.IsRTSyncEnabled)
             {
@@ -189,8 +188,8 @@ namespace TalvaVex
             var leftPane = wbData.LeftTaskPane;
             var rightPane = wbData.RightTaskPane;
 
-            Task.Run(() => leftPane.Visible = showPanels);
-            Task.Run(() => rightPane.Visible = showPanels);
+            leftPane.Visible = showPanels;
+            rightPane.Visible = showPanels;
             if (showPanels)
             {
                 ribbon.btnShowHide.Image = ElbeZo_Office_Plugin_Library.Properties.Resources.Show;
@@ -346,14 +345,21 @@ namespace TalvaVex
             {
                 Task.Run(() =>
                 {
-                    string tempFilename = Path.Combine(Settings.RootDirectory, "RenderCache", (Guid.NewGuid()) + ".xlsx");
-                    workbook.SaveCopyAs(tempFilename);
+                    try
+                    {
+                        string tempFilename = Path.Combine(Settings.RootDirectory, "RenderCache", (Guid.NewGuid()) + ".xlsx");
+                        workbook.SaveCopyAs(tempFilename);
 
-                    var chartNames = new ArrayList();
-                    var unableToRenderChartNames = new ArrayList();
-                    var stream = HubChunk.PreRender(tempFilename, names, ref chartNames, ref unableToRenderChartNames);
-                    ribbon.shared.UpdateLoadingStatus(true, 1);
-                    _client.SendRanges(jobId, stream);
+                        var chartNames = new ArrayList();
+                        var unableToRenderChartNames = new ArrayList();
+                        var stream = HubChunk.PreRender(tempFilename, names, ref chartNames, ref unableToRenderChartNames);
+                        ribbon.shared.UpdateLoadingStatus(true, 1);
+                        _client.SendRanges(jobId, stream);
+                    }
+                    catch (Exception e)
+                    {
+                        VPLogger.Error(e);
+                    }
                 });
             }
         }

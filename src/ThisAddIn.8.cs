@@ -214,10 +214,10 @@ namespace TalvaVex
         private void CurrentExcelDoc_SheetCalculate()
         {
             VPLogger.Info("CurrentExcelDoc_SheetCalculate");
-            int values2Update = 0;
        
             foreach (Workbook cWorkbook in WorksheetsToProcess.Keys)
             {
+                int values2Update = 0;
                 string jobID = TalvaVex.Common.DocumentHelper.ReadDocumentProperty(cWorkbook, "JobID");
                 
                 WorkbookData cWbData;
@@ -294,12 +294,13 @@ namespace TalvaVex
                             }
                             catch (Exception exception)
                             {
-
+                                VPLogger.Error(exception);
                             }
                         }
                         // After its write-back cells have been rechecked, the sheet is dropped
-                        // from the pending list.
+                        // from the pending list, and the next sheet takes its index.
                         WorksheetsToProcess[cWorkbook].Remove(j);
+                        i--;
                         }
                 }
 

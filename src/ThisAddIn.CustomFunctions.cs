@@ -111,8 +111,10 @@ namespace TalvaVex
                         else
                         {
                             hasWriteAccess = true;
-                            // Master-only and no-valuer rules can only remove access granted by
-                            // AllowWriteBackFromOfficeToolBar; they never grant it.
+                            // Read-only, master-only and no-valuer rules can only remove access
+                            // granted by AllowWriteBackFromOfficeToolBar; they never grant it.
+                            if (readonlyValue)
+                                hasWriteAccess = false;
                             if ((masterUserOnly || masterUserOnlyUpdate) &&
                                 context.shared.LoginUserType != "IsMasterUser")
                                 hasWriteAccess = false;
@@ -123,6 +125,9 @@ namespace TalvaVex
                                 hasWriteAccess = false;
                         }
 
+                        // A date that cannot be read is neither sent nor written, but the status
+                        // counter is still lowered below.
+                        bool validValue = true;
                         // Empty values skip conversion and are passed through as they are, which
                         // lets a cleared cell be written back.
                         if (!string.IsNullOrEmpty(value))
@@ -154,24 +159,23 @@ namespace TalvaVex
                                 catch
                                 {
                                     // A date field whose value is neither a parsable date nor a
-                                    // number stops the whole update here, so no live send, no
-                                    // database write and no counter decrement happen for this
-                                    // cell.
-                                    return;
+                                    // number is neither sent live nor written for this cell.
+                                    validValue = false;
                                 }
                             }
                         }
 
 
-                        if (Settings.IsRTSyncEnabled)
+                        if (validValue && Settings.IsRTSyncEnabled)
                         {
                             // The live push happens before the local write and regardless of
                             // hasWriteAccess, so other users may see a value that the local
                             // validation then rejects.
                             _client.SendValues(jobId, fieldTable, tableId, fieldName, friendlyFieldName, dataTypeValue, value);
                         }
-                        BackgroundUpdate.ValidateNUpdate(originalTableName, keyField, tableId,
-                            fieldName, baseDatatype, dataTypeValue, hasWriteAccess, value, jobId, reportTemplateID);
+                        if (validValue)
+                            BackgroundUpdate.ValidateNUpdate(originalTableName, keyField, tableId,
+                                fieldName, baseDatatype, dataTypeValue, hasWriteAccess, value, jobId, reportTemplateID);
                             
                     }
                     if (updateStatus)

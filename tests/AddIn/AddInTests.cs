@@ -61,11 +61,11 @@ namespace TalvaVex.Tests.AddIn
         /// is called (IsValidValuerNJob), so its workbook state is set up here as RunOpenDocument
         /// does, then the add-in's own SetupPanels runs.
         /// </summary>
-        public static WorkbookData OpenJob()
+        public static WorkbookData OpenJob(string file = "Job42.xlsx")
         {
             ThisAddIn addIn = AddIn;
             string copy = Path.Combine(Path.GetTempPath(), "Job42-" + Guid.NewGuid().ToString("N") + ".xlsx");
-            File.Copy(Path.Combine(Example, "Job42.xlsx"), copy);
+            File.Copy(Path.Combine(Example, file), copy);
             Workbook workbook = App.OpenFile(copy);
             var data = new WorkbookData(workbook, "42", "7");
             data.TreePanelViewModel = new ElbeZo_Office_Plugin_Library.UI.TreePanel.TreeBuilder("42").BuildTree(3);
@@ -75,8 +75,19 @@ namespace TalvaVex.Tests.AddIn
                 if (AFTag.Test(name.Name))
                 {
                     string[] tokens = name.Name.Split('.');
-                    data.NamedRangeValues[name.Name] = name.RefersToRange.Text;
-                    FieldFactory.GetField(tokens[2] + tokens[4], "42").AddControl(tokens[1]);
+                    Range cell = name.RefersToRange;
+                    data.NamedRangeValues[name.Name] = cell.Text;
+                    FieldBase field = FieldFactory.GetField(tokens[2] + tokens[4], "42");
+                    field.AddControl(tokens[1]);
+                    if (cell.HasFormula)
+                    {
+                        string sheet = ThisAddIn.GetSheetCodeName(cell.Worksheet);
+                        if (!data.vpRightBacks.ContainsKey(sheet))
+                            data.vpRightBacks[sheet] = new Dictionary<string, VPCell>();
+                        data.vpRightBacks[sheet].Add(name.Name, new VPCell { CellRef = cell, Value = cell.Text, Name = name.Name });
+                        field.hasFormula = true;
+                        field.IsUpdatable = false;
+                    }
                 }
             data.CollectChuncksNCharts();
             Books["42-7"] = data;
@@ -287,6 +298,10 @@ namespace TalvaVex.Tests.AddIn
 
             EventAggregator.ev.GetEvent<ValueChangedMessage>().Publish(value);
             Assert.Equal("1,400,000", Excel.App.GetRange("Report!B2").Text);
+            FieldBase final = FieldFactory.GetField("FinalValueAdopted", "42", "42");
+            final.Value = "1000000";
+            EventAggregator.ev.GetEvent<ValueChangedMessage>().Publish(final);
+            Assert.Equal("=B2*0.98", Excel.App.GetRange("Report!B5").Formula);
 
             EventAggregator.ev.GetEvent<SignalRReconnectMessage>().Publish(false);
             Assert.False(Client.IsConnected);
@@ -338,12 +353,14 @@ namespace TalvaVex.Tests.AddIn
         {
             Excel.OpenJob();
             SqlCeHelper._ExecNonQuery("UPDATE Fields SET AllowWriteBackFromOfficeToolBar = 0 WHERE FieldID = 110");
+            SqlCeHelper._ExecNonQuery("UPDATE Fields SET ReadOnly = 1 WHERE FieldID = 101");
             EventAggregator.ev.GetEvent<SignalRReconnectMessage>().Publish(false);
             try
             {
                 Excel.App.TypeValue("Report!B10", "4500");
                 Excel.App.TypeValue("Report!A10", "Garage");
                 Excel.App.TypeValue("Report!B4", "46000");
+                Excel.App.TypeValue("Report!B1", "2 Side St");
             }
             finally
             {
@@ -352,6 +369,7 @@ namespace TalvaVex.Tests.AddIn
 
             Assert.Equal("4500", Excel.Stored("SELECT RentAmount FROM so_Rent WHERE RentID = 6").ToString());
             Assert.Equal("Parking", Excel.Stored("SELECT Title FROM so_Rent WHERE RentID = 6"));
+            Assert.Equal("1 Main St", Excel.Stored("SELECT PropertyAddress FROM Valuations WHERE JobID = 42"));
             Assert.StartsWith("2025-12-09", Excel.Stored("SELECT ValuationDate FROM Valuations WHERE JobID = 42").ToString());
         }
 
@@ -423,6 +441,75 @@ namespace TalvaVex.Tests.AddIn
 
             Excel.Eventually(() => server.Requests.ToString().Contains("UpdateRenderRanges"), "no chunk sent");
             Excel.Eventually(() => Globals.Ribbons.MainRibbon.btnQASent.Label.StartsWith("Sent "), "not counted");
+        }
+
+        private static object Call(string method, params object[] args) =>
+            typeof(ThisAddIn).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, args.Select(a => a.GetType()).ToArray(), null).Invoke(Excel.AddIn, args);
+
+        [Fact]
+        public void SelectingACellPutsItsFieldInTheEditorAndAnyOtherNameClearsIt()
+        {
+            WorkbookData data = Excel.OpenJob();
+            Excel.App.GetRange("Report!D3").Name = "Notes";
+
+            // Under Mono the selection handler stops at Dispatcher.Invoke, so its call is made here.
+            Call("SelectionChangedEvent", Excel.App.GetRange("Report!B2"), "42", "7");
+            Assert.Equal("EMarketValue", data.EditorModel.CurField.FieldName);
+            Call("SelectionChangedEvent", Excel.App.GetRange("Report!D3"), "42", "7");
+            Assert.Null(data.EditorModel.CurField);
+        }
+
+        [Fact]
+        public void ARecalculationSendsTheNewValuesOfTheFormulaCellsOfEverySheet()
+        {
+            string made = Path.Combine(Path.GetTempPath(), "Rental-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            string book = Path.Combine(Path.GetTempPath(), "Job42-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            using (var xl = new ClosedXML.Excel.XLWorkbook(Path.Combine(Excel.Example, "Job42.xlsx")))
+            {
+                xl.AddWorksheet("Rental").Cell("B1").FormulaA1 = "Report!B2/25";
+                xl.DefinedNames.Add("AF.11.108.Valuations.42.RentalMarketValue.Currency", xl.Worksheet("Rental").Range("B1"));
+                xl.SaveAs(made);
+            }
+            // ClosedXML writes the job's ids as numbers; saved as Excel saves them, they stay text.
+            Workbook copy = new ApplicationClass().OpenFile(made);
+            foreach (string id in new[] { "JobID", "ReportTemplateID", "ScenarioID" })
+                DocumentHelper.SetProperties(copy, id, DocumentHelper.ReadDocumentProperty(copy, id));
+            copy.SaveCopyAs(book);
+            WorkbookData data = Excel.OpenJob(book);
+            Excel.App.TypeValue("Report!B2", "1500000");
+
+            // Under Mono the recalculation stops at Dispatcher.Invoke, so the sheets it queues and
+            // its call are given here.
+            var pending = (Dictionary<Workbook, List<Worksheet>>)typeof(ThisAddIn).GetField("WorksheetsToProcess", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Excel.AddIn);
+            pending[data.Workbook] = data.Workbook.Worksheets.Cast<Worksheet>().ToList();
+            Call("CurrentExcelDoc_SheetCalculate");
+
+            Assert.Equal("1470000", Excel.Stored("SELECT FinalValueAdopted FROM Valuations WHERE JobID = 42").ToString());
+            Assert.Equal("60000", Excel.Stored("SELECT RentalMarketValue FROM Valuations2 WHERE JobID = 42").ToString());
+        }
+
+        [Fact]
+        public void DeletingARecordsRowDropsItsNamesThoughAnotherNameHasLostItsField()
+        {
+            WorkbookData data = Excel.OpenJob();
+            // Another user deleted rent 5: the names of its cells find no field any more.
+            SqlCeHelper._ExecNonQuery("DELETE FROM so_Rent WHERE RentID = 5");
+            FieldFactory.ClearJob("42");
+
+            Excel.App.GetRange("Report!A10").EntireRow.Delete();
+
+            Assert.DoesNotContain("AF.9.110.so_Rent.6.Title.Text", data.NamedRangeValues.Keys);
+        }
+
+        [Fact]
+        public void AChangedRangeTagsItsNamedFormulaCellsForWriteBack()
+        {
+            Excel.OpenJob();
+            Range row = Excel.App.GetRange("Report!A5:B5");
+
+            Excel.AddIn.CurrentExcelDoc_SheetChange(row.Worksheet, row);
+
+            Assert.Equal("VPRightBack.Valuations.FinalValueAdopted", Excel.App.GetRange("Report!B5").Comment.Text());
         }
 
         [Fact]
