@@ -390,7 +390,7 @@ namespace TalvaVex
 												if (!name.StartsWith("AF"))
 												{
 													//all other name will be mapped to AF names since AF names will be the key in vpranges dictionary 
-													workbookData.names2Tags.Add(name, afname);
+													workbookData.names2Tags[name] = afname;
 												}
 											}
 										}

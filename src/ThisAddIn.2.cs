@@ -111,10 +111,9 @@ namespace TalvaVex
                                 targetList.Add(item);
                             }
                         }
-                        // The sheet name removed is the active sheet's, not the sheet being
-                        // walked; where it occurs in the chart name it is removed together with
-                        // the one character after it.
-                        Excel.Worksheet ca = workbook.ActiveSheet;
+                        // The chart's own sheet name is removed, where it occurs in the chart
+                        // name, together with the one character after it.
+                        Excel.Worksheet ca = worksheet;
                         int id = chart.Name.IndexOf(ca.Name, StringComparison.Ordinal);
                         string chartName = id < 0 ? chart.Name : chart.Name.Remove(id, ca.Name.Length + 1);
                         // When two charts end up with the same name, the first one found keeps the
@@ -375,7 +374,7 @@ namespace TalvaVex
         /// </summary>
         public void InsertImage(string path, Range range)
         {
-            BitmapDecoder decoder = BitmapDecoder.Create(new Uri(path), BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.Default);
+            BitmapDecoder decoder = BitmapDecoder.Create(new Uri(path), BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad);
             range.Worksheet.Shapes.AddPicture(path, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoCTrue, range.Left, range.Top, decoder.Frames[0].PixelWidth, decoder.Frames[0].PixelHeight);
         }
 

@@ -90,13 +90,13 @@ namespace TalvaVex
                 }
                 else if (currentResources.LeftTaskPane != null)
                 {
-                    // An existing tree pane is reused and only rebound. Its DataContext is
-                    // replaced only when the host container already has one.
+                    // An existing tree pane is reused and only rebound: the panel it already
+                    // hosts gets the new view model.
                     if (currentResources.LeftTaskPane.Control is TreePanelWpfHostControl control)
                     {
-                        if (control?.WpfElementHost?.HostContainer?.DataContext != null)
+                        if (control?.WpfElementHost?.HostContainer?.Children.Count > 0)
                         {
-                            control.WpfElementHost.HostContainer.DataContext = currentResources.TreePanelViewModel;
+                            control.ViewDataContext = currentResources.TreePanelViewModel;
                         }
                     }
                 }
@@ -146,7 +146,7 @@ namespace TalvaVex
                 if (currentResources.RightTaskPane == null)
                 {
                     // The new EditPanel is placed in a host only when a new right pane is created.
-                    // Otherwise only the existing host's DataContext is swapped.
+                    // Otherwise the panel the existing host holds gets the new view model.
                     editPanelHost.WpfElementHost.HostContainer.Children.Add((UIElement)editPanel);
                     editPanelHost.Tag = key;
 
@@ -161,9 +161,9 @@ namespace TalvaVex
                 {
                     if (currentResources.RightTaskPane.Control is TreePanelWpfHostControl control)
                     {
-                        if (control?.WpfElementHost?.HostContainer?.DataContext != null)
+                        if (control?.WpfElementHost?.HostContainer?.Children.Count > 0)
                         {
-                            control.WpfElementHost.HostContainer.DataContext = editPanelVm;
+                            control.ViewDataContext = editPanelVm;
                         }
                     }
                 }

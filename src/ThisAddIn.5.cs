@@ -272,11 +272,12 @@ namespace TalvaVex
             if (jobId == 0) return;
 
             // Workbooks flagged to skip all add-in events only release their COM objects, dispose
-            // the shared connection and drop their data. Nothing is asked or uploaded.
+            // the shared connection and drop their data. Nothing is asked or uploaded. The
+            // workbook's wrapper loses only this call's reference, so a caller can still close it.
             if (DocumentHelper.GetSkipAllElbeZoEvents(workbook))
             {
                 Marshal.FinalReleaseComObject(workbook.CustomDocumentProperties);
-                Marshal.FinalReleaseComObject(workbook);
+                Marshal.ReleaseComObject(workbook);
                 Settings.GlobalConnection.Dispose();
                 RemoveObject(tjIdPrefix);
                 return;

@@ -313,7 +313,7 @@ namespace TalvaVex
            
             var ids = new List<string>();
             int rowPos = 0;
-            for (int i = 0; i < so.ranges.Count(); i++)
+            for (int i = 0; so.ranges != null && i < so.ranges.Count(); i++)
             {
                 try
                 {
@@ -445,7 +445,7 @@ namespace TalvaVex
                 }
                 ControlsUpdatingCount -= 1;
             }
-            catch { ControlsUpdatingCount -= 1; }
+            catch (Exception ex) { VPLogger.Error(ex); ControlsUpdatingCount -= 1; }
         }
         public async Task ProcessInWords(string fieldName, Excel.Workbook workbook, string value, bool instant = true, bool updateStatus = true)
         {

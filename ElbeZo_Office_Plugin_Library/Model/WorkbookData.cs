@@ -129,7 +129,6 @@ namespace ElbeZo_Office_Plugin_Library.Model
                 ExcelChunks[chunk.Key] = chunk.Value;
                 ExcelChunkAndChartValues[chunk.Key] = chunk.Value.Cells.Cast<Range>().Select(c => (object)c.Value2).ToList();
             }
-            string activeSheet = ((Worksheet)Workbook.ActiveSheet).Name;
             foreach (Worksheet sheet in Workbook.Worksheets)
             {
                 foreach (object chartObject in sheet.ChartObjects())
@@ -145,8 +144,8 @@ namespace ElbeZo_Office_Plugin_Library.Model
                     {
                         values.AddRange(((Array)series.Item(i).Values).Cast<object>());
                     }
-                    int at = chart.Name.IndexOf(activeSheet, StringComparison.Ordinal);
-                    string key = at < 0 ? chart.Name : chart.Name.Remove(at, activeSheet.Length + 1);
+                    int at = chart.Name.IndexOf(sheet.Name, StringComparison.Ordinal);
+                    string key = at < 0 ? chart.Name : chart.Name.Remove(at, sheet.Name.Length + 1);
                     if (!ExcelChunkAndChartValues.ContainsKey(key))
                     {
                         ExcelChunkAndChartValues[key] = values;

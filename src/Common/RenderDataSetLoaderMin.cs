@@ -20,10 +20,11 @@ namespace TalvaVex.Common
             try { currentExcelDoc.Activate(); } catch (Exception e1) { ElbeZo_Office_Plugin_Library.Common.VPLogger.Error(e1); }
 
 
-            foreach (Microsoft.Office.Interop.Excel.Worksheet xlWorkSheet in currentExcelDoc.Sheets)
+            foreach (Microsoft.Office.Interop.Excel.Worksheet xlWorkSheet in currentExcelDoc.Sheets.Cast<Worksheet>().ToList())
             {
                 // Sheets named "MAIN BLANK SHEET" or "BLANK SHEET", in any case, are moved to the
-                // end of the workbook before being made visible.
+                // end of the workbook before being made visible; the sheets were listed first, so
+                // a move skips none of them.
                 if (xlWorkSheet.Name.ToUpper() == "MAIN BLANK SHEET" || xlWorkSheet.Name.ToUpper() == "BLANK SHEET")
                 { xlWorkSheet.Move(After: currentExcelDoc.Sheets[currentExcelDoc.Sheets.Count]); }
 
@@ -107,10 +108,11 @@ namespace TalvaVex.Common
                                 // are skipped.
                                 if (row > 0 && col > 0)
                                 {
-                                    // The reference text loses its "=" and the currency symbol,
-                                    // then splits on "!" into sheet and address. A reference
-                                    // without "!" throws, and that name is logged and skipped.
-                                    var rngSplit = namedRange.Value.Replace("=", "").Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol, "").Split('!');
+                                    // The reference text loses its "=" and the "$" of absolute
+                                    // references, then splits on "!" into sheet and address. A
+                                    // reference without "!" throws, and that name is logged and
+                                    // skipped.
+                                    var rngSplit = namedRange.Value.Replace("=", "").Replace("$", "").Split('!');
 
                                     // Column order must match the columns of
                                     // docMergeFieldsDataTable: row, column, name, value, sheet,

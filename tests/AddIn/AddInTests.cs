@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using DocumentFormat.OpenXml.Packaging;
 using ElbeZo_Office_Plugin_Library;
 using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.Model;
@@ -94,6 +95,46 @@ namespace TalvaVex.Tests.AddIn
             addIn.SetupPanels(42, 1, 7, App.ActiveWindow);
             return data;
         }
+
+        /// <summary>
+        /// A copy of the demo job's workbook with a second sheet, Rental, whose B1 (=Report!B2/25)
+        /// is bound to the rental value and whose chart "Chart 1" shows Report!B2.
+        /// </summary>
+        public static string JobWithRentalSheet()
+        {
+            string book = Path.Combine(Path.GetTempPath(), "Rental-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            using (var xl = new ClosedXML.Excel.XLWorkbook(Path.Combine(Example, "Job42.xlsx")))
+            {
+                xl.AddWorksheet("Rental").Cell("B1").FormulaA1 = "Report!B2/25";
+                xl.DefinedNames.Add("AF.11.108.Valuations.42.RentalMarketValue.Currency", xl.Worksheet("Rental").Range("B1"));
+                xl.SaveAs(book);
+            }
+            using (var package = SpreadsheetDocument.Open(book, true))
+            {
+                // ClosedXML writes the job's ids as numbers; Excel keeps them as text.
+                foreach (var property in package.CustomFilePropertiesPart.Properties.Elements<DocumentFormat.OpenXml.CustomProperties.CustomDocumentProperty>())
+                {
+                    string text = property.InnerText;
+                    property.RemoveAllChildren();
+                    property.AppendChild(new DocumentFormat.OpenXml.VariantTypes.VTLPWSTR(text));
+                }
+                WorkbookPart workbook = package.WorkbookPart;
+                var sheet = (WorksheetPart)workbook.GetPartById(workbook.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Single(s => s.Name == "Rental").Id);
+                DrawingsPart drawing = sheet.AddNewPart<DrawingsPart>();
+                Feed(drawing.AddNewPart<ChartPart>("rId1"), "<c:chartSpace xmlns:c='http://schemas.openxmlformats.org/drawingml/2006/chart'><c:chart><c:plotArea><c:barChart>"
+                    + "<c:ser><c:val><c:numRef><c:f>Report!$B$2</c:f></c:numRef></c:val></c:ser></c:barChart></c:plotArea></c:chart></c:chartSpace>");
+                Feed(drawing, "<xdr:wsDr xmlns:xdr='http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing' xmlns:a='http://schemas.openxmlformats.org/drawingml/2006/main'"
+                    + " xmlns:c='http://schemas.openxmlformats.org/drawingml/2006/chart' xmlns:r='http://schemas.openxmlformats.org/officeDocument/2006/relationships'><xdr:twoCellAnchor>"
+                    + "<xdr:from><xdr:col>3</xdr:col><xdr:colOff>0</xdr:colOff><xdr:row>1</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:from>"
+                    + "<xdr:to><xdr:col>8</xdr:col><xdr:colOff>0</xdr:colOff><xdr:row>15</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:to>"
+                    + "<xdr:graphicFrame macro=''><xdr:nvGraphicFramePr><xdr:cNvPr id='2' name='Chart 1'/><xdr:cNvGraphicFramePr/></xdr:nvGraphicFramePr>"
+                    + "<xdr:xfrm><a:off x='0' y='0'/><a:ext cx='0' cy='0'/></xdr:xfrm><a:graphic><a:graphicData uri='http://schemas.openxmlformats.org/drawingml/2006/chart'>"
+                    + "<c:chart r:id='rId1'/></a:graphicData></a:graphic></xdr:graphicFrame><xdr:clientData/></xdr:twoCellAnchor></xdr:wsDr>");
+            }
+            return book;
+        }
+
+        private static void Feed(OpenXmlPart part, string xml) => part.FeedData(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)));
 
         public static void Eventually(Func<bool> condition, string what)
         {
@@ -462,20 +503,7 @@ namespace TalvaVex.Tests.AddIn
         [Fact]
         public void ARecalculationSendsTheNewValuesOfTheFormulaCellsOfEverySheet()
         {
-            string made = Path.Combine(Path.GetTempPath(), "Rental-" + Guid.NewGuid().ToString("N") + ".xlsx");
-            string book = Path.Combine(Path.GetTempPath(), "Job42-" + Guid.NewGuid().ToString("N") + ".xlsx");
-            using (var xl = new ClosedXML.Excel.XLWorkbook(Path.Combine(Excel.Example, "Job42.xlsx")))
-            {
-                xl.AddWorksheet("Rental").Cell("B1").FormulaA1 = "Report!B2/25";
-                xl.DefinedNames.Add("AF.11.108.Valuations.42.RentalMarketValue.Currency", xl.Worksheet("Rental").Range("B1"));
-                xl.SaveAs(made);
-            }
-            // ClosedXML writes the job's ids as numbers; saved as Excel saves them, they stay text.
-            Workbook copy = new ApplicationClass().OpenFile(made);
-            foreach (string id in new[] { "JobID", "ReportTemplateID", "ScenarioID" })
-                DocumentHelper.SetProperties(copy, id, DocumentHelper.ReadDocumentProperty(copy, id));
-            copy.SaveCopyAs(book);
-            WorkbookData data = Excel.OpenJob(book);
+            WorkbookData data = Excel.OpenJob(Excel.JobWithRentalSheet());
             Excel.App.TypeValue("Report!B2", "1500000");
 
             // Under Mono the recalculation stops at Dispatcher.Invoke, so the sheets it queues and
@@ -486,6 +514,15 @@ namespace TalvaVex.Tests.AddIn
 
             Assert.Equal("1470000", Excel.Stored("SELECT FinalValueAdopted FROM Valuations WHERE JobID = 42").ToString());
             Assert.Equal("60000", Excel.Stored("SELECT RentalMarketValue FROM Valuations2 WHERE JobID = 42").ToString());
+        }
+
+        [Fact]
+        public void TheChartsOfASheetThatIsNotActiveAreKnownByTheirOwnNames()
+        {
+            WorkbookData data = Excel.OpenJob(Excel.JobWithRentalSheet());
+
+            Assert.Contains("Chart 1", data.ExcelChunkAndChartValues.Keys);
+            Assert.Contains("Chart 1", Excel.AddIn.GetChartValues(data.Workbook, new List<Chart>()).Keys);
         }
 
         [Fact]
