@@ -552,7 +552,7 @@ namespace TalvaVex.Tests.AddIn
         [Fact]
         public void RightClickingARecordRowOffersToAddOrDeleteTheRecord()
         {
-            Excel.OpenJob();
+            WorkbookData data = Excel.OpenJob();
             Func<string[]> captions = () =>
             {
                 var controls = Excel.App.CommandBars["Cell"].Controls;
@@ -563,6 +563,25 @@ namespace TalvaVex.Tests.AddIn
             Assert.Equal(new[] { "Add record", "Delete record" }, captions().Take(2));
             Assert.True(Excel.App.RightClick("Report!A2"));
             Assert.DoesNotContain("Add record", captions());
+
+            // The record is gone from the local database already; its rows still go, and the
+            // workbook's events come back on.
+            SqlCeHelper._ExecNonQuery("DELETE FROM so_Rent WHERE RentID = 6");
+            Excel.App.RightClick("Report!A10");
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Modal);
+                if (form != null)
+                {
+                    timer.Stop();
+                    form.DialogResult = System.Windows.Forms.DialogResult.OK;
+                }
+            };
+            timer.Start();
+            Assert.True(Excel.App.ClickCellMenu("Delete record"));
+            Assert.Equal("", Excel.App.GetRange("Report!A10").Text);
+            Assert.False(data.SkipEvents);
         }
     }
 }
