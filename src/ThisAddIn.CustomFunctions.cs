@@ -14,9 +14,9 @@ namespace TalvaVex
 {
     public partial class ThisAddIn
     {
-        public async Task UpdateField2(string cellValue, string[] tagArray, string rangeName, bool updateStatus, bool isOADate, string jobId)
+        public async Task UpdateFieldFromCell(string cellValue, string[] tagArray, string rangeName, bool updateStatus, bool isOADate, string jobId)
         {
-            var context = Globals.Ribbons.MainRibbon;
+            var ribbon = Globals.Ribbons.MainRibbon;
             // Cells tagged with the valuer or office tables are never written back from here.
             if (!tagArray[3].Equals("valuer", StringComparison.OrdinalIgnoreCase) && !tagArray[3].Equals("office", StringComparison.OrdinalIgnoreCase))
             {
@@ -116,12 +116,12 @@ namespace TalvaVex
                             if (readonlyValue)
                                 hasWriteAccess = false;
                             if ((masterUserOnly || masterUserOnlyUpdate) &&
-                                context.shared.LoginUserType != "IsMasterUser")
+                                ribbon.shared.LoginUserType != "IsMasterUser")
                                 hasWriteAccess = false;
                             // Only the exact user type "IsValuer" is blocked here; any other type
                             // passes this check.
                             if ((noValuerView || noValuerUpdate) &&
-                                context.shared.LoginUserType == "IsValuer")
+                                ribbon.shared.LoginUserType == "IsValuer")
                                 hasWriteAccess = false;
                         }
 
@@ -223,7 +223,7 @@ namespace TalvaVex
         /// </summary>
         public async Task UpdateField(string fieldName, Workbook workbook, string value, bool updateStatus)
         {
-            var context = Globals.Ribbons.MainRibbon;
+            var ribbon = Globals.Ribbons.MainRibbon;
 
             // Only fields registered in inWordsFields have a words counterpart; all others are
             // left alone.
@@ -239,7 +239,7 @@ namespace TalvaVex
                     {
                         lock (updateFieldLock)
                         {
-                            // Unlike UpdateField2, the counter is raised and lowered for every row
+                            // Unlike UpdateFieldFromCell, the counter is raised and lowered for every row
                             // whether or not updateStatus is set, so the count stays balanced
                             // either way.
                             processedFieldUpdates += 1;
@@ -293,9 +293,9 @@ namespace TalvaVex
                             // Here a read-only field also removes write access.
                             if (readonlyValue)
                                 hasWriteAccess = false;
-                            if ((masterUserOnly || masterUserOnlyUpdate) && context.shared.LoginUserType != "IsMasterUser")
+                            if ((masterUserOnly || masterUserOnlyUpdate) && ribbon.shared.LoginUserType != "IsMasterUser")
                                 hasWriteAccess = false;
-                            if ((noValuerView || noValuerUpdate) && context.shared.LoginUserType == "IsValuer")
+                            if ((noValuerView || noValuerUpdate) && ribbon.shared.LoginUserType == "IsValuer")
                                 hasWriteAccess = false;
                         }
 

@@ -71,7 +71,7 @@ namespace TalvaVex
 
                     if (Target.Rows.Count == 1)
                     {
-                        Excel.Range uprightRange = Target[1, 1];
+                        Excel.Range topLeftCell = Target[1, 1];
                         foreach(var range in wbData.VPSoRanges[shName])
                         {
 
@@ -79,7 +79,7 @@ namespace TalvaVex
                             {
                                 // Intersect can throw for ranges on other sheets or ranges that
                                 // are no longer valid. Such ranges are skipped by the empty catch.
-                                var intersection = Globals.ThisAddIn.Application.Intersect(range.Key, uprightRange);
+                                var intersection = Globals.ThisAddIn.Application.Intersect(range.Key, topLeftCell);
                                 if (intersection != null && range.Value.TblName.StartsWith("so_"))
                                 {
                                     SetUpVPOCtxMenu(range.Value.TblName, range.Value, wbData);

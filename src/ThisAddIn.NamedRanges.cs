@@ -46,7 +46,7 @@ namespace TalvaVex
     {
         private void ProcessNamedRanges(WorkbookData wbData)
         {
-            string[] nra = wbData.NamedRangeValues.Keys.ToArray();
+            string[] rangeNames = wbData.NamedRangeValues.Keys.ToArray();
 
             string jobId = wbData.JobId;
             var currentWorkbook = wbData.Workbook;
@@ -66,15 +66,15 @@ namespace TalvaVex
                 }
 
                 var wbNamedRanges = currentWorkbook.Names;
-                foreach (string name in nra)
+                foreach (string name in rangeNames)
                 {
                     bool rangeDeleted = true;
-                    var st = name.Split('.');
+                    var nameParts = name.Split('.');
                     // Named ranges are dot-separated and at least six parts long; parts 2 and 4
                     // together form the field key, part 1 is the control id and part 5 drives the
                     // in-words lookup. A shorter name throws here and is caught by the outer
                     // handler; a name whose field is not found for the job is skipped.
-                    FieldBase field = FieldFactory.GetField(st[2] + st[4], jobId);
+                    FieldBase field = FieldFactory.GetField(nameParts[2] + nameParts[4], jobId);
                     if (field == null)
                         continue;
 
@@ -121,8 +121,8 @@ namespace TalvaVex
                                         cellCaption = (nrRange.Value2 == null ? "" : nrRange.Value2.ToString());
                                     // Wait blocks this thread until validation and the in-words
                                     // update finish, so the next name sees the updated state.
-                                    ValidateNUpdate(jobId, name, st, cellCaption, true, false, true).Wait();
-                                    ProcessInWords(st[5], currentWorkbook, cellCaption, false).Wait();
+                                    ValidateNUpdate(jobId, name, nameParts, cellCaption, true, false, true).Wait();
+                                    ProcessInWords(nameParts[5], currentWorkbook, cellCaption, false).Wait();
                                     var inWordsField = field.AssociatedInWordsField;
                                     if (inWordsField != null)
                                     {
@@ -142,14 +142,14 @@ namespace TalvaVex
                     }
                     if (rangeDeleted)
                     {
-                        field.RemoveControl(st[1]);
+                        field.RemoveControl(nameParts[1]);
                         wbData.TreePanelModel.CurControlId = "-1";
                         wbData.EditorModel.CurField = null;
                         rangesToDelete.Add(name);
                     }
                 }
                 // Removal runs after the loop because NamedRangeValues is not being enumerated
-                // here, yet nra was copied up front so it stays consistent either way.
+                // here, yet rangeNames was copied up front so it stays consistent either way.
                 foreach (string rangeToDelete in rangesToDelete)
                 {
                     wbData.NamedRangeValues.Remove(rangeToDelete);

@@ -478,7 +478,7 @@ namespace TalvaVex
             string last = _workbookData[jobId + "-" + reportTemplateId].TreePanelViewModel.LastKey;
             TreeNodeViewModel treeNodeToSelect = _workbookData[jobId + "-" + reportTemplateId].TreePanelViewModel.RootNode.FindSelected();
 
-            TreePanelViewModel t = _workbookData[jobId + "-" + reportTemplateId].TreePanelViewModel;
+            TreePanelViewModel treePanelViewModel = _workbookData[jobId + "-" + reportTemplateId].TreePanelViewModel;
             TreeNodeViewModel selNode = null;
             if (last != null)
             {
@@ -536,7 +536,7 @@ namespace TalvaVex
 
                     // When the chosen node is already the tree's selection there is no further
                     // move to make, so the key is cleared.
-                    if (t.RootNode.FindSelected() == selNode)
+                    if (treePanelViewModel.RootNode.FindSelected() == selNode)
                     {
                         _workbookData[jobId + "-" + reportTemplateId].TreePanelViewModel.LastKey = null;
                     }

@@ -62,13 +62,13 @@ namespace TalvaVex
 			{
 				// A workbook carrying IgnoreVPToolbar set to exactly "true" is skipped entirely.
 				// Any other value, or a missing property, lets processing continue.
-				bool customControlBar = DocumentHelper.ReadDocumentProperty(workbook, "IgnoreVPToolbar") == "true";
-				if (!customControlBar)
+				bool ignoreToolbar = DocumentHelper.ReadDocumentProperty(workbook, "IgnoreVPToolbar") == "true";
+				if (!ignoreToolbar)
 				{
 					int reportTemplateID = 0;
 					int jobID = 0;
-					int versionId = 0;
-					bool showInForceValues = false;
+					int scenarioId = 0;
+					bool isToolBarRender = false;
 					// Both ReportTemplateID and TemplateID feed the same variable, so the one
 					// enumerated last wins. A non-numeric value throws here and ends the whole
 					// open handler through the outer catch.
@@ -84,10 +84,10 @@ namespace TalvaVex
 								jobID = int.Parse(p.Value);
 								break;
 							case "ScenarioID":
-								versionId = int.Parse(p.Value);
+								scenarioId = int.Parse(p.Value);
 								break;
 							case "IsToolBarRender":
-								showInForceValues = bool.Parse(p.Value);
+								isToolBarRender = bool.Parse(p.Value);
 								break;
 						}
 					}
@@ -171,10 +171,10 @@ namespace TalvaVex
 							ribbon.shared.InitialJobId = jobID;
 							Application.StatusBar = ElbeZo_Office_Plugin_Library.Properties.Resources.TextGettingValuerIDForJob;
 
-							string value = DataSetHelper.GetValuerID(jobID);
+							string valuerID = DataSetHelper.GetValuerID(jobID);
 							Application.StatusBar = ElbeZo_Office_Plugin_Library.Properties.Resources.TextSettingMainRibbonControls;
 							// Setup valuer and jobs drop downs based on the document
-							if (!string.IsNullOrEmpty(value))
+							if (!string.IsNullOrEmpty(valuerID))
 							{
 
 								// The index counts dropdown items, so it matches SelectedItemIndex
@@ -183,10 +183,10 @@ namespace TalvaVex
 								int idx = 0;
 								foreach (RibbonDropDownItem ddItem in ribbon.cboValuers.Items)
 								{
-									if (ddItem.Tag.ToString() == value)
+									if (ddItem.Tag.ToString() == valuerID)
 									{
 										ribbon.cboValuers.SelectedItemIndex = idx;
-										ribbon.shared.LoadJobs(value, 0);
+										ribbon.shared.LoadJobs(valuerID, 0);
 										break;
 									}
 									idx++;
@@ -208,7 +208,7 @@ namespace TalvaVex
 							TreeBuilder builder = null;
 							WorkbookData workbookData = null;
 
-							if (IsValidValuerNJob(jobID, reportTemplateID, versionId, value, showInForceValues, getJobs))
+							if (IsValidValuerNJob(jobID, reportTemplateID, scenarioId, valuerID, isToolBarRender, getJobs))
 							{
 								// ----------------------
 								// Loop on all Named Ranges 
@@ -271,7 +271,7 @@ namespace TalvaVex
 								// capital F.
 								DocumentHelper.SetProperties(workbook, "SkipAllElbeZoEvents", RaiseEvents.ToString());
 
-								LoadRenderFileVariables(workbook, jobID, versionId, reportTemplateID, dt, getJobs);
+								LoadRenderFileVariables(workbook, jobID, scenarioId, reportTemplateID, dt, getJobs);
 							}
 							ConflictFinder cf = new ConflictFinder();
 							string cardNum = Essential.GetCardNumberFormatMode(jobID.ToString());
@@ -302,14 +302,14 @@ namespace TalvaVex
 									var namedRangeName = name.Name;
 									// The key is the sheet CodeName, not its display name, plus an
 									// absolute address, for example "Sheet1!$B$4".
-									string rng = rr.Worksheet.CodeName + @"!" +
+									string cellAddress = rr.Worksheet.CodeName + @"!" +
 												 rr.get_AddressLocal(1, 1, XlReferenceStyle.xlA1, null, null);
 									List<string> names;
-									if (!text2NameMap.TryGetValue(rng, out names))
+									if (!text2NameMap.TryGetValue(cellAddress, out names))
 									{
-										//no need for case insensitive, we expect cell text have be exact match to rng
+										//no need for case insensitive, we expect cell text have be exact match to cellAddress
 										names = new List<string>();
-										text2NameMap.Add(rng, names);
+										text2NameMap.Add(cellAddress, names);
 									}
 
 									names.Add(namedRangeName);
@@ -399,9 +399,9 @@ namespace TalvaVex
 
 								// Shows the conflict window. Each value the user accepts is
 								// written back with the final argument set to true.
-								foreach (FieldBase rvar in cf.TriggerWindow(jobID.ToString(), Application.Hwnd))
+								foreach (FieldBase acceptedField in cf.TriggerWindow(jobID.ToString(), Application.Hwnd))
 								{
-									SetCellValue(rvar.JobID, rvar.Table, rvar.KeyId, rvar.FieldName, rvar.Value, true);
+									SetCellValue(acceptedField.JobID, acceptedField.Table, acceptedField.KeyId, acceptedField.FieldName, acceptedField.Value, true);
 								}
 								Application_WindowActivate(workbook, Application.ActiveWindow);
 							}

@@ -35,7 +35,7 @@ namespace TalvaVex
         /// </summary>
         private void CellChanged(ref CellChangeContext context)
         {
-            string tblName;
+            string tagName;
             try
             {
 
@@ -44,23 +44,23 @@ namespace TalvaVex
                     VPLogger.Debug("Single cell value's changed");
                     // Unlike the multi-cell path, an unnamed single cell throws here, and the
                     // outer catch ends processing with nothing recorded.
-                    string cRange = (string)context.TargetRange.Name.Name;
-                    if (context.wbData.names2Tags.TryGetValue(cRange, out tblName))
+                    string cellName = (string)context.TargetRange.Name.Name;
+                    if (context.wbData.names2Tags.TryGetValue(cellName, out tagName))
                     {
-                        cRange = tblName;
+                        cellName = tagName;
                     }
 
 
                     // Only "AF."-prefixed names already present in NamedRangeValues are tracked,
                     // after any table-tag alias has replaced the cell name.
-                    if (cRange.StartsWith("AF.") && context.wbData.NamedRangeValues.ContainsKey(cRange))
+                    if (cellName.StartsWith("AF.") && context.wbData.NamedRangeValues.ContainsKey(cellName))
                     {
                         // A cell whose comment starts with "VPRightBack." is left alone here, so
                         // neither its value nor its tracking entry changes on a direct edit.
                         if (context.TargetRange.Comment != null && context.TargetRange.Comment.Text(Type.Missing, Type.Missing, Type.Missing).StartsWith("VPRightBack."))
                             return;
 
-                        string origValue = context.wbData.NamedRangeValues[cRange];
+                        string origValue = context.wbData.NamedRangeValues[cellName];
                         Range theRange = context.TargetRange.Cells.Cells;
 
                         if (theRange.HasFormula)
@@ -72,12 +72,12 @@ namespace TalvaVex
                             if (!Application.WorksheetFunction.IsError(theRange))
                             {
                                 checkedValue = CheckCellNUpdate(context.wbData, context.TargetRange, origValue,
-                                    context.jobID, context.workbook, false, cRange, true, true);
+                                    context.jobID, context.workbook, false, cellName, true, true);
                                 if (checkedValue != null)
                                 {
                                     // The stored value changes only when the check returns
                                     // non-null, so a null result keeps the previous value.
-                                    context.wbData.NamedRangeValues[cRange] = checkedValue;
+                                    context.wbData.NamedRangeValues[cellName] = checkedValue;
                                 }
                             }
 
@@ -89,23 +89,23 @@ namespace TalvaVex
                             {
                                 CellRef = theRange,
                                 Value = checkedValue ?? "",
-                                Name = cRange
+                                Name = cellName
                             };
 
                             // The first registration of a name wins. Later edits do not replace
                             // the stored VPCell, so its CellRef and Value stay as first captured
                             // until the recalculation pass updates Value.
                             if (
-                                !context.wbData.vpRightBacks[ssCodeName].Keys.Contains(cRange))
-                                context.wbData.vpRightBacks[ssCodeName].Add(cRange, c);
+                                !context.wbData.vpRightBacks[ssCodeName].Keys.Contains(cellName))
+                                context.wbData.vpRightBacks[ssCodeName].Add(cellName, c);
                         }
                         else
                         {
                             string checkedValue = CheckCellNUpdate(context.wbData, context.TargetRange, origValue,
-                                        context.jobID, context.workbook, false, cRange, true, true);
+                                        context.jobID, context.workbook, false, cellName, true, true);
                             if (checkedValue != null)
                             {
-                                context.wbData.NamedRangeValues[cRange] = checkedValue;
+                                context.wbData.NamedRangeValues[cellName] = checkedValue;
                             }
                         }
 
@@ -126,16 +126,16 @@ namespace TalvaVex
                     {
                         foreach (Range cCellRange in cRowRange.Cells)
                         {
-                            string cRange;
+                            string cellName;
                             try
                             {
                                 // Reading Name.Name throws for a cell with no defined name, so
                                 // unnamed cells in the selection are skipped instead of ending the
                                 // loop.
-                                cRange = (string)cCellRange.Name.Name;
-                                if (context.wbData.names2Tags.TryGetValue(cRange, out tblName))
+                                cellName = (string)cCellRange.Name.Name;
+                                if (context.wbData.names2Tags.TryGetValue(cellName, out tagName))
                                 {
-                                    cRange = tblName;
+                                    cellName = tagName;
                                 }
                             }
                             catch
@@ -143,27 +143,27 @@ namespace TalvaVex
                                 continue;
                             }
 
-                            if (cRange.StartsWith("AF.") && context.wbData.NamedRangeValues.ContainsKey(cRange))
+                            if (cellName.StartsWith("AF.") && context.wbData.NamedRangeValues.ContainsKey(cellName))
                             {
                                 if (cCellRange.Comment != null && cCellRange.Comment.Text(Type.Missing, Type.Missing, Type.Missing).StartsWith("VPRightBack."))
                                     continue;
 
-                                string origValue = context.wbData.NamedRangeValues[cRange];
+                                string origValue = context.wbData.NamedRangeValues[cellName];
                                 // The name must have at least five dot-separated parts (e.g.
                                 // "AF.x.A.y.B" gives the key "AB"). With fewer, indexing throws
                                 // and the outer catch ends the whole change pass.
-                                var aux = cRange.Split(new[] {"."}, StringSplitOptions.None);
-                                FieldFactory.GetField(aux[2] + aux[4], context.jobID);
+                                var nameParts = cellName.Split(new[] {"."}, StringSplitOptions.None);
+                                FieldFactory.GetField(nameParts[2] + nameParts[4], context.jobID);
 
                                 if (cCellRange.HasFormula)
                                 {
                                     string checkedValue = null;
                                     if (!Application.WorksheetFunction.IsError(cCellRange))
                                     {
-                                        checkedValue = CheckCellNUpdate(context.wbData, cCellRange, origValue, context.jobID, context.workbook, false, cRange, false, true);
+                                        checkedValue = CheckCellNUpdate(context.wbData, cCellRange, origValue, context.jobID, context.workbook, false, cellName, false, true);
                                         if (checkedValue != null)
                                         {
-                                            context.wbData.NamedRangeValues[cRange] = checkedValue;
+                                            context.wbData.NamedRangeValues[cellName] = checkedValue;
                                         }
                                     }
 
@@ -175,19 +175,19 @@ namespace TalvaVex
                                     {
                                         CellRef = cCellRange,
                                         Value = checkedValue ?? "",
-                                        Name = cRange
+                                        Name = cellName
                                     };
 
                                     if (
-                                        !context.wbData.vpRightBacks[ssCodeName].Keys.Contains(cRange))
-                                        context.wbData.vpRightBacks[ssCodeName].Add(cRange, c);
+                                        !context.wbData.vpRightBacks[ssCodeName].Keys.Contains(cellName))
+                                        context.wbData.vpRightBacks[ssCodeName].Add(cellName, c);
                                 }
                                 else
                                 {
-                                    string checkedValue = CheckCellNUpdate(context.wbData, cCellRange, origValue, context.jobID, context.workbook, false, cRange, false, true);
+                                    string checkedValue = CheckCellNUpdate(context.wbData, cCellRange, origValue, context.jobID, context.workbook, false, cellName, false, true);
                                     if (checkedValue != null)
                                     {
-                                        context.wbData.NamedRangeValues[cRange] = checkedValue;
+                                        context.wbData.NamedRangeValues[cellName] = checkedValue;
                                     }
                                 }
                             }
@@ -246,20 +246,20 @@ namespace TalvaVex
 
                 for (int i = 0; i < WorksheetsToProcess[cWorkbook].Count; i++)
                 {
-                    Worksheet j = WorksheetsToProcess[cWorkbook][i];
+                    Worksheet sheet = WorksheetsToProcess[cWorkbook][i];
                    
                     try
                     {
                         // This lookup only confirms that the sheet still exists in the workbook. A
                         // deleted or renamed sheet throws, and the sheet is skipped.
-                        Worksheet wbWorkSheet = cWorkbook.Worksheets[j.Name];
+                        Worksheet wbWorkSheet = cWorkbook.Worksheets[sheet.Name];
                     }
                     catch
                     {
                         continue;
                     }
 
-                    string ssCodeName = GetSheetCodeName(j);
+                    string ssCodeName = GetSheetCodeName(sheet);
                     
                     if (cWbData.vpRightBacks.ContainsKey(ssCodeName))
                     {
@@ -299,7 +299,7 @@ namespace TalvaVex
                         }
                         // After its write-back cells have been rechecked, the sheet is dropped
                         // from the pending list, and the next sheet takes its index.
-                        WorksheetsToProcess[cWorkbook].Remove(j);
+                        WorksheetsToProcess[cWorkbook].Remove(sheet);
                         i--;
                         }
                 }

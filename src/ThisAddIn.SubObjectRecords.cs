@@ -16,7 +16,7 @@ namespace TalvaVex
 
     public sealed partial class ThisAddIn : AddInBase, IOfficePlugin
     {
-        private sealed partial class f
+        private sealed partial class SubObjectRecordMenu
         {
             internal void AddSubObjectRecord(CommandBarButton Ctrl, ref bool CancelDefault)
             {
@@ -132,7 +132,7 @@ namespace TalvaVex
                         string id = key.ToString();
                         // Every field is bound to the new key; each field's Controls list is filled
                         // below as matching cells are named.
-                        FieldBase field = this.cm.AddField(this.wbData.JobId, row, id, "", id, id, "");
+                        FieldBase field = this.addIn.AddField(this.wbData.JobId, row, id, "", id, id, "");
                         fields.Add(field);
                     }
                     for (int rangeIndex = 0; rangeIndex < this.so.ranges.Count<Range>(); rangeIndex++)
@@ -244,7 +244,7 @@ namespace TalvaVex
                                 {
                                     // CreateNewNode runs once per copied block with the same
                                     // fields list and a growing nodeIds list.
-                                    this.cm.CreateNewNode(this.so.id, fields, this.wbData, nodeIds);
+                                    this.addIn.CreateNewNode(this.so.id, fields, this.wbData, nodeIds);
                                 }
                                 Range namedRange = this.wbData.Workbook.Names.Item(rangeName, Type.Missing, Type.Missing).RefersToRange;
                                 // The table's named range grows by the block's rows, and the new
@@ -280,7 +280,7 @@ namespace TalvaVex
                 {
                     this.wbData.SkipEvents = false;
                 }
-                this.cm.HandleChangedChunksAndCharts(this.wbData);
+                this.addIn.HandleChangedChunksAndCharts(this.wbData);
             }
 
             internal void DeleteSubObjectRecord(CommandBarButton Ctrl, ref bool CancelDefault)
@@ -293,14 +293,14 @@ namespace TalvaVex
                     {
                         // Sheet rows are removed before the sub-object itself, with events off so
                         // removal isn't handled as user edits.
-                        this.cm.RemoveSORows(this.so, this.wbData);
-                        this.cm.DeleteSubObject(this.so);
+                        this.addIn.RemoveSORows(this.so, this.wbData);
+                        this.addIn.DeleteSubObject(this.so);
                     }
                     finally
                     {
                         this.wbData.SkipEvents = false;
                     }
-                    this.cm.HandleChangedChunksAndCharts(this.wbData);
+                    this.addIn.HandleChangedChunksAndCharts(this.wbData);
                 }
             }
 

@@ -50,14 +50,14 @@ namespace TalvaVex
 
         private void HandleChangedChunksAndCharts(WorkbookData wbData)
         {
-            int curChchSequance = Interlocked.Increment(ref chchUpdateSequance);
+            int curChunksSequence = Interlocked.Increment(ref chunksUpdateSequence);
             
             if (!Settings.IsRTSyncEnabled)
             {
                 return;
             }
 
-            var debugTimer = new DebugTimer(curChchSequance + " Checking chunks' changes");
+            var debugTimer = new DebugTimer(curChunksSequence + " Checking chunks' changes");
 
             List<string> names;
             try
@@ -65,14 +65,14 @@ namespace TalvaVex
                 names = CheckExcelChartChanges(wbData.Workbook, wbData.ExcelCharts, wbData.ExcelChunkAndChartValues);
             } catch
             {
-                VPLogger.Debug(curChchSequance + " Checking chunks' changes -- exited on exception (1)");
+                VPLogger.Debug(curChunksSequence + " Checking chunks' changes -- exited on exception (1)");
                 debugTimer.Stop();
                 return;
             }
 
-            if (curChchSequance < chchUpdateSequance)
+            if (curChunksSequence < chunksUpdateSequence)
             {
-                VPLogger.Debug(curChchSequance + " Checking chunks' changes -- exited, knoked out by next call (2)");
+                VPLogger.Debug(curChunksSequence + " Checking chunks' changes -- exited, knoked out by next call (2)");
                 debugTimer.Stop();
                 return;
             }
@@ -84,14 +84,14 @@ namespace TalvaVex
             }
             catch
             {
-                VPLogger.Debug(curChchSequance + " Checking chunks' changes -- exited on exception (3)");
+                VPLogger.Debug(curChunksSequence + " Checking chunks' changes -- exited on exception (3)");
                 debugTimer.Stop();
                 return;
             }
 
-            if (curChchSequance < chchUpdateSequance)
+            if (curChunksSequence < chunksUpdateSequence)
             {
-                VPLogger.Debug(curChchSequance + " Checking chunks' changes -- exited, knoked out by next call (4)");
+                VPLogger.Debug(curChunksSequence + " Checking chunks' changes -- exited, knoked out by next call (4)");
                 debugTimer.Stop();
                 return;
             }
@@ -101,22 +101,22 @@ namespace TalvaVex
 
             if (sendArray.Count < 1)
             {
-                VPLogger.Debug(curChchSequance + " Checking chunks' changes -- exited, nothing to update (5)");
+                VPLogger.Debug(curChunksSequence + " Checking chunks' changes -- exited, nothing to update (5)");
                 debugTimer.Stop();
                 return;
             }
 
-            if (curChchSequance < chchUpdateSequance)
+            if (curChunksSequence < chunksUpdateSequence)
             {
-                VPLogger.Debug(curChchSequance + " Checking chunks' changes -- exited, knoked out by next call (6)");
+                VPLogger.Debug(curChunksSequence + " Checking chunks' changes -- exited, knoked out by next call (6)");
                 debugTimer.Stop();
                 return;
             }
 
 
-            VPLogger.Debug(curChchSequance + " Checking chunks' changes -- sending " + sendArray.Count + " chunks");
+            VPLogger.Debug(curChunksSequence + " Checking chunks' changes -- sending " + sendArray.Count + " chunks");
             SendChunkCharts(sendArray, wbData.Workbook, wbData.JobId);
-            VPLogger.Debug(curChchSequance + " Checking chunks' changes -- finished updating nicely");
+            VPLogger.Debug(curChunksSequence + " Checking chunks' changes -- finished updating nicely");
             debugTimer.Stop();
 
         }
@@ -181,10 +181,10 @@ namespace TalvaVex
 
         public void SetShowOrHide(bool showPanels)
         {
-            var token = DocumentHelper.ReadDocumentProperty(Application.ActiveWorkbook, "JobID");
+            var jobId = DocumentHelper.ReadDocumentProperty(Application.ActiveWorkbook, "JobID");
             var templateId = DocumentHelper.ReadDocumentProperty(Application.ActiveWorkbook, "ReportTemplateID");
             var ribbon = Globals.Ribbons.MainRibbon;
-            var wbData = _workbookData[token + "-" + templateId];
+            var wbData = _workbookData[jobId + "-" + templateId];
             var leftPane = wbData.LeftTaskPane;
             var rightPane = wbData.RightTaskPane;
 
@@ -268,13 +268,13 @@ namespace TalvaVex
 
         public List<string> CheckExcelChartChanges(Workbook workbook, List<Chart> excelCharts, Dictionary<string, List<object>> cachedValues)
         {
-            int curChchSequance = chchUpdateSequance;
+            int curChunksSequence = chunksUpdateSequence;
             var names = new List<string>();
             var chartValues = GetChartValues(workbook, excelCharts);
             
             foreach (var name in chartValues.Keys)
             {
-                if (curChchSequance < chchUpdateSequance)
+                if (curChunksSequence < chunksUpdateSequence)
                 {
                     throw new Exception();
                 }
@@ -291,14 +291,14 @@ namespace TalvaVex
 
         private List<string> CheckExcelChunkChanges(WorkbookData wbData)
         {
-            int curChchSequance = chchUpdateSequance;
+            int curChunksSequence = chunksUpdateSequence;
             var cachedValues = wbData.ExcelChunkAndChartValues;
 
             var chunkNames = new List<string>();
             var chunks = wbData.ExcelChunks;
             foreach (var pair in chunks)
             {
-                if (curChchSequance < chchUpdateSequance)
+                if (curChunksSequence < chunksUpdateSequence)
                 {
                     throw new Exception();
                 }
@@ -566,27 +566,27 @@ namespace TalvaVex
             skipQA = true;
             var _jobId = DocumentHelper.ReadDocumentProperty(Application.ActiveWorkbook, "JobID");
             var templateId = DocumentHelper.ReadDocumentProperty(Application.ActiveWorkbook, "ReportTemplateID");
-            var wb = _workbookData[_jobId + "-" + templateId];
+            var wbData = _workbookData[_jobId + "-" + templateId];
 
-            if (wb.TreePanelViewModel != null)
+            if (wbData.TreePanelViewModel != null)
             {
-                wb.TreePanelViewModel.QAServiceDisabled = false;
+                wbData.TreePanelViewModel.QAServiceDisabled = false;
             }
 
 
-            if (wb.TreePanelViewModel != null)
+            if (wbData.TreePanelViewModel != null)
             {
-                if (!wb.TreePanelViewModel.ShowQACount)
+                if (!wbData.TreePanelViewModel.ShowQACount)
                 {
-                    wb.TreePanelViewModel.ShouldChangeTab = true;
+                    wbData.TreePanelViewModel.ShouldChangeTab = true;
                 }
 
-                wb.TreePanelViewModel.ShowQACount = sync;
-                wb.EditPanelVM.PropertyTypeDropDownVM.ShowQACount = wb.TreePanelViewModel.ShowQACount;
-                if (wb.TreePanelViewModel.ShowQACount)
+                wbData.TreePanelViewModel.ShowQACount = sync;
+                wbData.EditPanelVM.PropertyTypeDropDownVM.ShowQACount = wbData.TreePanelViewModel.ShowQACount;
+                if (wbData.TreePanelViewModel.ShowQACount)
                 {
-                    var context = new ComplianceCheckVMExcel(int.Parse(_jobId), false, wb.TreePanelViewModel);
-                    context.EditPanel = wb.EditPanelVM;
+                    var context = new ComplianceCheckVMExcel(int.Parse(_jobId), false, wbData.TreePanelViewModel);
+                    context.EditPanel = wbData.EditPanelVM;
                     context.EditPanel.PropertyTypeDropDownVM.ShowQACount = true;
                     await context.ListErrors(int.Parse(_jobId));
                     if (context.LoadSuccessfully)
@@ -594,7 +594,7 @@ namespace TalvaVex
                         var results = context.CheckList;
                         Dispatcher.Invoke(() =>
                         {
-                            wb.TreePanelViewModel.CheckConflictsQA(results.ToList(), Int32.Parse(_jobId));
+                            wbData.TreePanelViewModel.CheckConflictsQA(results.ToList(), Int32.Parse(_jobId));
                         });
                         }
                     }

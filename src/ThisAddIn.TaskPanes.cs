@@ -63,11 +63,11 @@ namespace TalvaVex
 
                 var hostForTree = new TreePanelWpfHostControl();
 
-                var _h = new TreePanel()
+                var treePanel = new TreePanel()
                 {
                     DataContext = currentResources.TreePanelViewModel
                 };
-                hostForTree.WpfElementHost.HostContainer.Children.Add((UIElement)_h);
+                hostForTree.WpfElementHost.HostContainer.Children.Add((UIElement)treePanel);
                 hostForTree.Tag = key;
 
                 if (currentResources.LeftTaskPane == null)
@@ -81,10 +81,10 @@ namespace TalvaVex
                         leftTaskPane.Width = Convert.ToInt32(320 * displayScaleFactor);
 
                         //leftTaskPane
-                        var isLefToRight = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture.TextInfo.IsRightToLeft;
+                        var isRightToLeft = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture.TextInfo.IsRightToLeft;
                         // When the UI culture is right-to-left, the tree docks on the right and
                         // the edit pane docks on the left, mirroring the usual layout.
-                        leftTaskPane.DockPosition = isLefToRight ? Office.MsoCTPDockPosition.msoCTPDockPositionRight : Office.MsoCTPDockPosition.msoCTPDockPositionLeft;
+                        leftTaskPane.DockPosition = isRightToLeft ? Office.MsoCTPDockPosition.msoCTPDockPositionRight : Office.MsoCTPDockPosition.msoCTPDockPositionLeft;
                         currentResources.LeftTaskPane = leftTaskPane;
                     }
                 }
@@ -153,8 +153,8 @@ namespace TalvaVex
                     rightTaskPane = CustomTaskPanes.Add(editPanelHost, "ElbeZo");
                     rightTaskPane.Width = Convert.ToInt32(320 * displayScaleFactor);
 
-                    var isLefToRight = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture.TextInfo.IsRightToLeft;
-                    rightTaskPane.DockPosition = isLefToRight ? Office.MsoCTPDockPosition.msoCTPDockPositionLeft : Office.MsoCTPDockPosition.msoCTPDockPositionRight;
+                    var isRightToLeft = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture.TextInfo.IsRightToLeft;
+                    rightTaskPane.DockPosition = isRightToLeft ? Office.MsoCTPDockPosition.msoCTPDockPositionLeft : Office.MsoCTPDockPosition.msoCTPDockPositionRight;
                     currentResources.RightTaskPane = rightTaskPane;
                 }
                 else if (currentResources.RightTaskPane != null)

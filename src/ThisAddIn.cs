@@ -38,7 +38,7 @@ namespace TalvaVex
         int sheetFired = 0;
         static bool? hasFieldTableLabels = null;
         private Dictionary<string, string> langInfos = null;
-        private int chchUpdateSequance = 0;
+        private int chunksUpdateSequence = 0;
         internal Microsoft.Office.Tools.SmartTagCollection VstoSmartTags;
         internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
         internal Excel.Application Application;
@@ -103,17 +103,20 @@ namespace TalvaVex
         /// </summary>
         private void SetUpVPOCtxMenu(string tblName, WorkbookData.SubObject subObject, WorkbookData wbData)
         {
-            f handler = new f { wbData = wbData, so = subObject, cm = this, tblName = tblName, realName = tblName.Replace("so_", "") };
+            SubObjectRecordMenu handler = new SubObjectRecordMenu
+            {
+                wbData = wbData, so = subObject, addIn = this, tblName = tblName, realName = tblName.Replace("so_", "")
+            };
             AddMenuItem(1, "Add record", Microsoft.Office.Core.MsoButtonStyle.msoButtonCaption).Click += handler.AddSubObjectRecord;
             AddMenuItem(2, "Delete record", Microsoft.Office.Core.MsoButtonStyle.msoButtonCaption).Click += handler.DeleteSubObjectRecord;
             AddMenuSeparator(3);
         }
 
-        private sealed partial class f
+        private sealed partial class SubObjectRecordMenu
         {
             internal WorkbookData wbData;
             internal WorkbookData.SubObject so;
-            internal ThisAddIn cm;
+            internal ThisAddIn addIn;
             internal string tblName;
             internal string realName;
         }
@@ -400,7 +403,7 @@ namespace TalvaVex
                 // counts updates still in flight; any new exit has to do the same.
                 ControlsUpdatingCount += 1;
                 // The toolbar write-back rules run for every edit, also while offline.
-                await UpdateField2(cellValue, tagArray, rangeName, updateStatus, isOADate, jobId);
+                await UpdateFieldFromCell(cellValue, tagArray, rangeName, updateStatus, isOADate, jobId);
                 if (!_client.Online)
                 {
                     ControlsUpdatingCount -= 1;
