@@ -34,7 +34,7 @@ namespace TalvaVex
                             processedFieldUpdates += 1;
                             try
                             {
-                                ((Application)Globals.ThisAddIn.Application).StatusBar =
+                                Globals.ThisAddIn.Application.StatusBar =
                                     "Processing " + processedFieldUpdates + " Field updates";
                             }
                             catch
@@ -46,7 +46,7 @@ namespace TalvaVex
                     // Read before the field lookup so the template ID belongs to the workbook that
                     // was active when the edit arrived.
                     string reportTemplateID =
-                        ((Application)Globals.ThisAddIn.Application).ActiveWorkbook.CustomDocumentProperties[
+                        Globals.ThisAddIn.Application.ActiveWorkbook.CustomDocumentProperties[
                             "ReportTemplateID"].Value;
 
                     string value = cellValue;
@@ -193,7 +193,7 @@ namespace TalvaVex
                         {
                             try
                             {
-                                ((Application)Globals.ThisAddIn.Application).StatusBar = "Ready";
+                                Globals.ThisAddIn.Application.StatusBar = "Ready";
                             }
                             catch
                             {
@@ -204,7 +204,7 @@ namespace TalvaVex
                         {
                             try
                             {
-                                ((Application)Globals.ThisAddIn.Application).StatusBar =
+                                Globals.ThisAddIn.Application.StatusBar =
                                     "Processing " + processedFieldUpdates + " Field updates";
                             }
                             catch
@@ -245,7 +245,7 @@ namespace TalvaVex
                             processedFieldUpdates += 1;
                             try
                             {
-                                ((Application)Globals.ThisAddIn.Application).StatusBar = "Processing " + processedFieldUpdates + " Field updates";
+                                Globals.ThisAddIn.Application.StatusBar = "Processing " + processedFieldUpdates + " Field updates";
                             }
                             catch
                             {
@@ -316,7 +316,7 @@ namespace TalvaVex
                             {
                                 try
                                 {
-                                    ((Application)Globals.ThisAddIn.Application).StatusBar = "Ready";
+                                    Globals.ThisAddIn.Application.StatusBar = "Ready";
                                 }
                                 catch
                                 {
@@ -327,7 +327,7 @@ namespace TalvaVex
                             {
                                 try
                                 {
-                                    ((Application)Globals.ThisAddIn.Application).StatusBar = "Processing " + processedFieldUpdates + " Field updates";
+                                    Globals.ThisAddIn.Application.StatusBar = "Processing " + processedFieldUpdates + " Field updates";
                                 }
                                 catch
                                 {

@@ -250,7 +250,7 @@ namespace TalvaVex
             {
                 VPLogger.Error(exc);
             }
-            _client.SendValues(jobId.ToString(), "Valuations", "JobID", "StatusID", StatusId.ToString(), "Number", statusId.ToString());
+            _client.SendValues(jobId.ToString(), "Valuations", "JobID", "StatusID", StatusId, "Number", statusId.ToString());
         }
 
         /// <summary>
@@ -621,7 +621,7 @@ namespace TalvaVex
                                                 // This expects a tag of at least five dot-separated
                                                 // parts. Fields 2 and 4 are joined to form the field
                                                 // key.
-                                                var fieldAttr = FieldFactory.GetField(namesplit[2] + namesplit[4], jobID);
+                                                FieldFactory.GetField(namesplit[2] + namesplit[4], jobID);
                                                 Excel.Range currentCell = target.Cells.Cells;
                                                 if (currentCell.HasFormula)
                                                 {

@@ -161,7 +161,6 @@ namespace TalvaVex
                 }
                 catch (Exception ex)
                 {
-                    var x = ex.Message;
                     continue;
                 }
             }

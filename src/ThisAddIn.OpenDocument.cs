@@ -254,7 +254,7 @@ namespace TalvaVex
 
 								workbookData.TreePanelViewModel = treePanelViewModel;
 								workbookData.TreePanelModel = new TreePanelModelExcel(jobID.ToString());
-								if (workbookData.TreePanelViewModel != null) workbookData.TreePanelViewModel.TreePanelModel = (TreePanelModel)workbookData.TreePanelModel;
+								if (workbookData.TreePanelViewModel != null) workbookData.TreePanelViewModel.TreePanelModel = workbookData.TreePanelModel;
 								_workbookData[$"{jobID}-{reportTemplateID}"] = workbookData;
 								// Named ranges are only read into the table from the local
 								// database when offline.

@@ -44,7 +44,7 @@ namespace TalvaVex
                     VPLogger.Debug("Single cell value's changed");
                     // Unlike the multi-cell path, an unnamed single cell throws here, and the
                     // outer catch ends processing with nothing recorded.
-                    string cellName = (string)context.TargetRange.Name.Name;
+                    string cellName = context.TargetRange.Name.Name;
                     if (context.wbData.names2Tags.TryGetValue(cellName, out tagName))
                     {
                         cellName = tagName;
@@ -132,7 +132,7 @@ namespace TalvaVex
                                 // Reading Name.Name throws for a cell with no defined name, so
                                 // unnamed cells in the selection are skipped instead of ending the
                                 // loop.
-                                cellName = (string)cCellRange.Name.Name;
+                                cellName = cCellRange.Name.Name;
                                 if (context.wbData.names2Tags.TryGetValue(cellName, out tagName))
                                 {
                                     cellName = tagName;
@@ -333,7 +333,7 @@ namespace TalvaVex
 
             public static Image PictureDispToImage(stdole.IPictureDisp pictureDisp)
             {
-                return (Image)GetPictureFromIPicture(pictureDisp);
+                return GetPictureFromIPicture(pictureDisp);
             }
         }
 

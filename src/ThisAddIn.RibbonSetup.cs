@@ -113,9 +113,8 @@ namespace TalvaVex
                         }
                         // The chart's own sheet name is removed, where it occurs in the chart
                         // name, together with the one character after it.
-                        Excel.Worksheet ca = worksheet;
-                        int id = chart.Name.IndexOf(ca.Name, StringComparison.Ordinal);
-                        string chartName = id < 0 ? chart.Name : chart.Name.Remove(id, ca.Name.Length + 1);
+                        int id = chart.Name.IndexOf(worksheet.Name, StringComparison.Ordinal);
+                        string chartName = id < 0 ? chart.Name : chart.Name.Remove(id, worksheet.Name.Length + 1);
                         // When two charts end up with the same name, the first one found keeps the
                         // entry and later ones are dropped.
                         if (!chartLst.ContainsKey(chartName))
@@ -181,13 +180,12 @@ namespace TalvaVex
                         // with an empty valuer ID.
                         if (valuerID.Length > 0)
                         {
-                            int x = 0, y = 0;
+                            int x = 0;
                             foreach (RibbonDropDownItem item in ribbon.cboValuers.Items)
                             {
                                 if (item.Tag.ToString() == valuerID)
                                 {
-                                    y = x;
-                                    ribbon.cboValuers.SelectedItemIndex = y;                                    
+                                    ribbon.cboValuers.SelectedItemIndex = x;                                    
                                     ribbon.shared.LoadJobs(valuerID, 0);
                                     break;
                                 }
@@ -202,15 +200,14 @@ namespace TalvaVex
 
 
                     }
-                    int j = 0, k = 0;
+                    int j = 0;
                     // There is no break, so if several items share the job tag the last one is
                     // selected.
                     foreach (RibbonDropDownItem item in ribbon.cboJobs.Items)
                     {
                         if (item.Tag.ToString() == jobID.ToString())
                         {
-                            k = j;
-                            ribbon.cboJobs.SelectedItemIndex = k;
+                            ribbon.cboJobs.SelectedItemIndex = j;
                             ribbon.cboTemplate.Enabled = true;
                         }
                         j++;
@@ -221,7 +218,7 @@ namespace TalvaVex
                     {
                         if (ribbon.cboTemplate.Items.Count > 0)
                         {
-                            int l = 0, m = 0;
+                            int l = 0;
                             foreach (RibbonDropDownItem item in ribbon.cboTemplate.Items)
                             {
                                 // The template name lookup is expected to hold a '^'-separated
@@ -229,8 +226,7 @@ namespace TalvaVex
                                 // throws.
                                 if (item.Tag.ToString() == reportTemplateName.Split('^')[1])
                                 {
-                                    m = l;
-                                    ribbon.cboTemplate.SelectedItemIndex = m;
+                                    ribbon.cboTemplate.SelectedItemIndex = l;
                                 }
                                 l++;
                             }
@@ -251,13 +247,12 @@ namespace TalvaVex
                     {
                         if (ribbon.cboScenarios.Items.Count > 0)
                         {
-                            int n = 0, o = 0;
+                            int n = 0;
                             foreach (RibbonDropDownItem item in ribbon.cboScenarios.Items)
                             {
                                 if (item.Tag.ToString() == scenarioID.ToString())
                                 {
-                                    o = n;
-                                    ribbon.cboScenarios.SelectedItemIndex = o;
+                                    ribbon.cboScenarios.SelectedItemIndex = n;
                                     break;
                                 }
                                 n++;

@@ -67,7 +67,7 @@ namespace TalvaVex
                 {
                     DataContext = currentResources.TreePanelViewModel
                 };
-                hostForTree.WpfElementHost.HostContainer.Children.Add((UIElement)treePanel);
+                hostForTree.WpfElementHost.HostContainer.Children.Add(treePanel);
                 hostForTree.Tag = key;
 
                 if (currentResources.LeftTaskPane == null)
@@ -147,7 +147,7 @@ namespace TalvaVex
                 {
                     // The new EditPanel is placed in a host only when a new right pane is created.
                     // Otherwise the panel the existing host holds gets the new view model.
-                    editPanelHost.WpfElementHost.HostContainer.Children.Add((UIElement)editPanel);
+                    editPanelHost.WpfElementHost.HostContainer.Children.Add(editPanel);
                     editPanelHost.Tag = key;
 
                     rightTaskPane = CustomTaskPanes.Add(editPanelHost, "ElbeZo");
@@ -280,22 +280,19 @@ namespace TalvaVex
 
         public object GetExtendedEditPanelVM(string jobId, EditorModel editorModel)
         {
-            var editPanelVm = new EditPanelVMExcel(jobId.ToString())
+            return new EditPanelVMExcel(jobId)
             {
                 EditorVM =
                         {
                             EditorModel = editorModel
                         }
             };
-
-            return editPanelVm;
         }
 
         public float GetDisplayScaleFactor(dynamic window)
         {
-            var result = WindowsUtilityFunctions.
+            return WindowsUtilityFunctions.
                 GetDisplayScaleFactor((IntPtr)window.Hwnd);
-            return result;
         }
 
         public CustomTaskPaneCollection GetCustomTaskPanes()

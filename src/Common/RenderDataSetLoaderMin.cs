@@ -64,9 +64,7 @@ namespace TalvaVex.Common
         public static Microsoft.Office.Interop.Excel.Workbook LoadRenderFile(string RenderFilePath)
         {
 
-            object path = RenderFilePath;
-
-            return Globals.ThisAddIn.Application.Workbooks.Add(path);
+            return Globals.ThisAddIn.Application.Workbooks.Add(RenderFilePath);
 
 
         }
