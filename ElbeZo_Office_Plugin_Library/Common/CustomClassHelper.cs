@@ -55,8 +55,8 @@ namespace ElbeZo_Office_Plugin_Library.Common
             DataTable fields = SqlCeHelper.ExecDataSet(
                 "SELECT * FROM Fields WHERE FieldID = @id OR ([Table] IN (@table, @real) AND FieldName = @name)"
                     + " ORDER BY CASE WHEN FieldID = @id THEN 0 ELSE 1 END",
-                SqlCeHelper.P("@id", fieldID), SqlCeHelper.P("@table", table),
-                SqlCeHelper.P("@real", DataSetHelper.GetRealTableName(table ?? "")), SqlCeHelper.P("@name", fieldName)).Tables[0];
+                SqlCeHelper.Param("@id", fieldID), SqlCeHelper.Param("@table", table),
+                SqlCeHelper.Param("@real", DataSetHelper.GetRealTableName(table ?? "")), SqlCeHelper.Param("@name", fieldName)).Tables[0];
             return fields.Rows.Count > 0 ? fields.Rows[0] : null;
         }
     }

@@ -48,7 +48,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
         public static string GetSubObjectTitleField(string tableName)
         {
             string field = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT TitleFieldName FROM SubObjects WHERE ChildTableName = @t",
-                SqlCeHelper.P("@t", tableName)));
+                SqlCeHelper.Param("@t", tableName)));
             return field.Length > 0 ? field : "Title";
         }
 
@@ -56,7 +56,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
         public static string GetValuerID(int jobId)
         {
             return Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT ValuerID FROM Valuations WHERE JobID = @job",
-                SqlCeHelper.P("@job", jobId)));
+                SqlCeHelper.Param("@job", jobId)));
         }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
             lock (sessionLock)
             {
                 const string select = "SELECT * FROM UserLog WHERE UserLogID = @id";
-                DataSet ds = SqlCeHelper.ExecDataSet(select, SqlCeHelper.P("@id", sessionLogId));
+                DataSet ds = SqlCeHelper.ExecDataSet(select, SqlCeHelper.Param("@id", sessionLogId));
                 if (ds.Tables[0].Rows.Count > 0)
                 {
                     return ds;
@@ -77,10 +77,11 @@ namespace ElbeZo_Office_Plugin_Library.Common
                 string user = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT TOP 1 UserName FROM Credentials"));
                 SqlCeHelper.ExecNonQuery(
                     "INSERT INTO UserLog (UserLogID, UserName, MachineName, AppName, LogDate) VALUES (@id, @user, @machine, @app, @date)",
-                    SqlCeHelper.P("@id", sessionLogId), SqlCeHelper.P("@user", user), SqlCeHelper.P("@machine", Environment.MachineName),
-                    SqlCeHelper.P("@app", Settings.AppFullName ?? Settings.CurrentApp),
-                    SqlCeHelper.P("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
-                return SqlCeHelper.ExecDataSet(select, SqlCeHelper.P("@id", sessionLogId));
+                    SqlCeHelper.Param("@id", sessionLogId), SqlCeHelper.Param("@user", user),
+                    SqlCeHelper.Param("@machine", Environment.MachineName),
+                    SqlCeHelper.Param("@app", Settings.AppFullName ?? Settings.CurrentApp),
+                    SqlCeHelper.Param("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+                return SqlCeHelper.ExecDataSet(select, SqlCeHelper.Param("@id", sessionLogId));
             }
         }
     }

@@ -16,7 +16,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
         public static string GetCardNumberFormatMode(string jobId)
         {
             return Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT CardNumberFormatMode FROM Valuations WHERE JobID = @job",
-                SqlCeHelper.P("@job", jobId)));
+                SqlCeHelper.Param("@job", jobId)));
         }
 
         public static string GetCurrencySymbol(string cardNumberFormatMode)
@@ -52,7 +52,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
             string language = (culture ?? CultureInfo.CurrentUICulture).TwoLetterISOLanguageName;
             var labels = new Dictionary<string, string>();
             foreach (DataRow row in SqlCeHelper.ExecDataSet("SELECT LabelKey, LabelText FROM fieldlabels WHERE Language = @lang",
-                SqlCeHelper.P("@lang", language)).Tables[0].Rows)
+                SqlCeHelper.Param("@lang", language)).Tables[0].Rows)
             {
                 labels[row["LabelKey"].ToString()] = row["LabelText"].ToString();
             }
@@ -63,7 +63,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
         public static bool IsMacroExcel(string reportTemplateId)
         {
             return Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT FileName FROM ReportTemplates WHERE ReportTemplateID = @id",
-                SqlCeHelper.P("@id", reportTemplateId))).EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase);
+                SqlCeHelper.Param("@id", reportTemplateId))).EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase);
         }
 
         internal static CultureInfo CultureOf(string cardNumberFormatMode)

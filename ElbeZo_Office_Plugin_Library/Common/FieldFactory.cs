@@ -59,15 +59,15 @@ namespace ElbeZo_Office_Plugin_Library.Common
                     && f.KeyId == keyValue);
         }
 
-        /// <summary>
-        /// Builds a field from the columns of its row plus ID, KeyID, SubKeyID and Value, and
-        /// keeps it as the job's object with that ID.
-        /// </summary>
         private static string Column(Dictionary<string, string> columns, string key)
         {
             return columns.TryGetValue(key, out string v) ? v ?? "" : "";
         }
 
+        /// <summary>
+        /// Builds a field from the columns of its row plus ID, KeyID, SubKeyID and Value, and
+        /// keeps it as the job's object with that ID.
+        /// </summary>
         public static VPObject GetVPObject(Dictionary<string, string> columns, string jobId)
         {
             var obj = new FieldBase
@@ -221,7 +221,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
                         List<string> columns = SqlCeHelper.GetColumns(table);
                         rows = columns != null && columns.Contains("JobID") && columns.Contains(keyColumn)
                             ? SqlCeHelper.ExecDataSet("SELECT * FROM " + SqlCeHelper.Quote(table) + " WHERE JobID = @job",
-                                SqlCeHelper.P("@job", jobId)).Tables[0]
+                                SqlCeHelper.Param("@job", jobId)).Tables[0]
                             : null;
                         records[table] = rows;
                     }

@@ -10,7 +10,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
         public static int GetDataEntryTemplateID(string jobId)
         {
             return Utils.ConvertToInt(SqlCeHelper.ExecScalar("SELECT DataEntryTemplateID FROM Valuations WHERE JobID = @id",
-                SqlCeHelper.P("@id", jobId)));
+                SqlCeHelper.Param("@id", jobId)));
         }
 
         /// <summary>
@@ -34,14 +34,14 @@ namespace ElbeZo_Office_Plugin_Library.Common
                 default:
                     throw new ArgumentException("Unknown parent type " + parentType, nameof(parentType));
             }
-            return Utils.ConvertToInt(SqlCeHelper.ExecScalar(sql, SqlCeHelper.P("@id", keyValue)));
+            return Utils.ConvertToInt(SqlCeHelper.ExecScalar(sql, SqlCeHelper.Param("@id", keyValue)));
         }
 
         /// <summary>"name^id" of the report template, or "" when there is no such template.</summary>
         public static string GetReportTemplateName(string reportTemplateId)
         {
             object[] row = SqlCeHelper.ReadOne("SELECT TemplateName, ReportTemplateID FROM ReportTemplates WHERE ReportTemplateID = @id",
-                SqlCeHelper.P("@id", reportTemplateId));
+                SqlCeHelper.Param("@id", reportTemplateId));
             return row == null ? "" : row[0] + "^" + row[1];
         }
 
@@ -49,7 +49,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
         public static string GetReportTemplatePath(string reportTemplateId)
         {
             string file = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT FileName FROM ReportTemplates WHERE ReportTemplateID = @id",
-                SqlCeHelper.P("@id", reportTemplateId)));
+                SqlCeHelper.Param("@id", reportTemplateId)));
             if (file.Length == 0)
             {
                 throw new ArgumentException("No report template " + reportTemplateId + " with a file");

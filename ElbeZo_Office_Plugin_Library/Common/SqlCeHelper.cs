@@ -182,7 +182,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
             return cmd;
         }
 
-        internal static SqlCeParameter P(string name, object value)
+        internal static SqlCeParameter Param(string name, object value)
         {
             return new SqlCeParameter(name, value ?? DBNull.Value);
         }

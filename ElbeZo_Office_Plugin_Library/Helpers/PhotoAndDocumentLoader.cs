@@ -16,7 +16,7 @@ namespace ElbeZo_Office_Plugin_Library.Helpers
         {
             var photos = new List<Photo>();
             foreach (DataRow row in SqlCeHelper.ExecDataSet("SELECT * FROM Photos WHERE JobID = @job ORDER BY DisplayPosition, PhotoID",
-                SqlCeHelper.P("@job", jobId)).Tables[0].Rows)
+                SqlCeHelper.Param("@job", jobId)).Tables[0].Rows)
             {
                 photos.Add(new Photo
                 {
@@ -34,7 +34,7 @@ namespace ElbeZo_Office_Plugin_Library.Helpers
             var documents = new List<VPDocument>();
             var byId = new Dictionary<string, VPDocument>();
             foreach (DataRow row in SqlCeHelper.ExecDataSet("SELECT * FROM Documents WHERE JobID = @job ORDER BY DocumentID",
-                SqlCeHelper.P("@job", jobId)).Tables[0].Rows)
+                SqlCeHelper.Param("@job", jobId)).Tables[0].Rows)
             {
                 var document = new VPDocument { ID = row["DocumentID"].ToString(), JobID = jobId, DisplayName = row["Caption"].ToString() };
                 documents.Add(document);
@@ -42,7 +42,7 @@ namespace ElbeZo_Office_Plugin_Library.Helpers
             }
             const string pages = "SELECT p.DocumentID, p.FileName FROM DocumentPages p "
                 + "INNER JOIN Documents d ON d.DocumentID = p.DocumentID WHERE d.JobID = @job ORDER BY p.DocumentID, p.PageNumber";
-            foreach (DataRow row in SqlCeHelper.ExecDataSet(pages, SqlCeHelper.P("@job", jobId)).Tables[0].Rows)
+            foreach (DataRow row in SqlCeHelper.ExecDataSet(pages, SqlCeHelper.Param("@job", jobId)).Tables[0].Rows)
             {
                 byId[row["DocumentID"].ToString()].AllPagesPaths.Add(FilePath("Documents", jobId, row["FileName"].ToString()));
             }

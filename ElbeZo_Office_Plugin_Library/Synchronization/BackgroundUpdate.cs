@@ -20,7 +20,7 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
         private static readonly ConcurrentDictionary<string, List<string>> captureFields =
             new ConcurrentDictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         private static volatile bool held;
-        private static readonly object sending = new object();
+        private static readonly object sendLock = new object();
 
         /// <summary>Whether saved records wait to be sent to the server.</summary>
         public static bool HasUpdates
@@ -81,16 +81,17 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
                 VPLogger.Info("Not saved, " + ex.Message + ": " + what);
                 return;
             }
-            string t = SqlCeHelper.Quote(table), k = SqlCeHelper.Quote(keyField), f = SqlCeHelper.Quote(fieldName);
+            string quotedTable = SqlCeHelper.Quote(table), quotedKey = SqlCeHelper.Quote(keyField),
+                quotedField = SqlCeHelper.Quote(fieldName);
             bool marked = columns.Contains("_Record_Action");
-            int saved = SqlCeHelper.ExecNonQuery("UPDATE " + t + " SET " + f + " = @value"
-                + (marked ? ", [_Record_Action] = 'U'" : "") + " WHERE " + k + " = @key",
-                SqlCeHelper.P("@value", stored), SqlCeHelper.P("@key", keyValue));
+            int saved = SqlCeHelper.ExecNonQuery("UPDATE " + quotedTable + " SET " + quotedField + " = @value"
+                + (marked ? ", [_Record_Action] = 'U'" : "") + " WHERE " + quotedKey + " = @key",
+                SqlCeHelper.Param("@value", stored), SqlCeHelper.Param("@key", keyValue));
             if (saved == 0 && keyField == "JobID")
             {
-                SqlCeHelper.ExecNonQuery("INSERT INTO " + t + " (JobID, " + f
+                SqlCeHelper.ExecNonQuery("INSERT INTO " + quotedTable + " (JobID, " + quotedField
                     + (marked ? ", [_Record_Action]) VALUES (@key, @value, 'U')" : ") VALUES (@key, @value)"),
-                    SqlCeHelper.P("@value", stored), SqlCeHelper.P("@key", keyValue));
+                    SqlCeHelper.Param("@value", stored), SqlCeHelper.Param("@key", keyValue));
             }
             else if (saved == 0)
             {
@@ -103,7 +104,8 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
                 field.IsValueChanged = false;
             }
 
-            DataSet record = SqlCeHelper.ExecDataSet("SELECT * FROM " + t + " WHERE " + k + " = @key", SqlCeHelper.P("@key", keyValue));
+            DataSet record = SqlCeHelper.ExecDataSet("SELECT * FROM " + quotedTable + " WHERE " + quotedKey + " = @key",
+                SqlCeHelper.Param("@key", keyValue));
             record.Tables.Add(DataSetHelper.GetUserLogDataSet().Tables[0].Copy());
             updates.Enqueue(record);
             VPLogger.Debug("Saved and queued: " + what);
@@ -113,7 +115,7 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
         /// <summary>Sends the waiting records in order; one the server does not take stays queued for the next update.</summary>
         private static void SendUpdates()
         {
-            lock (sending)
+            lock (sendLock)
             {
                 while (!held && updates.TryPeek(out DataSet record))
                 {

@@ -8,9 +8,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.Common
         /// <summary>The text of the key in the UI language (fieldlabels), or the given text when there is none.</summary>
         public static string GetTranslatedTextIfCan(string key, string defaultText)
         {
-            object text = SqlCeHelper.ExecScalar("SELECT LabelText FROM fieldlabels WHERE LabelKey = @key AND Language = @lang",
-                SqlCeHelper.P("@key", key), SqlCeHelper.P("@lang", CultureInfo.CurrentUICulture.TwoLetterISOLanguageName));
-            string translated = Utils.ConvertToString(text);
+            string translated = Utils.ConvertToString(SqlCeHelper.ExecScalar(
+                "SELECT LabelText FROM fieldlabels WHERE LabelKey = @key AND Language = @lang",
+                SqlCeHelper.Param("@key", key), SqlCeHelper.Param("@lang", CultureInfo.CurrentUICulture.TwoLetterISOLanguageName)));
             return translated.Length > 0 ? translated : defaultText;
         }
     }

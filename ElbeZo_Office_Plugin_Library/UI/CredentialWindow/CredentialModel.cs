@@ -20,9 +20,9 @@ namespace ElbeZo_Office_Plugin_Library.UI.CredentialWindow
             SqlCeHelper.ExecNonQuery("DELETE FROM Credentials");
             SqlCeHelper.ExecNonQuery(
                 "INSERT INTO Credentials (UserName, UserType, ServerURL, SavedDate) VALUES (@user, @type, @url, @date)",
-                SqlCeHelper.P("@user", user), SqlCeHelper.P("@type", Settings.GetSetting("UserType")),
-                SqlCeHelper.P("@url", Settings.GetSetting("MobileBaseURL")),
-                SqlCeHelper.P("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+                SqlCeHelper.Param("@user", user), SqlCeHelper.Param("@type", Settings.GetSetting("UserType")),
+                SqlCeHelper.Param("@url", Settings.GetSetting("MobileBaseURL")),
+                SqlCeHelper.Param("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
         }
 
         /// <summary>The stored user's type (IsMasterUser, IsAdmin, IsValuer), "" when none is stored.</summary>

@@ -30,7 +30,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         private readonly RibbonMenu menuStatus;
         private readonly RibbonButton btnGenerateReport, btnShowHide, btnOnline, btnQASent, btnQAReceive;
         private readonly RibbonToggleButton btnQA;
-        private int sent, received;
+        private int sentCount, receivedCount;
 
         public MainRibbonShared(IOfficePlugin plugin, RibbonFactory factory, RibbonDropDown cboValuers, RibbonDropDown cboJobs,
             RibbonDropDown cboTemplate, RibbonDropDown cboScenarios, RibbonMenu menuStatus, RibbonButton btnGenerateReport,
@@ -83,7 +83,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
             Fill(cboValuers, "SELECT ValuerID, ValuerName FROM Valuers ORDER BY ValuerName, ValuerID", null, SelectedTag(cboValuers));
             Fill(cboTemplate, "SELECT ReportTemplateID, TemplateName FROM ReportTemplates ORDER BY TemplateName, ReportTemplateID",
                 TextHelper.GetTranslatedTextIfCan("LBLSELECTTEMPLATE", "Select a template"), SelectedTag(cboTemplate));
-            Shutdown(menuStatus);
+            UnsubscribeStatusButtons(menuStatus);
             menuStatus.Items.Clear();
             foreach (DataRow row in SqlCeHelper.ExecDataSet(
                 "SELECT StatusID, StatusName FROM JobStatuses ORDER BY DisplayPosition, StatusID").Tables[0].Rows)
@@ -106,13 +106,13 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         {
             string sql = "SELECT JobID, JobName FROM Valuations WHERE "
                 + (string.IsNullOrEmpty(valuerId) ? "ValuerID IS NULL" : "ValuerID = @valuer") + " ORDER BY JobID";
-            Fill(cboJobs, sql, null, selectedJobId > 0 ? selectedJobId.ToString() : null, SqlCeHelper.P("@valuer", valuerId));
+            Fill(cboJobs, sql, null, selectedJobId > 0 ? selectedJobId.ToString() : null, SqlCeHelper.Param("@valuer", valuerId));
         }
 
         public void LoadScenarios(int jobId)
         {
             Fill(cboScenarios, "SELECT ScenarioID, ScenarioName FROM Scenarios WHERE JobID = @job ORDER BY ScenarioID", null, null,
-                SqlCeHelper.P("@job", jobId));
+                SqlCeHelper.Param("@job", jobId));
         }
 
         public void RenameLabels()
@@ -134,14 +134,14 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         /// </summary>
         public void JobStatusChanged(string jobId, int statusId)
         {
-            SqlCeHelper.ExecNonQuery("UPDATE Valuations SET StatusID = @status WHERE JobID = @job", SqlCeHelper.P("@status", statusId),
-                SqlCeHelper.P("@job", jobId));
+            SqlCeHelper.ExecNonQuery("UPDATE Valuations SET StatusID = @status WHERE JobID = @job", SqlCeHelper.Param("@status", statusId),
+                SqlCeHelper.Param("@job", jobId));
             if (SelectedTag(cboJobs) == jobId)
             {
                 CheckStatus(statusId);
             }
             object[] status = SqlCeHelper.ReadOne("SELECT CloseWorkbook, UploadWorkbook FROM JobStatuses WHERE StatusID = @status",
-                SqlCeHelper.P("@status", statusId));
+                SqlCeHelper.Param("@status", statusId));
             if (status != null && Utils.ConvertToBoolean(status[0]))
             {
                 plugin.SyncJobAfterStatusChanged(Utils.ConvertToInt(jobId), Utils.ConvertToBoolean(status[1]));
@@ -153,11 +153,11 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         {
             if (sent)
             {
-                btnQASent.Label = "Sent " + (this.sent += count);
+                btnQASent.Label = "Sent " + (sentCount += count);
             }
             else
             {
-                btnQAReceive.Label = "Received " + (received += count);
+                btnQAReceive.Label = "Received " + (receivedCount += count);
             }
             btnQASent.RibbonUI?.Invalidate();
         }
@@ -193,10 +193,10 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
             btnQA.Click -= QAClicked;
             btnShowHide.Click -= ShowHideClicked;
             btnOnline.Click -= OnlineClicked;
-            Shutdown(menuStatus);
+            UnsubscribeStatusButtons(menuStatus);
         }
 
-        private void Shutdown(RibbonMenu menu)
+        private void UnsubscribeStatusButtons(RibbonMenu menu)
         {
             foreach (RibbonControl button in menu.Items)
             {
@@ -310,7 +310,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         {
             LoadScenarios(jobId);
             object[] job = SqlCeHelper.ReadOne("SELECT ReportTemplateID, StatusID FROM Valuations WHERE JobID = @job",
-                SqlCeHelper.P("@job", jobId));
+                SqlCeHelper.Param("@job", jobId));
             foreach (RibbonDropDownItem item in cboTemplate.Items)
             {
                 if (job != null && item.Tag.ToString() == Utils.ConvertToString(job[0]))
@@ -329,8 +329,10 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
             }
         }
 
-        /// <summary>Refills a drop-down with the rows (id, label) of the query; selects the item tagged select, else the first.</summary>
-        private void Fill(RibbonDropDown dropDown, string sql, string firstLabel, string select, params SqlCeParameter[] parameters)
+        /// <summary>
+        /// Refills a drop-down with the rows (id, label) of the query; selects the item tagged selectedTag, else the first.
+        /// </summary>
+        private void Fill(RibbonDropDown dropDown, string sql, string firstLabel, string selectedTag, params SqlCeParameter[] parameters)
         {
             dropDown.Items.Clear();
             if (firstLabel != null)
@@ -343,7 +345,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
                 string id = row[0].ToString(), label = Utils.ConvertToString(row[1]);
                 RibbonDropDownItem item = Item(label.Length > 0 ? label : id, id);
                 dropDown.Items.Add(item);
-                if (id == select)
+                if (id == selectedTag)
                 {
                     selected = item;
                 }

@@ -42,7 +42,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
             isMasterUser = userType == "IsMasterUser";
             isAdmin = userType == "IsAdmin";
             string jobName = Utils.ConvertToString(SqlCeHelper.ExecScalar("SELECT JobName FROM Valuations WHERE JobID = @job",
-                SqlCeHelper.P("@job", jobId)));
+                SqlCeHelper.Param("@job", jobId)));
             TreeNode<VPObject> root = ConvertToTreeNodes(new Tab { ID = "0", JobID = jobId, DisplayName = jobName });
             AddTabs(root, dataEntryTemplateId, "", jobId);
             return new TreePanelViewModel(root);
@@ -66,8 +66,8 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
         {
             DataTable fields = SqlCeHelper.ExecDataSet(
                 "SELECT * FROM Fields WHERE FieldName = @name AND ([Table] = @table OR [Table] = @real OR TableName = @real)",
-                SqlCeHelper.P("@name", fieldName), SqlCeHelper.P("@table", table),
-                SqlCeHelper.P("@real", DataSetHelper.GetRealTableName(table))).Tables[0];
+                SqlCeHelper.Param("@name", fieldName), SqlCeHelper.Param("@table", table),
+                SqlCeHelper.Param("@real", DataSetHelper.GetRealTableName(table))).Tables[0];
             if (fields.Rows.Count == 0)
             {
                 return null;
@@ -77,7 +77,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
             List<string> columns = SqlCeHelper.GetColumns(storage);
             object stored = columns != null && columns.Contains(fieldName) && columns.Contains(keyColumn)
                 ? SqlCeHelper.ExecScalar("SELECT " + SqlCeHelper.Quote(fieldName) + " FROM " + SqlCeHelper.Quote(storage)
-                    + " WHERE " + SqlCeHelper.Quote(keyColumn) + " = @key", SqlCeHelper.P("@key", keyId))
+                    + " WHERE " + SqlCeHelper.Quote(keyColumn) + " = @key", SqlCeHelper.Param("@key", keyId))
                 : null;
             Dictionary<string, string> values = fields.Columns.Cast<DataColumn>()
                 .ToDictionary(c => c.ColumnName, c => Utils.ConvertToString(definition[c]));
@@ -105,7 +105,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
                 templates[id] = template = new[]
                 {
                     SqlCeHelper.ExecDataSet("SELECT * FROM Tabs WHERE DataEntryTemplateID = @id ORDER BY DisplayPosition, TabID",
-                        SqlCeHelper.P("@id", id)).Tables[0],
+                        SqlCeHelper.Param("@id", id)).Tables[0],
                     SqlCeHelper.ExecDataSet(FieldQuery(id, "", isMasterUser, isAdmin)).Tables[0],
                 };
             }
@@ -143,7 +143,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
         private void AddRecords(TreeNode<VPObject> tabNode, int templateId, int subObjectId, string parentKey)
         {
             object[] so = SqlCeHelper.ReadOne("SELECT ChildTableName, ParentKeyColumnName FROM SubObjects WHERE SubObjectID = @id",
-                SqlCeHelper.P("@id", subObjectId));
+                SqlCeHelper.Param("@id", subObjectId));
             if (so == null)
             {
                 return;
@@ -153,7 +153,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
             string sql = "SELECT * FROM " + SqlCeHelper.Quote(table) + " WHERE "
                 + SqlCeHelper.Quote(parentColumn.Length > 0 ? parentColumn : "JobID") + " = @parent ORDER BY "
                 + SqlCeHelper.Quote(keyColumn);
-            DataTable records = SqlCeHelper.ExecDataSet(sql, SqlCeHelper.P("@parent", parentKey)).Tables[0];
+            DataTable records = SqlCeHelper.ExecDataSet(sql, SqlCeHelper.Param("@parent", parentKey)).Tables[0];
             string tabId = tabNode.Value.ID;
             foreach (DataRow record in records.Rows)
             {

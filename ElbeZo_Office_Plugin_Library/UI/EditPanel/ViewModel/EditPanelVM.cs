@@ -68,10 +68,10 @@ namespace ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel
                     File.Copy(path, Path.Combine(folder, name), true);
                     int id = Utils.ConvertToInt(SqlCeHelper.ExecScalar("SELECT MAX(DocumentID) FROM Documents")) + 1;
                     SqlCeHelper.ExecNonQuery("INSERT INTO Documents (DocumentID, JobID, Caption) VALUES (@id, @job, @caption)",
-                        SqlCeHelper.P("@id", id), SqlCeHelper.P("@job", JobId),
-                        SqlCeHelper.P("@caption", Path.GetFileNameWithoutExtension(path)));
+                        SqlCeHelper.Param("@id", id), SqlCeHelper.Param("@job", JobId),
+                        SqlCeHelper.Param("@caption", Path.GetFileNameWithoutExtension(path)));
                     SqlCeHelper.ExecNonQuery("INSERT INTO DocumentPages (DocumentID, PageNumber, FileName) VALUES (@id, 1, @file)",
-                        SqlCeHelper.P("@id", id), SqlCeHelper.P("@file", name));
+                        SqlCeHelper.Param("@id", id), SqlCeHelper.Param("@file", name));
                 }
                 catch (Exception ex)
                 {
