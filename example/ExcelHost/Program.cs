@@ -17,7 +17,7 @@ namespace ExcelHost
     internal static class Program
     {
         private static ApplicationClass app;
-        private static RibbonFactory ribbons;
+        private static RibbonFactory ribbonFactory;
 
         private static int Main(string[] args)
         {
@@ -26,7 +26,7 @@ namespace ExcelHost
             Type startup = Assembly.LoadFrom(addInPath).GetTypes().First(t => t.GetCustomAttribute<StartupObjectAttribute>() != null);
             app = new ApplicationClass();
             var factory = new ApplicationFactoryClass(app);
-            ribbons = factory.GetRibbonFactory();
+            ribbonFactory = factory.GetRibbonFactory();
             var addIn = (AddInBase)Activator.CreateInstance(startup, new object[] { factory, null });
             addIn.RunLoader();
             Console.WriteLine("Excel started with " + startup.FullName);
@@ -131,7 +131,7 @@ namespace ExcelHost
         /// <summary>A ribbon button, menu item or drop-down item with that label, clicked or chosen.</summary>
         private static bool ClickRibbon(string label)
         {
-            var controls = ribbons.Ribbons.OfType<RibbonBase>().SelectMany(r => r.Tabs).SelectMany(t => t.Groups).SelectMany(g => g.Items)
+            var controls = ribbonFactory.Ribbons.OfType<RibbonBase>().SelectMany(r => r.Tabs).SelectMany(t => t.Groups).SelectMany(g => g.Items)
                 .SelectMany(c => c is RibbonMenu menu ? menu.Items.Prepend(c) : new[] { c }).ToList();
             var button = controls.FirstOrDefault(c => c.Label == label && c.Enabled && (c is RibbonButton || c is RibbonToggleButton));
             if (button is RibbonButton plain)
@@ -158,7 +158,7 @@ namespace ExcelHost
 
         private static void ShowRibbon()
         {
-            foreach (RibbonBase ribbon in ribbons.Ribbons.OfType<RibbonBase>())
+            foreach (RibbonBase ribbon in ribbonFactory.Ribbons.OfType<RibbonBase>())
                 foreach (RibbonTab tab in ribbon.Tabs)
                 {
                     Console.WriteLine("tab " + tab.Label + ((ribbon.RibbonUI as Microsoft.Office.Core.RibbonUIClass)?.ActiveTab == tab.Name ? " (active)" : ""));

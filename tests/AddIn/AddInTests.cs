@@ -71,7 +71,7 @@ namespace TalvaVex.Tests.AddIn
             var data = new WorkbookData(workbook, "42", "7");
             data.TreePanelViewModel = new ElbeZo_Office_Plugin_Library.UI.TreePanel.TreeBuilder("42").BuildTree(3);
             data.TreePanelModel = new ElbeZo_Office_Plugin_Library.UI.TreePanel.TreePanelModelExcel("42");
-            data.TreePanelViewModel.TreePanelModel = (ElbeZo_Office_Plugin_Library.UI.TreePanel.TreePanelModel)data.TreePanelModel;
+            data.TreePanelViewModel.TreePanelModel = data.TreePanelModel;
             foreach (Name name in workbook.Names)
                 if (AFTag.Test(name.Name))
                 {
@@ -139,7 +139,7 @@ namespace TalvaVex.Tests.AddIn
         public static void Eventually(Func<bool> condition, string what)
         {
             for (var watch = Stopwatch.StartNew(); !condition(); Thread.Sleep(100))
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15), what);
+                Assert.True(watch.Elapsed < SyncTests.Wait, what);
         }
 
         public static object Stored(string sql) => SqlCeHelper._ExecScalar(sql);
@@ -556,7 +556,7 @@ namespace TalvaVex.Tests.AddIn
             Func<string[]> captions = () =>
             {
                 var controls = Excel.App.CommandBars["Cell"].Controls;
-                return Enumerable.Range(1, controls.Count).Select(i => (string)controls[i].Caption).ToArray();
+                return Enumerable.Range(1, controls.Count).Select(i => controls[i].Caption).ToArray();
             };
 
             Assert.True(Excel.App.RightClick("Report!A10"));

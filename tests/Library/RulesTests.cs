@@ -71,7 +71,7 @@ namespace TalvaVex.Tests.Library
                 DataGridView grid = form.Controls.OfType<DataGridView>().Single();
                 grid.Sort(grid.Columns[1], ListSortDirection.Descending);
                 grid.Rows[0].Cells[0].Value = false;
-                ((Button)form.AcceptButton).PerformClick();
+                form.AcceptButton.PerformClick();
             };
             timer.Start();
 
